@@ -1,0 +1,7 @@
+namespace LEAL.Support
+{
+    public static class LEAL_Logger
+    {
+        public static bool LoggingEnabled { get; set; }
+    }
+}
