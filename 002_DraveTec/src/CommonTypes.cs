@@ -19,14 +19,24 @@ namespace DraveTec
         Repair,
         Factory,
         Full,
-        Super
+        Super,
+        API_ONLY,
+        DeveloperFactory,
+        Access_Factory_Testing,
+        // Other names the callers use; each stands at the level whose comparisons it shares.
+        EliteTech = Limited,
+        AdvancedTech = Repair,
+        Mfg = Factory,
+        ProductionTest = Factory
     }
 
     public enum USBCopyOption
     {
         CopyToUSB,
         NoCopyRequired,
-        Cancel
+        Cancel,
+        Copy = CopyToUSB,
+        UsbReady = NoCopyRequired
     }
 
     public enum LogUserInputEnum
@@ -82,7 +92,27 @@ namespace DraveTec
         Starting,
         Processing,
         Closing,
-        Cancelling
+        Cancelling,
+        // Final results with no earlier name.
+        NoConfiguration,
+        UISoftwareUpdated,
+        // Other names the models and the service use for the states above.
+        Successful = Succeeded,
+        Updated = Succeeded,
+        Completed = Succeeded,
+        UpdateAborted = Failed,
+        CompletedFailed = Failed,
+        SystemFault = Stopped,
+        UiAbort = Cancelled,
+        UserCanceled = Cancelled,
+        Timeout = TimedOut,
+        NotStarted = None,
+        NotApplicable = None,
+        Initializing = Starting,
+        InProcess = Processing,
+        Updating = Processing,
+        UpdatingModules = Processing,
+        SwUpdateRunning = Processing
     }
 
     /// <summary>

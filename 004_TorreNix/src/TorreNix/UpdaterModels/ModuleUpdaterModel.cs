@@ -1,4 +1,5 @@
 using LEAL;
+using ArcLink = LEAL.ArcLink;
 using SydeRen;
 using TorreNix.UpdaterModels;
 using DraveTec;
@@ -763,7 +764,7 @@ public class ModuleUpdaterModel : ModelBase
         if (updateStatus == SystemUpdateStatus.UISoftwareUpdated)
             return;
 
-        if (e.PropertyName == nameof(SystemConnectModel.SystemConnect) || e.PropertyName == nameof(SystemConnectModel.LEALConnection))
+        if (e.PropertyName == nameof(SystemConnect) || e.PropertyName == nameof(SystemConnectModel.LEALConnection))
         {
             Initialize();
             PrivitixLogger.InitReporting("");
@@ -776,7 +777,7 @@ public class ModuleUpdaterModel : ModelBase
 
     private void HandleSystemConfigPropertyChanged(object sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(SystemConfigModel.SystemConfig) && e.PropertyName != nameof(SystemConfigModel.ConfigFileName))
+        if (e.PropertyName != nameof(SystemConfig) && e.PropertyName != nameof(SystemConfigModel.ConfigFileName))
             return;
 
         Initialize();

@@ -239,7 +239,7 @@ namespace TorreNix.UpdaterModels
         /// <summary>
         /// Reads SfPage without a null check, so this throws for a record built without an SF page.
         /// </summary>
-        public CommonDefs.ConfigSFPageInfo SFPageInfo => new CommonDefs.ConfigSFPageInfo
+        public DraveTec.CommonDefs.ConfigSFPageInfo SFPageInfo => new DraveTec.CommonDefs.ConfigSFPageInfo
         {
             IniFileName = IniFileName,
             IniIndex = IniIndex,

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using GARSAREX.ArcLink;
-using GARSAREX.FileOps;
+using LEAL.ArcLink;
+using LEAL.FileOps;
 using SydeRen;
 using DraveTec;
 
@@ -818,12 +818,14 @@ namespace TorreNix.UpdaterModels
             switch (token)
             {
                 case "MAIN":
+                case "LN_MAIN":
                     fw = new PrivitixFirmware(fullname, FirmwareFileType.TurboFPGA, PrivitixFirmware.NonExistAddressAndSize);
                     break;
                 case "EN_MAIN":
                     fw = new PrivitixFirmware(fullname, FirmwareFileType.TurboFPGA, 196608);  //0x00030000 with param block 8k at 0x00032000
                     break;
                 case "WELD":
+                case "LN_WELD":
                     WeldSet = new PrivitixWeldSet(fullname, FirmwareFileType.WeldSets, PrivitixFirmware.NonExistAddressAndSize);
                     if (WeldSet != null) WeldSet.SetWeldSetDevFormat();
                     fw = WeldSet;
@@ -839,9 +841,11 @@ namespace TorreNix.UpdaterModels
                     fw = WeldSetUser;
                     break;
                 case "PARAM":
+                case "LN_PARAM":
                     fw = new PrivitixFirmware(fullname, FirmwareFileType.Param, PrivitixFirmware.NonExistAddressAndSize);
                     break;
                 case "FPGA":
+                case "LN_FPGA":
                     fw = new PrivitixFirmware(fullname, FirmwareFileType.ArtixFPGA, PrivitixFirmware.NonExistAddressAndSize);
                     break;
                 case "FGEN":
@@ -868,6 +872,7 @@ namespace TorreNix.UpdaterModels
                     fw = new PrivitixWeldSet(fullname, FirmwareFileType.WeldSetsUser, PrivitixFirmware.NonExistAddressAndSize);
                     break;
                 case "BOOT":
+                case "LN_BOOT":
                     BootCode = new PrivitixFirmware(fullname, FirmwareFileType.VardaBoot, PrivitixFirmware.NonExistAddressAndSize);
                     if (BootCode != null)
                         fw = BootCode;

@@ -841,7 +841,7 @@ namespace TorreNix.UpdaterModels
         /// cache is empty. When there is no connection or the system is not connected, the cache is
         /// cleared and an empty map is returned.
         /// </summary>
-        public Dictionary<int, PrivitixFirmwareFlashRecord> ReadFirmwareFlashRecords(LEAL.LEAL_Connection connection, bool reset)
+        public Dictionary<int, PrivitixFirmwareFlashRecord> ReadFirmwareFlashRecords(LEAL.LEAL_Connection connection, bool reset = false)
         {
             if (!reset && firmwareFlashRecords != null && 0 < firmwareFlashRecords.Count)
             {

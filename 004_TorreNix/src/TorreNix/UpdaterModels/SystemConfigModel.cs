@@ -292,9 +292,8 @@ namespace TorreNix.UpdaterModels
                     // the first page's error message.
                     if (!ConfigReady)
                     {
-                        // Indexes the first record without a count or null check, so this assumes
-                        // a non-ready read still leaves at least one record with a page.
-                        if (FileConfig.ConfigRecordList[0].SfPage.ErrorMessage != null)
+                        // A read that stopped before any SF page leaves no record to take it from.
+                        if (FileConfig.ConfigRecordList.Count > 0 && FileConfig.ConfigRecordList[0].SfPage.ErrorMessage != null)
                         {
                             FileConfig.ErrorMessage = FileConfig.ConfigRecordList[0].SfPage.ErrorMessage;
                         }

@@ -65,7 +65,15 @@ namespace TorreNix.UpdaterModels
 
         [EnumImagePath("/UpdaterViewModels;component/Images/red_failed.bmp")]
         [Description("Update failed/canceled")]
-        Action_FAILED
+        Action_FAILED,
+
+        // Range bounds and other names the callers use for the actions above.
+        Action_NEWVERSIONAVAILABLE = Action_SAMEVERSION,
+        Action_UPGRADE = Action_SAMEVERSION,
+        Action_EXT_RESCUE = Action_CHANGE,
+        Reinstall = Action_SAMEVERSION,
+        UpdateSoftware = Action_MAJORUPGRADE,
+        Invalid = Action_BLOCK
     }
 
 
@@ -144,6 +152,8 @@ namespace TorreNix.UpdaterModels
 
         [Description("Unknown")]
         Unknown,
+
+        NotStarted = None,
     };
 
 
@@ -187,5 +197,6 @@ namespace TorreNix.UpdaterModels
         IniChange = 0x8,
         ModuleSelect = 0x10,
         AllAccess = 0xFF,
+        NoAccess = None,
     }
 }

@@ -2614,7 +2614,7 @@ namespace TorreNix.UpdaterModels
                     else
                     {
                         PrivitixLogger.ErrorWithResponse("Updating Module", "UpdateFirmwareAddressAndSize could not decide on the file address for firmware id: " + fileToTransfer.FirmwareFileTypeId.ToString(),
-                            "This may cause the system only be partially updated, do you still want to continue?", ref continueUpdate);
+                            "This may cause the system only be partially updated, do you still want to continue?", out continueUpdate);
                         if (!continueUpdate)
                         {
                             UpdateProgressStatus = SystemUpdateStatus.Stopped;

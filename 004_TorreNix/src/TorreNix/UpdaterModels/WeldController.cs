@@ -1,5 +1,5 @@
 using System.Collections.ObjectModel;
-using ArcLink = GARSAREX.ArcLink;
+using ArcLink = LEAL.ArcLink;
 using SydeRen;
 using DraveTec;
 
@@ -85,7 +85,7 @@ namespace TorreNix.UpdaterModels
         /// read fails. Returns false on a bad connection, an unready or bootstrapping module, or an
         /// unsupported type and format pair. In those cases no property is changed.
         /// </summary>
-        public bool ReadWeldSetInfo(SystemConnectModel systemConnect, GARSAREX.ArcLink.FirmwareFileType weldSetType, int weldDevFormat)
+        public bool ReadWeldSetInfo(SystemConnectModel systemConnect, LEAL.ArcLink.FirmwareFileType weldSetType, int weldDevFormat)
         {
             if(systemConnect == null || !systemConnect.CheckSystemConnected())
             {
