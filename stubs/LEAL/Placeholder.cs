@@ -1,7 +1,0 @@
-namespace LEAL.Support
-{
-    public static class LEAL_Logger
-    {
-        public static bool LoggingEnabled { get; set; }
-    }
-}
