@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using System.Linq;
+using LEAL.FileOps;
+using TorreNix.UpdaterModels;
+using Xunit;
+
+namespace SystemUpdate.Tests
+{
+    /// <summary>
+    /// Configurations read through SystemConfigModel, as the service reads the one in its folder.
+    /// </summary>
+    public class ConfigurationTests : IDisposable
+    {
+        private readonly string folder = Directory.CreateTempSubdirectory("config").FullName;
+
+        public void Dispose() => Directory.Delete(folder, true);
+
+        /// <summary>
+        /// Writes a firmware file with an LE header; returns the byte sum of its payload.
+        /// </summary>
+        internal static uint WriteFirmware(string path, string version, int length)
+        {
+            var payload = Enumerable.Range(0, length).Select(i => (byte)(i * 7 + version.Length)).ToArray();
+            var header = new FileHeader { version = version, size = (uint)length, checksum = (uint)payload.Sum(b => b) };
+            File.WriteAllBytes(path, header.GetBytes().Concat(payload).ToArray());
+            return header.checksum;
+        }
+
+        private SystemConfigModel Read(string ini)
+        {
+            string path = Path.Combine(folder, "system.ini");
+            File.WriteAllText(path, ini);
+            var config = new SystemConfigModel();
+            config.ReadAndValidateConfigFile(path, false);
+            return config;
+        }
+
+        private const string Setup = "[SETUP]\nUPDATER_REV=LEALGO VERSION 3.0\nSF_PAGES=2\n";
+
+        [Fact]
+        public void PagesAreReadWithTheirFirmwareButRefusedWithoutKeyFile()
+        {
+            uint psSum = WriteFirmware(Path.Combine(folder, "ps_main.bin"), "S10001_2.1.0", 300);
+            uint ctrlSum = WriteFirmware(Path.Combine(folder, "ctrl_main.bin"), "S10002_1.5.0", 500);
+
+            var config = Read(Setup +
+                "[SFPAGE1]\nCAPTION=Power source\nHW_REV=L10001-1\nSOFT_REV=S10001_2.1.0\nMAIN=ps_main.bin\n" +
+                "[SFPAGE2]\nCAPTION=Controller\nHW_REV=L10002-1\nSOFT_REV=S10002_1.5.0\nLN_MAIN=ctrl_main.bin\n");
+
+            Assert.True(config.ConfigReady);
+            Assert.False(config.ConfigValidated);
+            var records = config.FileConfig.ConfigRecordList;
+            Assert.Equal(new[] { "S10001_2.1.0", "S10002_1.5.0" }, records.Select(r => r.SfPage.SwVer));
+            var firmware = records.Select(r => r.SfPage.Firmwares.Single()).ToArray();
+            Assert.Equal(new[] { "S10001_2.1.0", "S10002_1.5.0" }, firmware.Select(f => f.FirmwareVersion));
+            Assert.Equal(new[] { psSum, ctrlSum }, firmware.Select(f => f.Checksum));
+            Assert.Equal(new uint[] { 364, 564 }, firmware.Select(f => f.Size));
+        }
+
+        [Fact]
+        public void SfPageBeforeSetupIsNotReady()
+        {
+            var config = Read("[SFPAGE1]\nSOFT_REV=S1_1.0\n" + Setup);
+
+            Assert.False(config.ConfigReady);
+            Assert.False(config.ConfigValidated);
+        }
+
+        [Fact]
+        public void MissingFirmwareFileIsNotReadyAndNamed()
+        {
+            var config = Read(Setup + "[SFPAGE1]\nSOFT_REV=S1_1.0\nMAIN=missing.bin\n");
+
+            Assert.False(config.ConfigReady);
+            Assert.Contains("missing.bin", config.FileConfig.ErrorMessage);
+        }
+
+        [Fact]
+        public void UnsupportedUpdaterRevisionIsReadButNotValid()
+        {
+            WriteFirmware(Path.Combine(folder, "main.bin"), "S1_1.0", 10);
+
+            var config = Read("[SETUP]\nUPDATER_REV=LEALGO VERSION 9.0\nSF_PAGES=1\n[SFPAGE1]\nSOFT_REV=S1_1.0\nMAIN=main.bin\n");
+
+            Assert.True(config.ConfigReady);
+            Assert.False(config.ConfigValidated);
+        }
+    }
+}
