@@ -104,7 +104,7 @@ namespace SystemUpdaterService
                 LEAL.LEAL_Connection lealConnection = null;
                 if (!string.IsNullOrEmpty(ipAddress))
                 {
-                    lealConnection = SetLealConnection(port.ToString(), ipAddress);
+                    lealConnection = SetLealConnection(port == 0 ? null : port.ToString(), ipAddress);
                 }
 
                 if (lealConnection is null || !lealConnection.ModuleManager.CheckSystemConnected())
@@ -127,7 +127,9 @@ namespace SystemUpdaterService
 	            Thread.Sleep(1000); // Give it a sec to settle.
 
                 InitializeModels();
-                
+                if (state == StatusResponse.Types.State.Idle)
+                    return;
+
                 state = StatusResponse.Types.State.ConnectedIdle;
                 PrivitixLogger.Info("Updater","System update successfully connected.");
 
@@ -243,7 +245,7 @@ namespace SystemUpdaterService
         public override Task<GetSystemInfoResponse> GetSystemInfo(GetSystemInfoRequest request, ServerCallContext context)
         {
             var response = new GetSystemInfoResponse();
-            foreach (var module in moduleUpdater.BeingUpdatedModuleList)
+            foreach (var module in moduleUpdater?.BeingUpdatedModuleList ?? new())
             {
                 var moduleInfo = moduleUpdater.GetUpdaterModuleInfo(module);
 
@@ -255,7 +257,7 @@ namespace SystemUpdaterService
                         SoftwareRevision = moduleInfo.SoftwareVersion
                     },
                     SoftwareRevisionAvailable = moduleInfo.NewSoftwareVersion,
-                    UpdateAvailable = moduleInfo.UpdaterAction == UpdaterActionEnum.UpdateSoftware || moduleInfo.UpdaterAction == UpdaterActionEnum.Reinstall
+                    UpdateAvailable = module.WillBeUpdated()
                 };
 
                 response.ModuleUpdateData.Add(moduleUpdateData);

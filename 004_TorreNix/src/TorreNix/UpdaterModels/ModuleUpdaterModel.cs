@@ -479,7 +479,7 @@ public class ModuleUpdaterModel : ModelBase
             return null;
         }
 
-        List<PrivitixUpdaterModule> tempSystemModuleList = SystemConnect.GetSystemModules();
+        List<PrivitixUpdaterModule> tempSystemModuleList = SystemConnect.GetSystemModules(true);
         if (tempSystemModuleList is null || tempSystemModuleList.Count == 0)
         {
             PrivitixLogger.Warn("Module Update", "CollectSystemModuleList failed to get module list");
@@ -920,16 +920,14 @@ public class ModuleUpdaterModel : ModelBase
         // For each boardserial in the ini file, find and collect the matching configuration record if available
 
         PrivitixUpdaterModule[] orderedModules = new PrivitixUpdaterModule[modulesToUpdate.Length];
-        // The slots fill only for modules whose IniFileName matches a record. A module with no
-        // matching record leaves a null slot at the end of the array. If two records share an
-        // IniFileName, a module can be placed twice, and the index can then run past the array
-        // length.
+        // The slots fill only for modules whose IniFileName and page index match a record. A
+        // module with no matching record leaves a null slot at the end of the array.
         int nextUpdateModuleIndex = 0;
         foreach (PrivitixConfigRecord record in SystemConfig.FileConfig.ConfigRecordList)
         {
             foreach (PrivitixUpdaterModule module in modulesToUpdate)
             {
-                if (record.IniFileName.Equals(module.ConfigRecord.IniFileName))
+                if (record.IniFileName.Equals(module.ConfigRecord.IniFileName) && record.IniIndex == module.ConfigRecord.IniIndex)
                 {
                     orderedModules[nextUpdateModuleIndex++] = module;
                 }
@@ -1218,13 +1216,13 @@ public class ModuleUpdaterModel : ModelBase
         ModuleInfos = [];
         if (systemModuleList == null || systemModuleList.Count == 0) return;
         PrivitixUpdaterModule updatingMod = currentModule?.Module;
-        if (SystemConfig.FileConfig.ConfigSetup.OrderMatters.ToUpper().Equals("TRUE"))
+        if (SystemConfig?.FileConfig?.ConfigSetup?.OrderMatters.ToUpper().Equals("TRUE") == true)
         {
             foreach (var record in SystemConfig.FileConfig.ConfigRecordList)
             {
                 foreach (var mod in systemModuleList)
                 {
-                    if (mod is not null && mod.ConfigRecord is not null && record.IniFileName.Equals(mod.ConfigRecord.IniFileName))
+                    if (mod is not null && mod.ConfigRecord is not null && record.IniFileName.Equals(mod.ConfigRecord.IniFileName) && record.IniIndex == mod.ConfigRecord.IniIndex)
                     {
                         var moduleInfo = GetUpdaterModuleInfo(mod);
                         if (moduleInfo is not null)

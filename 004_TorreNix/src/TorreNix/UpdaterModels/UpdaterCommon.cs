@@ -71,8 +71,6 @@ namespace TorreNix.UpdaterModels
         Action_NEWVERSIONAVAILABLE = Action_SAMEVERSION,
         Action_UPGRADE = Action_SAMEVERSION,
         Action_EXT_RESCUE = Action_CHANGE,
-        Reinstall = Action_SAMEVERSION,
-        UpdateSoftware = Action_MAJORUPGRADE,
         Invalid = Action_BLOCK
     }
 
