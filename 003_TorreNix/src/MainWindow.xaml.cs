@@ -273,7 +273,7 @@ namespace TorreNix
                     applicationName = "System Update";
                     break;
                 case "LealGosSuper":
-                    applicationName = "LealGos (SuperUser)";
+                    applicationName = "LealGos Super";
                     break;
                 default:
                     applicationName = appName;
