@@ -1,7 +1,5 @@
-// Stand-in for the welder maker's LEAL device library: connections over IP, found again by MAC address after the
-// device's address changes. Requests that need the device are not implemented yet and throw NotSupportedException.
-using System;
-
+// Stand-in for the welder maker's LEAL device library: connections over IP. The stand-in knows no MAC addresses, so
+// finding the device again "by MAC" reconnects to its known address.
 namespace LEAL
 {
     /// <summary>
@@ -9,8 +7,6 @@ namespace LEAL
     /// </summary>
     public abstract class LEAL_IpConnection : LEAL_Connection
     {
-        private const string NotYet = "The LEAL stand-in does not implement this request yet.";
-
         /// <summary>
         /// Creates the connection to address:port.
         /// </summary>
@@ -36,13 +32,13 @@ namespace LEAL
         public void ResetConnectionByMAC() => ResetConnectionByMAC(MacAddress);
 
         /// <summary>
-        /// Finds the device with the given MAC address and reconnects to it.
+        /// Finds the device with the given MAC address and reconnects to it (here: at its known address).
         /// </summary>
-        public void ResetConnectionByMAC(string macAddress) => throw new NotSupportedException(NotYet);
+        public void ResetConnectionByMAC(string macAddress) => ResetConnection();
 
         /// <summary>
-        /// Returns the MAC address of the device's network adapter.
+        /// Returns the MAC address of the device's network adapter, once known.
         /// </summary>
-        public string GetAdapterMACAddress() => throw new NotSupportedException(NotYet);
+        public string GetAdapterMACAddress() => MacAddress;
     }
 }

@@ -1,8 +1,9 @@
 // Stand-in for the welder maker's LEAL device library: the module manager, which builds the lists of objects and
-// modules from what the device answers. Requests that need the device are not implemented yet and throw
-// NotSupportedException.
+// modules from what the device answers (object search, then class, vendor, embedded number and SSN of each object).
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using LEAL.ArcLink;
 using LEAL.LEALObjects;
 
 namespace LEAL
@@ -12,8 +13,6 @@ namespace LEAL
     /// </summary>
     public class ModuleManager
     {
-        private const string NotYet = "The LEAL stand-in does not implement this request yet.";
-
         /// <summary>
         /// Creates the manager of a connection.
         /// </summary>
@@ -33,29 +32,74 @@ namespace LEAL
         internal Type ModuleType { get; private set; } = typeof(LEALModule);
 
         /// <summary>
-        /// Whether the connection is up and the system answers.
+        /// Whether the connection is up and the system answers an object search.
         /// </summary>
-        public bool CheckSystemConnected() => throw new NotSupportedException(NotYet);
+        public bool CheckSystemConnected()
+        {
+            if (!Connection.Connected)
+            {
+                return false;
+            }
+            try
+            {
+                Connection.SearchObjects();
+                return true;
+            }
+            catch (ServerException)
+            {
+                return false;
+            }
+        }
 
         /// <summary>
-        /// Returns the modules, each with its objects.
+        /// Returns the modules, each with its objects: a base object (embedded number 0) starts a module, the objects
+        /// with its silicon serial number belong to it.
         /// </summary>
-        public List<LEALModule> GetLEALModuleList() => throw new NotSupportedException(NotYet);
+        public List<LEALModule> GetLEALModuleList()
+        {
+            var objects = GetLEALObjectList();
+            var modules = new List<LEALModule>();
+            foreach (var b in objects.Where(o => o.EmbeddedObjectId == 0))
+            {
+                var m = (LEALModule)Activator.CreateInstance(ModuleType, b.ObjectId, b.VendorId, b.SiliconSerialNum, -1);
+                objects.Where(o => o.SiliconSerialNum == b.SiliconSerialNum).ToList().ForEach(m.AddObject);
+                modules.Add(m);
+            }
+            return modules;
+        }
 
         /// <summary>
         /// Returns the ids of all objects.
         /// </summary>
-        public int[] GetLEALObjectIds() => throw new NotSupportedException(NotYet);
+        public int[] GetLEALObjectIds() => Connection.SearchObjects();
 
         /// <summary>
-        /// Returns all objects.
+        /// Returns all objects that answer; one that drops off while it is read is left out.
         /// </summary>
-        public List<LEALObject> GetLEALObjectList() => throw new NotSupportedException(NotYet);
+        public List<LEALObject> GetLEALObjectList()
+        {
+            var list = new List<LEALObject>();
+            foreach (int id in Connection.SearchObjects())
+            {
+                try
+                {
+                    list.Add(new LEALObject(id,
+                        (ObjectClass)Connection.ReadShortAttribute(id, Attributes.General.Class),
+                        Connection.ReadShortAttribute(id, Attributes.General.VendorID),
+                        Connection.ReadByteAttribute(id, Attributes.General.EmbeddedObjectNumber),
+                        Connection.ReadShortAttribute(id, Attributes.General.SSN)));
+                }
+                catch (ArcLinkError)
+                {
+                }
+            }
+            return list;
+        }
 
         /// <summary>
         /// Returns the objects of the module with the given silicon serial number.
         /// </summary>
-        public List<LEALObject> GetLEALSSNObjects(ushort ssn) => throw new NotSupportedException(NotYet);
+        public List<LEALObject> GetLEALSSNObjects(ushort ssn) => GetLEALObjectList().Where(o => o.SiliconSerialNum == ssn).ToList();
 
         /// <summary>
         /// Sets the type created for each module; it must derive from LEALModule.
