@@ -188,6 +188,8 @@ namespace SystemUpdaterService
             else
             {
                 PrivitixLogger.Info("Updater", string.Format("Failed update.  Status: {0}", moduleUpdater?.UpdateStatus));
+                state = StatusResponse.Types.State.Failed;
+                updateRunning = false;
             }
         }
 
@@ -330,7 +332,7 @@ namespace SystemUpdaterService
         {
             var response = new StatusResponse();
 
-            if (state == StatusResponse.Types.State.Connecting || state == StatusResponse.Types.State.ConnectedIdle)
+            if (moduleUpdater is null || state == StatusResponse.Types.State.Connecting || state == StatusResponse.Types.State.ConnectedIdle)
             {
                 response.CurrentState = state;
                 return Task.FromResult(response);
@@ -356,6 +358,8 @@ namespace SystemUpdaterService
                     case SystemUpdateStatus.CompletedFailed:
                     case SystemUpdateStatus.NoConfiguration:
                     case SystemUpdateStatus.UserCanceled:
+                    case SystemUpdateStatus.SystemFault:
+                    case SystemUpdateStatus.Timeout:
                         response.CurrentState = StatusResponse.Types.State.Failed;
                         updateRunning = false;
                         break;
