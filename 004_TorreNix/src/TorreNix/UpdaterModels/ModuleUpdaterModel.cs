@@ -2652,15 +2652,19 @@ public class ModuleUpdaterModel : ModelBase
 
     /// <summary>
     /// Compares each configured module's attributes, EEINIT values, DSP, FPGA and FGEN against the
-    /// configuration and logs PASS or FAIL. Configuration entries are "version_checksum". A missing
-    /// key or a short entry throws, which the empty catch skips silently. Ignored EEINIT entries
-    /// are removed from the record's own set, not from a copy.
+    /// configuration and logs PASS or FAIL. DSP, FPGA and FGEN are compared with the version and
+    /// checksum of the firmware file the page names for them; a page without such a file throws,
+    /// which the empty catch skips silently. Ignored EEINIT entries, given as "class:attribute", are
+    /// removed from the record's own set, not from a copy. Not connected, it returns false.
     /// </summary>
     public bool Validate(List<string> ignoredEEInit = null)
     {
         bool result = true;
 
         SetConfigAndActionForModules(null);
+
+        if (systemModuleList is null)
+            return false;
 
         if (systemModuleList.Count > 0)
         {
@@ -2677,16 +2681,16 @@ public class ModuleUpdaterModel : ModelBase
                 PrivitixLogger.Info(string.Empty);
 
                 PrivitixLogger.Info("Attributes:");
-                if (!CurrentModule.ValidateUpdate(CurrentModule.Module.ConfigRecord.Validate.ConfigSet, true).Result)
+                if (!CurrentModule.ValidateUpdate(CurrentModule.Module.ConfigRecord.Validate?.ConfigSet ?? new(), true).Result)
                     result = false;
 
                 // remove ignored eeinit items in current module
-                var configSet = CurrentModule.Module.ConfigRecord.EEInitFactory.ConfigSet;
+                var configSet = CurrentModule.Module.ConfigRecord.EEInitFactory?.ConfigSet ?? new();
                 if (ignoredEEInit != null)
                 {
                     foreach (var classAttr in ignoredEEInit)
                     {
-                        var removed = configSet.Where(kvp => kvp.Value.StartsWith(classAttr)).ToList();
+                        var removed = configSet.Where(kvp => kvp.Value.StartsWith(classAttr.Replace(':', ',') + ",")).ToList();
                         foreach (var kvp in removed)
                         {
                             configSet.Remove(kvp.Key);
@@ -2702,7 +2706,7 @@ public class ModuleUpdaterModel : ModelBase
                 PrivitixLogger.Info(string.Empty);
                 try
                 {
-                    var values = CurrentModule.Module.ConfigRecord.SfPage.ConfigSet["DSP"].Split('_');
+                    var values = CurrentModule.Module.ConfigRecord.SfPage.Firmwares.Where(f => f.FirmwareFileType == ArcLink.FirmwareFileType.DspCode).Select(f => new[] { f.FirmwareVersion, f.Checksum.ToString("X") }).First();
                     SystemConnect.ReadLongAttribute(CurrentModule.Module.ModuleId, DspChecksumAttribute, out uint uiActValue);
 
                     PrivitixLogger.Info("DSP Firmware:");
@@ -2727,7 +2731,7 @@ public class ModuleUpdaterModel : ModelBase
                 }
                 try
                 {
-                    var values = CurrentModule.Module.ConfigRecord.SfPage.ConfigSet["FPGA"].Split('_');
+                    var values = CurrentModule.Module.ConfigRecord.SfPage.Firmwares.Where(f => f.FirmwareFileType == ArcLink.FirmwareFileType.ArtixFPGA).Select(f => new[] { f.FirmwareVersion, f.Checksum.ToString("X") }).First();
                     PrivitixLogger.Info("\nFPGA Firmware:");
                     if (values[0] != CurrentModule.Module.FPGAVersion)
                     {
@@ -2750,7 +2754,7 @@ public class ModuleUpdaterModel : ModelBase
                 }
                 try
                 {
-                    var values = CurrentModule.Module.ConfigRecord.SfPage.ConfigSet["FGEN"].Split('_');
+                    var values = CurrentModule.Module.ConfigRecord.SfPage.Firmwares.Where(f => f.FirmwareFileType == ArcLink.FirmwareFileType.ArtixFunctionGen).Select(f => new[] { f.FirmwareVersion, f.Checksum.ToString("X") }).First();
                     PrivitixLogger.Info("\nFGEN Firmware:");
                     if (values[0] != CurrentModule.Module.FGENVersion)
                     {
