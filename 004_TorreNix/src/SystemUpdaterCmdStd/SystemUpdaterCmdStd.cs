@@ -284,8 +284,8 @@ namespace SystemUpdaterCmdStd
 
             if (!systemConfig.ConfigReady || !systemConfig.ConfigValidated)
             {
-                PrivitixLogger.Error("Updater", string.Format("Configuration {0}: {1} ready and {2} validated (its key file is missing or does not grant access), STOP",
-                    systemConfig.ConfigFileName, systemConfig.ConfigReady ? string.Empty : "not", systemConfig.ConfigValidated ? string.Empty : "not"));
+                PrivitixLogger.Error("Updater", string.Format("Configuration {0}: {1}ready and {2}validated (its key file is missing or does not grant access), STOP",
+                    systemConfig.ConfigFileName, systemConfig.ConfigReady ? string.Empty : "not ", systemConfig.ConfigValidated ? string.Empty : "not "));
                 return false;
             }
             PrivitixLogger.Info("Updater", $"File {systemConfig.ConfigFileName} is valid.");

@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using DraveTec;
+using TorreNix.UpdaterModels;
+using WeldingSystem;
+using Xunit;
+using Runner = SystemUpdaterCmdStd.SystemUpdaterCmdStd;
+
+namespace SystemUpdate.Tests
+{
+    /// <summary>
+    /// The command-line runner, called as App calls it, on a copy of the example configuration and
+    /// against the welding-system stand-in started in-process with the example system.
+    /// </summary>
+    public class CmdStdTests : IDisposable
+    {
+        private const string UpdatedVersion = "[VALIDATE1]\nSW=0x10,8,S40100-1.3.0\n";
+
+        private static readonly string Example = FindExample();
+        private readonly string folder = Directory.CreateTempSubdirectory("cmdstd").FullName;
+        private readonly WeldingSystemServer device = new WeldingSystemServer(Path.Combine(Example, "system.json"), 0).Start();
+
+        public CmdStdTests()
+        {
+            PrivitixLogger.SetAppName("SystemUpdate", true);
+            foreach (var file in Directory.GetFiles(Example))
+            {
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            }
+        }
+
+        public void Dispose()
+        {
+            device.Dispose();
+            Directory.Delete(folder, true);
+        }
+
+        private string Ini => Path.Combine(folder, "Aurex500.ini");
+
+        private string Port => device.Port.ToString();
+
+        private static string FindExample()
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "SystemUpdate.slnx")))
+            {
+                dir = dir.Parent;
+            }
+            return Path.Combine(dir.FullName, "example");
+        }
+
+        /// <summary>
+        /// Loads the configuration (with extra sections) and marks it checked by the test's own
+        /// call, then runs the runner with it.
+        /// </summary>
+        private int RunBehindCheck(string sections, params string[] args)
+        {
+            File.AppendAllText(Ini, "\n" + sections);
+            var config = new SystemConfigModel();
+            config.ReadAndValidateConfigFile(Ini, false);
+            Assert.True(config.ConfigReady);
+            typeof(PrivitixFileConfig).GetProperty(nameof(PrivitixFileConfig.ConfigFileValid)).SetValue(config.FileConfig, true);
+            typeof(PrivitixFileConfig).GetProperty(nameof(PrivitixFileConfig.Access)).SetValue(config.FileConfig, SystemConfigAccess.Basic);
+            return new Runner("SystemUpdate", args, config).StartUpdate();
+        }
+
+        private static string Log()
+        {
+            using var reader = new StreamReader(new FileStream(PrivitixLogger.LogFileName(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+            return reader.ReadToEnd();
+        }
+
+        [Fact]
+        public void WithoutKeyFileTheRunStopsAtTheCheck()
+        {
+            int code = new Runner("SystemUpdate", new[] { "-CMD", "-IP", "127.0.0.1", "-TCP", Port, "-INI", Ini }).StartUpdate();
+
+            Assert.Equal((int)SystemUpdateStatus.NoConfiguration, code);
+            Assert.Contains($"Configuration {Ini}: ready and not validated", Log());
+        }
+
+        [Fact]
+        public void WithoutIpOrComPortTheUsageIsPrinted()
+        {
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            int code;
+            try
+            {
+                code = new Runner("SystemUpdate", new[] { "-CMD", "-INI", Ini }).StartUpdate();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.Equal((int)SystemUpdateStatus.NotStarted, code);
+            Assert.Contains("Must use -IP or -COMPORT", output.ToString());
+            Assert.Contains("Usage: SystemUpdate -IP host", output.ToString());
+        }
+
+        [Fact]
+        public void CmdUpdatesTheExampleSystem()
+        {
+            int code = RunBehindCheck(string.Empty, "-CMD", "-IP", "127.0.0.1", "-TCP", Port);
+
+            Assert.Equal((int)SystemUpdateStatus.Succeeded, code);
+            Assert.Equal((int)SystemUpdateStatus.Succeeded, RunBehindCheck(UpdatedVersion, "-VALIDATEONLY", "-IP", "127.0.0.1", "-TCP", Port));
+        }
+
+        [Fact]
+        public void ValidateOnlyFailsNamingTheAttributeThatDiffers()
+        {
+            int code = RunBehindCheck(UpdatedVersion, "-VALIDATEONLY", "-IP", "127.0.0.1", "-TCP", Port);
+
+            Assert.Equal((int)SystemUpdateStatus.Failed, code);
+            Assert.Contains("8, Expected=S40100-1.3.0  Actual=S40100-1.2.0", Log());
+        }
+
+        [Theory]
+        [InlineData(null, SystemUpdateStatus.Failed)]
+        [InlineData("0x10:257", SystemUpdateStatus.Succeeded)]
+        public void ValidateOnlyPassesOnMatchingAttributesAndSkipsExcludedOnes(string exclusions, SystemUpdateStatus expected)
+        {
+            string sections = "[VALIDATE1]\nHW=0x10,9,P30100-2\n[EEINITFACTORY1]\nSN=0x10,257,U0000000000\n";
+            string[] args = exclusions is null
+                ? new[] { "-VALIDATEONLY", "-IP", "127.0.0.1", "-TCP", Port }
+                : new[] { "-VALIDATEONLY", exclusions, "-IP", "127.0.0.1", "-TCP", Port };
+
+            Assert.Equal((int)expected, RunBehindCheck(sections, args));
+        }
+    }
+}
