@@ -138,6 +138,9 @@ namespace WeldingSystem
 
         public int ModuleCount => modules.Count;
 
+        /// <summary>Time the device takes to write one page of a file transfer ("pageMs", default 0).</summary>
+        public int PageMs { get; }
+
         public SystemModel(string descriptionPath)
         {
             uint? G(string n) => LealIds.Find("Attributes", "General." + n);
@@ -160,6 +163,7 @@ namespace WeldingSystem
                 new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
             var root = doc.RootElement;
             restartMs = root.TryGetProperty("restartMs", out var rm) ? rm.GetInt32() : 1500;
+            PageMs = root.TryGetProperty("pageMs", out var pm) ? pm.GetInt32() : 0;
             uint ethernet = LealIds.Find("ObjectClass", "Ethernet") ?? uint.MaxValue;
             foreach (var jm in root.GetProperty("modules").EnumerateArray())
             {

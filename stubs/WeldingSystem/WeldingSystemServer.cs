@@ -22,6 +22,10 @@ namespace WeldingSystem
         /// <summary>The port it listens on (the one given, or the one the system chose for port 0).</summary>
         public int Port { get; private set; }
 
+        /// <summary>Milliseconds the device takes to write one page of a file transfer (from the description's
+        /// "pageMs"; tests may set it).</summary>
+        public int PageDelayMs { get; set; }
+
         /// <summary>Number of modules of the loaded system.</summary>
         public int ModuleCount => model.ModuleCount;
 
@@ -30,6 +34,7 @@ namespace WeldingSystem
         {
             model = new SystemModel(descriptionPath);
             model.HostRestarting += DropConnections;
+            PageDelayMs = model.PageMs;
             Port = port;
         }
 
@@ -78,6 +83,10 @@ namespace WeldingSystem
                 byte[] body;
                 while ((body = ArcLinkWire.ReadFrame(s)) != null)
                 {
+                    if (body.Length > 0 && body[0] == (byte)WireOp.FileData && PageDelayMs > 0)
+                    {
+                        Thread.Sleep(PageDelayMs);
+                    }
                     var reply = model.Handle(body, out Action after);
                     ArcLinkWire.WriteFrame(s, reply);
                     after?.Invoke();
