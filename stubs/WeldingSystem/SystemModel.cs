@@ -580,6 +580,7 @@ namespace WeldingSystem
                 {
                     throw new DeviceError(alidNotRunning, alidNotRunning, "no file open");
                 }
+                Console.WriteLine($"[device] {m.Name}: file transfer into {m.FileRegion.Name} closed after {m.FileData.Length} of {m.FileSize} bytes, flash unchanged");
                 m.FileData = null;
                 m.FileRegion = null;
                 return ArcLinkWire.Ok(w => ArcLinkWire.WriteBytes(w, Array.Empty<byte>()));

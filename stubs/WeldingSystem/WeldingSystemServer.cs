@@ -17,6 +17,7 @@ namespace WeldingSystem
         private readonly List<TcpClient> clients = new List<TcpClient>();
         private readonly object sync = new object();
         private TcpListener listener;
+        private UdpClient udp;
         private bool disposed;
 
         /// <summary>The port it listens on (the one given, or the one the system chose for port 0).</summary>
@@ -38,7 +39,7 @@ namespace WeldingSystem
             Port = port;
         }
 
-        /// <summary>Starts listening on 127.0.0.1.</summary>
+        /// <summary>Starts listening on 127.0.0.1 (TCP, and UDP on the same port number).</summary>
         public WeldingSystemServer Start()
         {
             lock (sync)
@@ -49,6 +50,9 @@ namespace WeldingSystem
                 Port = ((IPEndPoint)listener.LocalEndpoint).Port;
                 var l = listener;
                 new Thread(() => AcceptLoop(l)) { IsBackground = true, Name = "WeldingSystem accept" }.Start();
+                udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, Port));
+                var u = udp;
+                new Thread(() => ServeUdp(u)) { IsBackground = true, Name = "WeldingSystem udp" }.Start();
             }
             return this;
         }
@@ -106,6 +110,39 @@ namespace WeldingSystem
             }
         }
 
+        // One request frame per datagram, the reply frame back to its sender.
+        private void ServeUdp(UdpClient u)
+        {
+            try
+            {
+                while (true)
+                {
+                    var from = new IPEndPoint(IPAddress.Any, 0);
+                    byte[] body;
+                    try
+                    {
+                        body = ArcLinkWire.ReadFrame(new System.IO.MemoryStream(u.Receive(ref from)));
+                    }
+                    catch (System.IO.IOException)
+                    {
+                        continue;   // not a whole frame
+                    }
+                    if (body == null)
+                    {
+                        continue;
+                    }
+                    var reply = new System.IO.MemoryStream();
+                    ArcLinkWire.WriteFrame(reply, model.Handle(body, out Action after));
+                    u.Send(reply.ToArray(), (int)reply.Length, from);
+                    after?.Invoke();
+                }
+            }
+            catch (Exception)
+            {
+                // socket closed
+            }
+        }
+
         // The module carrying the host connection restarts: every connection drops and none is taken until it is back.
         private void DropConnections(int ms)
         {
@@ -117,6 +154,7 @@ namespace WeldingSystem
                 }
                 listener.Stop();
                 listener = null;
+                udp?.Dispose();
                 clients.ForEach(c => c.Close());
                 clients.Clear();
             }
@@ -148,6 +186,7 @@ namespace WeldingSystem
                 disposed = true;
                 listener?.Stop();
                 listener = null;
+                udp?.Dispose();
                 clients.ForEach(c => c.Close());
                 clients.Clear();
             }
