@@ -539,9 +539,16 @@ namespace WeldingSystem
                 }
                 return ArcLinkWire.Ok();
             }
+            // Text is taken in the attribute's type: decimal or 0x hex numbers, true/false or 1/0.
+            if (value is string text && type != WireType.String)
+            {
+                value = type == WireType.Bytes ? Convert.FromHexString(text)
+                    : type == WireType.Bool && bool.TryParse(text, out bool b) ? b
+                    : LealIds.TryNumber(text, out uint n) ? n : throw new FormatException(text);
+            }
             stored.Value = type switch
             {
-                WireType.String => value is string s ? s : Convert.ToString(value),
+                WireType.String => Convert.ToString(value),
                 WireType.Bytes => (byte[])value,
                 WireType.Bool => Convert.ToBoolean(value),
                 WireType.Byte => Convert.ToByte(value),
