@@ -254,7 +254,7 @@ namespace LEAL
         }
 
         /// <summary>
-        /// Restarts the whole system after the given number of seconds.
+        /// Restarts the whole system; seconds is the time the caller allows for it (the device restarts at once).
         /// </summary>
         public void ResetSystem(int seconds) => Request(WireOp.ResetSystem, 0, 0, w => w.Write(seconds));
 
