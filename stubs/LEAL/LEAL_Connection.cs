@@ -122,7 +122,7 @@ namespace LEAL
             wanted = true;
             reconnectsLeft = AutoReconnectAttempts;
             TryOpen();
-            if (watcher == null)
+            if (watcher == null || !watcher.IsAlive)
             {
                 watcher = new Thread(Watch) { IsBackground = true, Name = "LEAL reconnect " + Address };
                 watcher.Start();
@@ -176,10 +176,11 @@ namespace LEAL
             }
         }
 
-        // Reconnects by itself after the device dropped the connection (e.g. when it restarted).
+        // Reconnects by itself after the device dropped the connection (e.g. when it restarted); ends when the
+        // connection is closed on purpose or the attempts are used up (Connect starts it again).
         private void Watch()
         {
-            while (wanted)
+            while (wanted && (TransportUp || reconnectsLeft > 0))
             {
                 Thread.Sleep(1000);
                 if (wanted && !PauseAutoReconnect && !TransportUp && reconnectsLeft > 0)
@@ -188,7 +189,6 @@ namespace LEAL
                     TryOpen();
                 }
             }
-            watcher = null;
         }
 
         /// <summary>
