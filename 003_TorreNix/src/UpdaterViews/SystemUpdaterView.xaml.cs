@@ -227,10 +227,15 @@ namespace TorreNix.UpdaterViews
                 await LoadConfigurationAsync(() => systemConfig.LocateAndValidateConfigFile(false, access));
             }
 
-            bool started = !string.IsNullOrEmpty(IpBox.Text.Trim()) && await ConnectAsync() && autoRun && await UpdateAsync();
+            bool hasAddress = !string.IsNullOrEmpty(IpBox.Text.Trim());
+            bool started = hasAddress && await ConnectAsync() && autoRun && await UpdateAsync();
             if (autoRun && !started)
             {
-                Popup("System Update", "The automatic update did not start: " + StatusText.Text);
+                PrivitixLogger.Error(Section, "The automatic update did not start: " + (hasAddress ? StatusText.Text : "no -IP address given"));
+                if (!hasAddress)
+                {
+                    Popup("System Update", "The automatic update needs the address of the welding system (-IP host).");
+                }
                 CloseWindow();
             }
         }
