@@ -306,8 +306,8 @@ namespace SystemUpdaterCmdStd
             }
             else
             {
-                PrivitixLogger.Error("Updater", string.Format("Serial connection on {0} at {1} baud is not available.", comPort, baudRate));
-                return null;
+                lealConnection = new LEAL_SerialConnection(comPort, baudRate);
+                PrivitixLogger.Info("Updater", string.Format("Connecting to {0} at {1} baud", comPort, baudRate));
             }
 
             lealConnection.Connect();
