@@ -557,14 +557,22 @@ namespace TorreNix.UpdaterViews
         }
 
         /// <summary>
-        /// Shows a copy of the module list, which the model rebuilds on its own threads.
+        /// Shows a copy of the module list, which the model rebuilds on its own threads; a copy
+        /// taken while a rebuild fills the list is dropped, as the rebuild reports again.
         /// </summary>
         private void ShowModules(ModuleUpdaterModel? updater)
         {
             if (updater == moduleUpdater)
             {
-                ObservableCollection<PrivitixUpdaterModuleInfo>? infos = updater?.ModuleInfos;
-                ModuleGrid.ItemsSource = infos == null ? null : new List<PrivitixUpdaterModuleInfo>(infos);
+                try
+                {
+                    ObservableCollection<PrivitixUpdaterModuleInfo>? infos = updater?.ModuleInfos;
+                    ModuleGrid.ItemsSource = infos == null ? null : new List<PrivitixUpdaterModuleInfo>(infos);
+                }
+                catch (ArgumentException ex)
+                {
+                    PrivitixLogger.Debug(Section, "The module list changed while it was copied: " + ex.Message);
+                }
             }
         }
 
