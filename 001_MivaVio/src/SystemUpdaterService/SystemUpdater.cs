@@ -184,6 +184,7 @@ namespace SystemUpdaterService
             {
                 await moduleUpdater.PerformSoftwareUpdateAsync();
                 PrivitixLogger.Info("Updater", string.Format("Status: {0}", moduleUpdater.UpdateStatus));
+                updateRunning = false;
             }
             else
             {
@@ -340,7 +341,8 @@ namespace SystemUpdaterService
 
             if (moduleUpdater != null)
             {
-                switch (moduleUpdater.UpdateStatus)
+                // While the run goes on the model also carries each finished module's status.
+                switch (updateRunning ? SystemUpdateStatus.Updating : moduleUpdater.UpdateStatus)
                 {
                     case SystemUpdateStatus.Initializing:
                     case SystemUpdateStatus.Updating:
@@ -390,7 +392,7 @@ namespace SystemUpdaterService
                 if (moduleUpdater?.CurrentModule != null)
                 {
                     response.TotalFileCount = moduleUpdater.CurrentModule.TotalFilesToDownload;
-                    response.CurrentFileIndex = moduleUpdater.CurrentModule.FilesTransferred() + 1;
+                    response.CurrentFileIndex = Math.Min(moduleUpdater.CurrentModule.FilesTransferred() + 1, response.TotalFileCount);
                     response.CurrentFileProgress = moduleUpdater.CurrentModule.DownloadedPercentage;
                     response.CurrentFileName = moduleUpdater.CurrentModule.CurrentFile != null ? moduleUpdater.CurrentModule.CurrentFile.FileName : string.Empty;
                 }
