@@ -26,9 +26,22 @@ namespace LEAL
         }
 
         /// <summary>
-        /// Whether the port is open.
+        /// Open, and the line has not hung up (a hung-up line has no byte count: BytesToRead is negative or throws).
         /// </summary>
-        protected override bool TransportUp => port != null && port.IsOpen;
+        protected override bool TransportUp
+        {
+            get
+            {
+                try
+                {
+                    return port != null && port.IsOpen && port.BytesToRead >= 0;
+                }
+                catch (Exception e) when (e is IOException || e is InvalidOperationException || e is ObjectDisposedException)
+                {
+                    return false;
+                }
+            }
+        }
 
         /// <summary>
         /// Opens the port (8 data bits, no parity, one stop bit) and drops what is left in its buffers.
