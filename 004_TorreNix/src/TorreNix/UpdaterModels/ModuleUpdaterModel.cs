@@ -575,7 +575,7 @@ public class ModuleUpdaterModel : ModelBase
     {
         usbDriveName = string.Empty;
 
-        if (PromptUSBToUI is null || PopupReminderMessage is null || PromptUserDriveSelect is null)
+        if (PromptUSBToUI is null || PopupReminderMessage is null || PromptUserDriveSelect is null || PromptForUSBDrive is null || PromptUserYesNoConfirmation is null)
         {
             PrivitixLogger.Info("Updater Module", "The user interface is not set up for popup interaction.");
             return USBCopyOption.Cancel;
@@ -654,7 +654,7 @@ public class ModuleUpdaterModel : ModelBase
         sb.Append(Environment.NewLine);
         sb.Append(usbFilesCopied);
 
-        PromptUSBToUI(
+        PromptUSBToUI?.Invoke(
             CurrentModule.Module.ModuleModelName + " software update",
             sb.ToString());
         return true;
@@ -2031,6 +2031,7 @@ public class ModuleUpdaterModel : ModelBase
         finally
         {
             cancelUpdateTokenSource.Dispose();
+            cancelUpdateTokenSource = null;
             ModuleUpdateStopped?.Invoke(this, EventArgs.Empty);
         }
     }
@@ -2038,8 +2039,8 @@ public class ModuleUpdaterModel : ModelBase
     /// <summary>
     /// Runs on a worker thread. It initialises pre-bootstrap attributes, bootstraps the modules,
     /// updates each one in order, then takes every module out of bootstrap. It finally rebuilds and
-    /// reports the module list. The method returns false only on the early bootstrap failures;
-    /// other failures are reported through UpdateStatus.
+    /// reports the module list. The method returns false only on the early bootstrap failures or a
+    /// cancel before bootstrap; other failures are reported through UpdateStatus.
     /// </summary>
     public async Task<bool> Update()
     {
@@ -2069,6 +2070,9 @@ public class ModuleUpdaterModel : ModelBase
             UpdateStatus = SystemUpdateStatus.UpdateAborted;
             return false;
         }
+
+        if (UpdateStatus == SystemUpdateStatus.UiAbort)
+            return false;
 
         if (!PutModulesIntoBootstrap())
         {
@@ -2497,7 +2501,7 @@ public class ModuleUpdaterModel : ModelBase
     /// Sets the terminate status once. Repeating the call with the same status does nothing. The
     /// first condition holds for every status except Timeout. With a module running, every status
     /// other than Timeout also routes through cancellation. Timeout, or having no current module,
-    /// only raises ModuleUpdateStopped.
+    /// only raises ModuleUpdateStopped; a run then stops before bootstrap or skips its modules.
     /// </summary>
     public bool TerminateSoftwareUpdate(SystemUpdateStatus terminateReasonStatus)
     {

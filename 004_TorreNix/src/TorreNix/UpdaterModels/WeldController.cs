@@ -285,6 +285,8 @@ namespace TorreNix.UpdaterModels
                 }
             }
 
+            CollectWeldSetInfos();
+            CollectWeldSetFiles();
             return true;
         }
 
