@@ -304,6 +304,8 @@ namespace SystemUpdaterService
 
             this.moduleUpdater?.TerminateSoftwareUpdate(SystemUpdateStatus.UserCanceled);
 
+            if (updateRunning)
+                state = StatusResponse.Types.State.Failed;
             updateRunning = false;
 
             return Task.FromResult(response);
