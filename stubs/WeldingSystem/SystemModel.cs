@@ -120,7 +120,7 @@ namespace WeldingSystem
     }
 
     /// <summary>The device: its modules and objects and the answers to each request.</summary>
-    internal sealed class SystemModel
+    internal sealed partial class SystemModel
     {
         private readonly List<Module> modules = new List<Module>();
         private readonly List<DeviceObject> objects = new List<DeviceObject>();
@@ -219,6 +219,7 @@ namespace WeldingSystem
                 }
                 modules.Add(m);
             }
+            FindUpdateTargets(root);
         }
 
         // "General.SW_VERS_ATTR" names an attribute of the module's base object, "1:WeldController.X" one of its embedded object 1.
@@ -376,6 +377,7 @@ namespace WeldingSystem
             {
                 lock (this)
                 {
+                    AdvanceInstalls();
                     return Answer(op, obj, id, r, ref after);
                 }
             }
@@ -559,6 +561,7 @@ namespace WeldingSystem
             {
                 stored.Stored = stored.Value;
             }
+            UpdateCommand(o, id, ref after);
             return ArcLinkWire.Ok();
         }
 

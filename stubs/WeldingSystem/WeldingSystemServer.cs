@@ -18,6 +18,7 @@ namespace WeldingSystem
         private readonly object sync = new object();
         private TcpListener listener;
         private UdpClient udp;
+        private FileServers files;
         private bool disposed;
 
         /// <summary>The port it listens on (the one given, or the one the system chose for port 0).</summary>
@@ -39,7 +40,8 @@ namespace WeldingSystem
             Port = port;
         }
 
-        /// <summary>Starts listening on 127.0.0.1 (TCP, and UDP on the same port number).</summary>
+        /// <summary>Starts listening on 127.0.0.1 (TCP, and UDP on the same port number), and the FTP and HTTP servers
+        /// when the description has network update targets.</summary>
         public WeldingSystemServer Start()
         {
             lock (sync)
@@ -53,6 +55,7 @@ namespace WeldingSystem
                 udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, Port));
                 var u = udp;
                 new Thread(() => ServeUdp(u)) { IsBackground = true, Name = "WeldingSystem udp" }.Start();
+                files ??= FileServers.Start(model);
             }
             return this;
         }
@@ -190,6 +193,7 @@ namespace WeldingSystem
                 clients.ForEach(c => c.Close());
                 clients.Clear();
             }
+            files?.Dispose();
         }
     }
 }
