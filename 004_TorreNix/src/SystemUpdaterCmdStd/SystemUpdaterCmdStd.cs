@@ -112,7 +112,7 @@ namespace SystemUpdaterCmdStd
                 }
 
                 lealConnection = OpenConnection();
-                if (lealConnection is null || !lealConnection.ModuleManager.CheckSystemConnected())
+                if (!lealConnection.ModuleManager.CheckSystemConnected())
                 {
                     PrivitixLogger.Error("Updater", "Failed to establish connection to the target.");
                     return (int)SystemUpdateStatus.SystemFault;
@@ -331,7 +331,7 @@ namespace SystemUpdaterCmdStd
                 return;
             }
 
-            PrivitixLogger.Info("Updater", "Updating the system at " + (systemConnect.LEALConnection.Address ?? comPort) + " using config " + systemConfig.ConfigFileName);
+            PrivitixLogger.Info("Updater", "Updating the system at " + (string.IsNullOrEmpty(systemConnect.LEALConnection.Address) ? comPort : systemConnect.LEALConnection.Address) + " using config " + systemConfig.ConfigFileName);
 
             moduleUpdater = new ModuleUpdaterModel(systemConnect, systemConfig, appsAccess, autoRun, skipBackup, sendRetries)
             {
