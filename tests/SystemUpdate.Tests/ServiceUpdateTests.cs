@@ -134,6 +134,7 @@ namespace SystemUpdate.Tests
             Assert.Contains("System Configuration file is not validated.", Log().Substring(logged));
         }
 
+        /// <summary>A Connect where nothing listens ends in IDLE, also after an earlier Connect that succeeded.</summary>
         [Fact]
         public async Task ConnectWhereNothingListens_EndsIdle()
         {
@@ -143,6 +144,8 @@ namespace SystemUpdate.Tests
             listener.Stop();
             await StartService(true);
 
+            Assert.Equal(State.Idle, await Connect(port));
+            Assert.Equal(State.ConnectedIdle, await Connect(device.Port));
             Assert.Equal(State.Idle, await Connect(port));
         }
 

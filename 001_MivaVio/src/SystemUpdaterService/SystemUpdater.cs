@@ -335,7 +335,7 @@ namespace SystemUpdaterService
         {
             var response = new StatusResponse();
 
-            if (moduleUpdater is null || state == StatusResponse.Types.State.Connecting || state == StatusResponse.Types.State.ConnectedIdle)
+            if (moduleUpdater is null || state != StatusResponse.Types.State.Updating)
             {
                 response.CurrentState = state;
                 return Task.FromResult(response);
