@@ -2,7 +2,8 @@
 // update state attributes (0x7C00-0x7C03 on a presence manager: files come by FTP; 0x7780-0x7783 on a module: files
 // come by HTTP) runs this state machine: ReceiveFiles, InstallUpdate (completion 0 to 100 while the state stays
 // InstallingUpdate, each received file checked against its LE header and put into the module's next OTHER flash region,
-// or an error text), SwitchToUpdate (the module restarts into what it installed; every connection drops meanwhile).
+// or an error text), SwitchToUpdate (the module restarts into what it installed, if anything; every connection drops
+// meanwhile).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -180,10 +181,6 @@ namespace WeldingSystem
                     }
                     break;
                 case SwitchToUpdate:
-                    if (t.State != InstallUpdate || t.Installing || t.Error.Length > 0)
-                    {
-                        throw new DeviceError(errBad, alidBad, "no finished install to switch to");
-                    }
                     var m = o.Module;
                     t.State = SwitchToUpdate;
                     m.OnRestart.AddRange(t.Installed);

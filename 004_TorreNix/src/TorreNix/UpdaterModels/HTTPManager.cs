@@ -151,6 +151,8 @@ namespace TorreNix.UpdaterModels
                 catch (Exception)
                 {
                     httpClient.Dispose();
+                    fileStream?.Dispose();
+                    return false;
                 }
                     
                 httpClient.Dispose();
