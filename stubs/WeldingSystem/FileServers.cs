@@ -16,6 +16,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace WeldingSystem
 {
@@ -40,30 +41,50 @@ namespace WeldingSystem
         public static FileServers Start(SystemModel model)
         {
             var s = new FileServers(model);
-            if (model.FtpFolder != null)
+            try
             {
+                s.StartFtp();
+                s.StartHttp();
+            }
+            catch (Exception)
+            {
+                s.Dispose();
+                throw;
+            }
+            return s;
+        }
+
+        private void StartFtp()
+        {
+            if (model.TakesFtp)
+            {
+                model.FtpFolder = Directory.CreateTempSubdirectory("weldingsystem-ftp").FullName;
                 var services = new ServiceCollection().AddLogging();
                 services.Configure<DotNetFileSystemOptions>(o => o.RootPath = model.FtpFolder);
                 services.Configure<FtpServerOptions>(o => { o.ServerAddress = "127.0.0.1"; o.Port = FtpPort; });
                 services.AddFtpServer(b => b.UseDotNetFileSystem());
                 services.AddSingleton<IMembershipProvider>(new Members(model));
-                s.ftpServices = services.BuildServiceProvider();
-                s.ftp = s.ftpServices.GetRequiredService<IFtpServerHost>();
-                s.ftp.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
+                ftpServices = services.BuildServiceProvider();
+                ftp = ftpServices.GetRequiredService<IFtpServerHost>();
+                ftp.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
             }
+        }
+
+        private void StartHttp()
+        {
             if (model.TakesHttp)
             {
                 var b = WebApplication.CreateEmptyBuilder(new WebApplicationOptions());
+                b.Services.AddSingleton<IHostLifetime, NoLifetime>();   // the program's own Ctrl+C and SIGTERM stop it
                 b.WebHost.UseKestrelCore().ConfigureKestrel(k =>
                 {
                     k.Listen(IPAddress.Loopback, UploadPort);
                     k.Listen(IPAddress.Loopback, ProxyPort);
                 });
-                s.http = b.Build();
-                s.http.Run(s.Upload);
-                s.http.StartAsync().GetAwaiter().GetResult();
+                http = b.Build();
+                http.Run(Upload);
+                http.StartAsync().GetAwaiter().GetResult();
             }
-            return s;
         }
 
         // POST /upload: the file is received and installed; the answer comes once the install has ended.
@@ -120,6 +141,14 @@ namespace WeldingSystem
             {
                 Directory.Delete(model.FtpFolder, true);
             }
+        }
+
+        // A host lifetime that leaves the process's signals alone.
+        private sealed class NoLifetime : IHostLifetime
+        {
+            public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+            public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
         }
 
         // The one FTP account: root with FTPManager's password, while a presence manager receives files.

@@ -41,8 +41,11 @@ namespace WeldingSystem
         private int installMs, switchMs;
         private uint otherType, ipAttribute;
 
-        /// <summary>Folder the FTP server writes received files to (null when no object takes files over FTP).</summary>
-        public string FtpFolder { get; private set; }
+        /// <summary>Folder the FTP server writes received files to.</summary>
+        public string FtpFolder { get; set; }
+
+        /// <summary>True when an object takes files over FTP.</summary>
+        public bool TakesFtp => targets.Any(t => t.Ftp);
 
         /// <summary>True when an object takes files over HTTP.</summary>
         public bool TakesHttp => targets.Any(t => !t.Ftp);
@@ -62,10 +65,6 @@ namespace WeldingSystem
                         targets.Add(new UpdateTarget { Obj = o, StateId = id, Ftp = id == FtpStateAttribute });
                     }
                 }
-            }
-            if (targets.Any(t => t.Ftp))
-            {
-                FtpFolder = Directory.CreateTempSubdirectory("weldingsystem-ftp").FullName;
             }
         }
 

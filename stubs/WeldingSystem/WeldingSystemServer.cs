@@ -46,6 +46,7 @@ namespace WeldingSystem
         {
             lock (sync)
             {
+                files ??= FileServers.Start(model);
                 listener = new TcpListener(IPAddress.Loopback, Port);
                 listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 listener.Start();
@@ -55,7 +56,6 @@ namespace WeldingSystem
                 udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, Port));
                 var u = udp;
                 new Thread(() => ServeUdp(u)) { IsBackground = true, Name = "WeldingSystem udp" }.Start();
-                files ??= FileServers.Start(model);
             }
             return this;
         }
