@@ -1244,7 +1244,9 @@ namespace TorreNix.UpdaterModels
                     if(ReadShortAttribute(systemSequencerId, Attributes.General.Class, out UInt16 moduleClass))
                     {
                         // 0x8000 is accepted as a sequencer class alongside the named classes; the
-                        // cached id is kept only while it still reads back one of these.
+                        // cached id is kept only while it still reads back one of these. The
+                        // bootstrap bit is masked out, so the sequencer is found in boot mode too.
+                        moduleClass = (UInt16)(moduleClass & ~(int)ObjectClass.BootStrap);
                         if(moduleClass == (int)ObjectClass.SystemControllerSequencerBoard || moduleClass == (int)ObjectClass.SystemSequencerBoard || moduleClass == 0x8000)
                         {
                             return systemSequencerId;
@@ -1258,6 +1260,7 @@ namespace TorreNix.UpdaterModels
                         {
                             if(ReadShortAttribute(oId, Attributes.General.Class, out moduleClass))
                             {
+                                moduleClass = (UInt16)(moduleClass & ~(int)ObjectClass.BootStrap);
                                 if(moduleClass == (int)ObjectClass.SystemControllerSequencerBoard || moduleClass == (int)ObjectClass.SystemSequencerBoard || moduleClass == 0x8000)
                                 {
                                     return systemSequencerId = oId;
