@@ -35,17 +35,8 @@ namespace SystemUpdate.Tests
         [SocatFact]
         public void CmdUpdatesTheExampleSystemOverTheComPortAndValidateOnlyPasses()
         {
-            var root = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(root.FullName, "SystemUpdate.slnx")))
-            {
-                root = root.Parent;
-            }
-            string example = Path.Combine(root.FullName, "example");
-            string folder = Directory.CreateTempSubdirectory("cmdserial").FullName;
-            foreach (var file in Directory.GetFiles(example))
-            {
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            }
+            string example = TestSystem.Example();
+            string folder = TestSystem.CopyOf(example, "cmdserial");
             string tty = Path.Combine(folder, "ttyWELD");
             using var device = new WeldingSystemServer(Path.Combine(example, "system.json"), 0).Start();
             // socat ends when the device drops the connection (a restart); the loop links a new pseudo-terminal then.
@@ -62,8 +53,7 @@ namespace SystemUpdate.Tests
                     File.AppendAllText(Path.Combine(folder, "Aurex500.ini"), "\n" + sections);
                     var config = new SystemConfigModel();
                     config.ReadAndValidateConfigFile(Path.Combine(folder, "Aurex500.ini"), false);
-                    typeof(PrivitixFileConfig).GetProperty(nameof(PrivitixFileConfig.ConfigFileValid)).SetValue(config.FileConfig, true);
-                    typeof(PrivitixFileConfig).GetProperty(nameof(PrivitixFileConfig.Access)).SetValue(config.FileConfig, SystemConfigAccess.Basic);
+                    TestSystem.MarkChecked(config);
                     return new Runner("SystemUpdate", args, config).StartUpdate();
                 }
 

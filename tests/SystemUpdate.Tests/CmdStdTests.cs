@@ -16,17 +16,13 @@ namespace SystemUpdate.Tests
     {
         private const string UpdatedVersion = "[VALIDATE1]\nSW=0x10,8,S40100-1.3.0\n";
 
-        private static readonly string Example = FindExample();
-        private readonly string folder = Directory.CreateTempSubdirectory("cmdstd").FullName;
+        private static readonly string Example = TestSystem.Example();
+        private readonly string folder = TestSystem.CopyOf(Example, "cmdstd");
         private readonly WeldingSystemServer device = new WeldingSystemServer(Path.Combine(Example, "system.json"), 0).Start();
 
         public CmdStdTests()
         {
             PrivitixLogger.SetAppName("SystemUpdate", true);
-            foreach (var file in Directory.GetFiles(Example))
-            {
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            }
         }
 
         public void Dispose()
@@ -39,16 +35,6 @@ namespace SystemUpdate.Tests
 
         private string Port => device.Port.ToString();
 
-        private static string FindExample()
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "SystemUpdate.slnx")))
-            {
-                dir = dir.Parent;
-            }
-            return Path.Combine(dir.FullName, "example");
-        }
-
         /// <summary>
         /// Loads the configuration (with extra sections) and marks it checked by the test's own
         /// call, then runs the runner with it.
@@ -59,8 +45,7 @@ namespace SystemUpdate.Tests
             var config = new SystemConfigModel();
             config.ReadAndValidateConfigFile(Ini, false);
             Assert.True(config.ConfigReady);
-            typeof(PrivitixFileConfig).GetProperty(nameof(PrivitixFileConfig.ConfigFileValid)).SetValue(config.FileConfig, true);
-            typeof(PrivitixFileConfig).GetProperty(nameof(PrivitixFileConfig.Access)).SetValue(config.FileConfig, SystemConfigAccess.Basic);
+            TestSystem.MarkChecked(config);
             return new Runner("SystemUpdate", args, config).StartUpdate();
         }
 

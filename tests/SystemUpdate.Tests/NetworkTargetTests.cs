@@ -1,18 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
-using Grpc.Net.Client;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using MivaVio.SystemUpdate.Proto;
-using SystemUpdaterService;
-using TorreNix.UpdaterModels;
 using WeldingSystem;
 using Xunit;
 using State = MivaVio.SystemUpdate.Proto.StatusResponse.Types.State;
@@ -27,51 +18,19 @@ namespace SystemUpdate.Tests
     [Collection("WorkingFolder")]
     public class NetworkTargetTests
     {
-        private static string ExampleFolder(string name)
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "SystemUpdate.slnx")))
-            {
-                dir = dir.Parent;
-            }
-            return Path.Combine(dir.FullName, "example", name);
-        }
-
         /// <summary>
         /// Behind the check (marked by the test's own call), connects, starts the update and polls until it ends;
         /// returns the final state and the software revisions reported on connecting again.
         /// </summary>
         private static async Task<(State, string[])> UpdateThroughService(string example, Action<string> change = null)
         {
-            string folder = Directory.CreateTempSubdirectory("SystemUpdateNet").FullName;
-            foreach (var file in Directory.GetFiles(ExampleFolder(example)))
-            {
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            }
+            string folder = TestSystem.CopyOf(TestSystem.Example(example), "SystemUpdateNet");
             change?.Invoke(folder);
             using var device = new WeldingSystemServer(Path.Combine(folder, "system.json"), 0).Start();
-            using Stream settings = typeof(SystemUpdateGrpcService.Program).Assembly.GetManifestResourceStream("SystemUpdateGrpcService.appsettings.json");
-            IConfiguration config = new ConfigurationBuilder().AddJsonStream(settings)
-                .AddInMemoryCollection(new Dictionary<string, string> { ["Kestrel:Endpoints:Grpc:Url"] = "http://127.0.0.1:0" }).Build();
-            string previous = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(folder);
-            IHost host;
-            try
+            using (IHost host = TestSystem.BuildHost(folder, true))
             {
-                host = SystemUpdateGrpcService.Program.CreateHostBuilder(new string[0], config).Build();
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(previous);
-            }
-            using (host)
-            {
-                var systemConfig = (SystemConfigModel)typeof(SystemUpdater).GetField("systemConfig", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .GetValue(host.Services.GetRequiredService<SystemUpdater>());
-                typeof(PrivitixFileConfig).GetProperty(nameof(PrivitixFileConfig.ConfigFileValid)).SetValue(systemConfig.FileConfig, true);
-                typeof(PrivitixFileConfig).GetProperty(nameof(PrivitixFileConfig.Access)).SetValue(systemConfig.FileConfig, SystemConfigAccess.Basic);
                 await host.StartAsync();
-                using var channel = GrpcChannel.ForAddress(host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.Single());
+                using var channel = TestSystem.Channel(host);
                 var client = new Updater.UpdaterClient(channel);
 
                 await client.ConnectAsync(new ConnectRequest { Host = "127.0.0.1", Port = device.Port });

@@ -4,18 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading.Tasks;
 using DraveTec;
 using Grpc.Net.Client;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using MivaVio.SystemUpdate.Proto;
-using SystemUpdaterService;
-using TorreNix.UpdaterModels;
 using WeldingSystem;
 using Xunit;
 using State = MivaVio.SystemUpdate.Proto.StatusResponse.Types.State;
@@ -29,20 +22,12 @@ namespace SystemUpdate.Tests
     [Collection("WorkingFolder")]
     public class ServiceUpdateTests : IDisposable
     {
-        private static readonly string Example = FindExample();
-        private readonly string folder = Directory.CreateTempSubdirectory("SystemUpdateService").FullName;
+        private static readonly string Example = TestSystem.Example();
+        private readonly string folder = TestSystem.CopyOf(Example, "SystemUpdateService");
         private readonly WeldingSystemServer device = new WeldingSystemServer(Path.Combine(Example, "system.json"), 0).Start();
         private IHost host;
         private GrpcChannel channel;
         private Updater.UpdaterClient client;
-
-        public ServiceUpdateTests()
-        {
-            foreach (var file in Directory.GetFiles(Example))
-            {
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-            }
-        }
 
         public void Dispose()
         {
@@ -53,46 +38,15 @@ namespace SystemUpdate.Tests
             Directory.Delete(folder, true);
         }
 
-        private static string FindExample()
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "SystemUpdate.slnx")))
-            {
-                dir = dir.Parent;
-            }
-            return Path.Combine(dir.FullName, "example");
-        }
-
         /// <summary>
         /// Builds the host as Program does in the copied folder and starts it; behind the check, the test marks
         /// the service's loaded configuration as checked by its own call.
         /// </summary>
         private async Task StartService(bool behindCheck)
         {
-            using Stream settings = typeof(SystemUpdateGrpcService.Program).Assembly.GetManifestResourceStream("SystemUpdateGrpcService.appsettings.json");
-            IConfiguration config = new ConfigurationBuilder()
-                .AddJsonStream(settings)
-                .AddInMemoryCollection(new Dictionary<string, string> { ["Kestrel:Endpoints:Grpc:Url"] = "http://127.0.0.1:0" })
-                .Build();
-            string previous = Directory.GetCurrentDirectory();
-            Directory.SetCurrentDirectory(folder);
-            try
-            {
-                host = SystemUpdateGrpcService.Program.CreateHostBuilder(new string[0], config).Build();
-            }
-            finally
-            {
-                Directory.SetCurrentDirectory(previous);
-            }
-            if (behindCheck)
-            {
-                var updater = host.Services.GetRequiredService<SystemUpdater>();
-                var systemConfig = (SystemConfigModel)typeof(SystemUpdater).GetField("systemConfig", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(updater);
-                typeof(PrivitixFileConfig).GetProperty(nameof(PrivitixFileConfig.ConfigFileValid)).SetValue(systemConfig.FileConfig, true);
-                typeof(PrivitixFileConfig).GetProperty(nameof(PrivitixFileConfig.Access)).SetValue(systemConfig.FileConfig, SystemConfigAccess.Basic);
-            }
+            host = TestSystem.BuildHost(folder, behindCheck);
             await host.StartAsync();
-            channel = GrpcChannel.ForAddress(host.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.Single());
+            channel = TestSystem.Channel(host);
             client = new Updater.UpdaterClient(channel);
         }
 

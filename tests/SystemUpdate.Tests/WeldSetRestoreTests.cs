@@ -14,7 +14,7 @@ namespace SystemUpdate.Tests
     /// </summary>
     public class WeldSetRestoreTests : IDisposable
     {
-        private static readonly string Example = FindExample();
+        private static readonly string Example = TestSystem.Example();
         private readonly string folder = Directory.CreateTempSubdirectory("weldset").FullName;
         private readonly WeldingSystemServer device = new WeldingSystemServer(Path.Combine(Example, "system.json"), 0).Start();
 
@@ -22,16 +22,6 @@ namespace SystemUpdate.Tests
         {
             device.Dispose();
             Directory.Delete(folder, true);
-        }
-
-        private static string FindExample()
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "SystemUpdate.slnx")))
-            {
-                dir = dir.Parent;
-            }
-            return Path.Combine(dir.FullName, "example");
         }
 
         /// <summary>
