@@ -2657,7 +2657,8 @@ public class ModuleUpdaterModel : ModelBase
     /// <summary>
     /// Compares each configured module's attributes, EEINIT values, DSP, FPGA and FGEN against the
     /// configuration and logs PASS or FAIL. DSP, FPGA and FGEN are compared with the version and
-    /// checksum of the firmware file the page names for them; a page without such a file throws,
+    /// checksum (for FGEN its bin hash, where its name gives one) of the firmware file the page
+    /// names for them; a page without such a file throws,
     /// which the empty catch skips silently. Ignored EEINIT entries, given as "class:attribute", are
     /// removed from the record's own set, not from a copy. Not connected, it returns false.
     /// </summary>
@@ -2758,7 +2759,7 @@ public class ModuleUpdaterModel : ModelBase
                 }
                 try
                 {
-                    var values = CurrentModule.Module.ConfigRecord.SfPage.Firmwares.Where(f => f.FirmwareFileType == ArcLink.FirmwareFileType.ArtixFunctionGen).Select(f => new[] { f.FirmwareVersion, f.Checksum.ToString("X") }).First();
+                    var values = CurrentModule.Module.ConfigRecord.SfPage.Firmwares.Where(f => f.FirmwareFileType == ArcLink.FirmwareFileType.ArtixFunctionGen).Select(f => new[] { f.FirmwareVersion, f.BinHash ?? f.Checksum.ToString("X") }).First();
                     PrivitixLogger.Info("\nFGEN Firmware:");
                     if (values[0] != CurrentModule.Module.FGENVersion)
                     {
