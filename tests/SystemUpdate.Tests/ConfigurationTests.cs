@@ -59,6 +59,24 @@ namespace SystemUpdate.Tests
         }
 
         [Fact]
+        public void LegoConfigurationUsesTheIniFilesItNames()
+        {
+            WriteFirmware(Path.Combine(folder, "a.bin"), "S1_1.0", 10);
+            WriteFirmware(Path.Combine(folder, "b.bin"), "S2_2.0", 10);
+            File.WriteAllText(Path.Combine(folder, "a.ini"), Setup + "[SFPAGE1]\nSOFT_REV=S1_1.0\nMAIN=a.bin\n");
+            File.WriteAllText(Path.Combine(folder, "b.ini"), Setup + "[SFPAGE1]\nSOFT_REV=S2_2.0\nMAIN=b.bin\n");
+            string lego = Path.Combine(folder, "system.lego");
+            File.WriteAllText(lego, "; the modules' configurations\na.ini\nb.ini\n");
+
+            var config = new SystemConfigModel();
+            config.ReadAndValidateConfigFile(lego, false);
+
+            Assert.True(config.ConfigReady);
+            Assert.False(config.ConfigValidated);
+            Assert.Equal(new[] { "S1_1.0", "S2_2.0" }, config.FileConfig.ConfigRecordList.Select(r => r.SfPage.SwVer));
+        }
+
+        [Fact]
         public void SfPageBeforeSetupIsNotReady()
         {
             var config = Read("[SFPAGE1]\nSOFT_REV=S1_1.0\n" + Setup);
