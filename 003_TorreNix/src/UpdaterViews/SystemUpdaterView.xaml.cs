@@ -202,7 +202,8 @@ namespace TorreNix.UpdaterViews
         {
             ModuleUpdaterModel? updater = moduleUpdater;
             if (updater == null || !updateRunning ||
-                !TorreNixControls.PopupYesNo("Cancel Update", "Stop the running update? A module stopped part way has to be updated again."))
+                !TorreNixControls.PopupYesNo("Cancel Update", "Stop the running update? A module stopped part way has to be updated again.") ||
+                !updateRunning)
             {
                 return;
             }
@@ -482,6 +483,10 @@ namespace TorreNix.UpdaterViews
                 PrivitixLogger.Exception(Section, "A screen action caused an exception: ", ex);
                 SetBusy(false, ex.Message);
                 Popup("System Update", ex.Message);
+                if (autoRun)
+                {
+                    CloseWindow();
+                }
             }
         }
 
