@@ -1,7 +1,9 @@
 using System;
+using System.Buffers.Binary;
 using System.IO;
 using System.Linq;
-using LEAL.FileOps;
+using System.Text;
+using DraveTec;
 using TorreNix.UpdaterModels;
 using Xunit;
 
@@ -22,16 +24,23 @@ namespace SystemUpdate.Tests
         internal static uint WriteFirmware(string path, string version, int length)
         {
             var payload = Enumerable.Range(0, length).Select(i => (byte)(i * 7 + version.Length)).ToArray();
-            var header = new FileHeader { version = version, size = (uint)length, checksum = (uint)payload.Sum(b => b) };
-            File.WriteAllBytes(path, header.GetBytes().Concat(payload).ToArray());
-            return header.checksum;
+            uint checksum = (uint)payload.Sum(b => b);
+            var header = new byte[64];
+            header[0] = (byte)'L';
+            header[1] = (byte)'E';
+            BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(4), (uint)length);
+            BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(8), checksum);
+            Encoding.ASCII.GetBytes(version).CopyTo(header, 12);
+            File.WriteAllBytes(path, header.Concat(payload).ToArray());
+            return checksum;
         }
 
-        private SystemConfigModel Read(string ini)
+        private SystemConfigModel Read(string ini, GetUserPassword prompt = null)
         {
             string path = Path.Combine(folder, "system.ini");
             File.WriteAllText(path, ini);
             var config = new SystemConfigModel();
+            config.SetPromptUserPassword(prompt);
             config.ReadAndValidateConfigFile(path, false);
             return config;
         }
@@ -95,14 +104,20 @@ namespace SystemUpdate.Tests
         }
 
         [Fact]
-        public void UnsupportedUpdaterRevisionIsReadButNotValid()
+        public void UnsupportedUpdaterRevisionIsRefusedBeforeTheKeyFileIsLookedFor()
         {
             WriteFirmware(Path.Combine(folder, "main.bin"), "S1_1.0", 10);
+            const string page = "SF_PAGES=1\n[SFPAGE1]\nSOFT_REV=S1_1.0\nMAIN=main.bin\n";
+            int prompts = 0;
+            GetUserPassword prompt = (title, message) => { prompts++; return string.Empty; };
 
-            var config = Read("[SETUP]\nUPDATER_REV=LEALGO VERSION 9.0\nSF_PAGES=1\n[SFPAGE1]\nSOFT_REV=S1_1.0\nMAIN=main.bin\n");
+            Read("[SETUP]\nUPDATER_REV=LEALGO VERSION 3.0\n" + page, prompt);
+            Assert.Equal(1, prompts);   // no key file: the access check asks for a password
 
+            var config = Read("[SETUP]\nUPDATER_REV=LEALGO VERSION 9.0\n" + page, prompt);
             Assert.True(config.ConfigReady);
             Assert.False(config.ConfigValidated);
+            Assert.Equal(1, prompts);
         }
     }
 }

@@ -120,10 +120,7 @@ namespace LEAL.ArcLink
     /// </summary>
     public enum ErrorCode
     {
-        None = 0,
-        NotFound = 1,
-        ObjNotRunning = 2,
-        Busy = 3
+        NotFound = 1
     }
 
     /// <summary>

@@ -83,21 +83,5 @@ namespace LEAL.FileOps
             checksum = BinaryPrimitives.ReadUInt32BigEndian(bytes.AsSpan(8));
             version = Encoding.ASCII.GetString(bytes, VersionOffset, VersionLength).TrimEnd('\0');
         }
-
-        /// <summary>
-        /// Returns the 64 header bytes for the current fields.
-        /// </summary>
-        public byte[] GetBytes()
-        {
-            byte[] bytes = new byte[FileHeaderSize];
-            bytes[0] = (byte)'L';
-            bytes[1] = (byte)'E';
-            BinaryPrimitives.WriteUInt16BigEndian(bytes.AsSpan(2), (ushort)type);
-            BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(4), size);
-            BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(8), checksum);
-            byte[] text = Encoding.ASCII.GetBytes(version ?? string.Empty);
-            Array.Copy(text, 0, bytes, VersionOffset, Math.Min(text.Length, VersionLength));
-            return bytes;
-        }
     }
 }
