@@ -184,14 +184,13 @@ namespace SystemUpdaterService
             {
                 await moduleUpdater.PerformSoftwareUpdateAsync();
                 PrivitixLogger.Info("Updater", string.Format("Status: {0}", moduleUpdater.UpdateStatus));
-                updateRunning = false;
             }
             else
             {
                 PrivitixLogger.Info("Updater", string.Format("Failed update.  Status: {0}", moduleUpdater?.UpdateStatus));
                 state = StatusResponse.Types.State.Failed;
-                updateRunning = false;
             }
+            updateRunning = false;
         }
 
         /// <summary>
