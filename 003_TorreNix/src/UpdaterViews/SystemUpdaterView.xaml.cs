@@ -101,7 +101,7 @@ namespace TorreNix.UpdaterViews
         /// </summary>
         public void Start(string[]? args)
         {
-            autoRun = args != null && args.Any(a => a.Equals("-AUTO", StringComparison.OrdinalIgnoreCase) || a.Equals("/AUTO", StringComparison.OrdinalIgnoreCase));
+            autoRun = ArgIndex(args, "AUTO") >= 0;
             IpBox.Text = ArgValue(args, "IP") ?? IpBox.Text;
             PortBox.Text = ArgValue(args, "TCP") ?? PortBox.Text;
             string? iniFile = ArgValue(args, "INI");
@@ -508,11 +508,19 @@ namespace TorreNix.UpdaterViews
         }
 
         /// <summary>
+        /// The index of -name or /name in args, or -1.
+        /// </summary>
+        private static int ArgIndex(string[]? args, string name)
+        {
+            return args == null ? -1 : Array.FindIndex(args, a => a.Equals("-" + name, StringComparison.OrdinalIgnoreCase) || a.Equals("/" + name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
         /// The value after -name or /name in args, or null.
         /// </summary>
         private static string? ArgValue(string[]? args, string name)
         {
-            int index = args == null ? -1 : Array.FindIndex(args, a => a.Equals("-" + name, StringComparison.OrdinalIgnoreCase) || a.Equals("/" + name, StringComparison.OrdinalIgnoreCase));
+            int index = ArgIndex(args, name);
             return index >= 0 && index + 1 < args!.Length ? args[index + 1].Trim('"') : null;
         }
 
