@@ -4,10 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using DraveTec;
-using TorreNix.UpdaterModels;
 using WeldingSystem;
 using Xunit;
-using Runner = SystemUpdaterCmdStd.SystemUpdaterCmdStd;
 
 namespace SystemUpdate.Tests
 {
@@ -48,17 +46,10 @@ namespace SystemUpdate.Tests
                     Thread.Sleep(100);
                 }
                 PrivitixLogger.SetAppName("SystemUpdate", true);
-                int Run(string sections, params string[] args)
-                {
-                    File.AppendAllText(Path.Combine(folder, "Aurex500.ini"), "\n" + sections);
-                    var config = new SystemConfigModel();
-                    config.ReadAndValidateConfigFile(Path.Combine(folder, "Aurex500.ini"), false);
-                    TestSystem.MarkChecked(config);
-                    return new Runner("SystemUpdate", args, config).StartUpdate();
-                }
+                string ini = Path.Combine(folder, "Aurex500.ini");
 
-                Assert.Equal((int)SystemUpdateStatus.Succeeded, Run(string.Empty, "-CMD", "-COMPORT", tty, "-BAUD", "19200"));
-                Assert.Equal((int)SystemUpdateStatus.Succeeded, Run("[VALIDATE1]\nSW=0x10,8,S40100-1.3.0\n", "-VALIDATEONLY", "-COMPORT", tty));
+                Assert.Equal((int)SystemUpdateStatus.Succeeded, TestSystem.RunCmdBehindCheck(ini, string.Empty, "-CMD", "-COMPORT", tty, "-BAUD", "19200"));
+                Assert.Equal((int)SystemUpdateStatus.Succeeded, TestSystem.RunCmdBehindCheck(ini, CmdStdTests.UpdatedVersion, "-VALIDATEONLY", "-COMPORT", tty));
             }
             finally
             {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using DraveTec;
-using TorreNix.UpdaterModels;
 using WeldingSystem;
 using Xunit;
 using Runner = SystemUpdaterCmdStd.SystemUpdaterCmdStd;
@@ -14,7 +13,7 @@ namespace SystemUpdate.Tests
     /// </summary>
     public class CmdStdTests : IDisposable
     {
-        private const string UpdatedVersion = "[VALIDATE1]\nSW=0x10,8,S40100-1.3.0\n";
+        internal const string UpdatedVersion = "[VALIDATE1]\nSW=0x10,8,S40100-1.3.0\n";
 
         private static readonly string Example = TestSystem.Example();
         private readonly string folder = TestSystem.CopyOf(Example, "cmdstd");
@@ -35,33 +34,13 @@ namespace SystemUpdate.Tests
 
         private string Port => device.Port.ToString();
 
-        /// <summary>
-        /// Loads the configuration (with extra sections) and marks it checked by the test's own
-        /// call, then runs the runner with it.
-        /// </summary>
-        private int RunBehindCheck(string sections, params string[] args)
-        {
-            File.AppendAllText(Ini, "\n" + sections);
-            var config = new SystemConfigModel();
-            config.ReadAndValidateConfigFile(Ini, false);
-            Assert.True(config.ConfigReady);
-            TestSystem.MarkChecked(config);
-            return new Runner("SystemUpdate", args, config).StartUpdate();
-        }
-
-        private static string Log()
-        {
-            using var reader = new StreamReader(new FileStream(PrivitixLogger.LogFileName(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
-            return reader.ReadToEnd();
-        }
-
         [Fact]
         public void WithoutKeyFileTheRunStopsAtTheCheck()
         {
             int code = new Runner("SystemUpdate", new[] { "-CMD", "-IP", "127.0.0.1", "-TCP", Port, "-INI", Ini }).StartUpdate();
 
             Assert.Equal((int)SystemUpdateStatus.NoConfiguration, code);
-            Assert.Contains($"Configuration {Ini}: ready and not validated", Log());
+            Assert.Contains($"Configuration {Ini}: ready and not validated", TestSystem.Log());
         }
 
         [Fact]
@@ -88,19 +67,19 @@ namespace SystemUpdate.Tests
         [Fact]
         public void CmdUpdatesTheExampleSystem()
         {
-            int code = RunBehindCheck(string.Empty, "-CMD", "-IP", "127.0.0.1", "-TCP", Port);
+            int code = TestSystem.RunCmdBehindCheck(Ini, string.Empty, "-CMD", "-IP", "127.0.0.1", "-TCP", Port);
 
             Assert.Equal((int)SystemUpdateStatus.Succeeded, code);
-            Assert.Equal((int)SystemUpdateStatus.Succeeded, RunBehindCheck(UpdatedVersion, "-VALIDATEONLY", "-IP", "127.0.0.1", "-TCP", Port));
+            Assert.Equal((int)SystemUpdateStatus.Succeeded, TestSystem.RunCmdBehindCheck(Ini, UpdatedVersion, "-VALIDATEONLY", "-IP", "127.0.0.1", "-TCP", Port));
         }
 
         [Fact]
         public void ValidateOnlyFailsNamingTheAttributeThatDiffers()
         {
-            int code = RunBehindCheck(UpdatedVersion, "-VALIDATEONLY", "-IP", "127.0.0.1", "-TCP", Port);
+            int code = TestSystem.RunCmdBehindCheck(Ini, UpdatedVersion, "-VALIDATEONLY", "-IP", "127.0.0.1", "-TCP", Port);
 
             Assert.Equal((int)SystemUpdateStatus.Failed, code);
-            Assert.Contains("8, Expected=S40100-1.3.0  Actual=S40100-1.2.0", Log());
+            Assert.Contains("8, Expected=S40100-1.3.0  Actual=S40100-1.2.0", TestSystem.Log());
         }
 
         [Theory]
@@ -113,7 +92,7 @@ namespace SystemUpdate.Tests
                 ? new[] { "-VALIDATEONLY", "-IP", "127.0.0.1", "-TCP", Port }
                 : new[] { "-VALIDATEONLY", exclusions, "-IP", "127.0.0.1", "-TCP", Port };
 
-            Assert.Equal((int)expected, RunBehindCheck(sections, args));
+            Assert.Equal((int)expected, TestSystem.RunCmdBehindCheck(Ini, sections, args));
         }
     }
 }

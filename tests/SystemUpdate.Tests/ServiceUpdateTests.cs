@@ -70,22 +70,16 @@ namespace SystemUpdate.Tests
             return (await PollWhile(s => s.CurrentState == State.Connecting))[^1].CurrentState;
         }
 
-        private static string Log()
-        {
-            using var reader = new StreamReader(new FileStream(PrivitixLogger.LogFileName(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
-            return reader.ReadToEnd();
-        }
-
         [Fact]
         public async Task WithoutKeyFile_ConnectEndsIdleAndSystemInfoIsEmpty()
         {
-            int logged = string.IsNullOrEmpty(PrivitixLogger.LogFileName()) ? 0 : Log().Length;
+            int logged = string.IsNullOrEmpty(PrivitixLogger.LogFileName()) ? 0 : TestSystem.Log().Length;
             await StartService(false);
 
             Assert.Equal(State.Idle, await Connect(device.Port));
             Assert.Empty((await client.GetSystemInfoAsync(new GetSystemInfoRequest())).ModuleUpdateData);
-            Assert.Contains("The config key file is missing", Log().Substring(logged));
-            Assert.Contains("System Configuration file is not validated.", Log().Substring(logged));
+            Assert.Contains("The config key file is missing", TestSystem.Log().Substring(logged));
+            Assert.Contains("System Configuration file is not validated.", TestSystem.Log().Substring(logged));
         }
 
         /// <summary>A Connect where nothing listens ends in IDLE, also after an earlier Connect that succeeded.</summary>
@@ -154,7 +148,7 @@ namespace SystemUpdate.Tests
         {
             device.PageDelayMs = 300;
             await StartService(true);
-            int logged = Log().Length;
+            int logged = TestSystem.Log().Length;
             Assert.Equal(State.ConnectedIdle, await Connect(device.Port));
 
             await client.StartUpdateAsync(new StartUpdateRequest());
@@ -162,14 +156,14 @@ namespace SystemUpdate.Tests
             await client.CancelUpdateAsync(new CancelUpdateRequest());
 
             Assert.Equal(State.Failed, (await PollWhile(s => s.CurrentState == State.Updating))[^1].CurrentState);
-            for (int i = 0; i < 600 && !Log().Substring(logged).Contains("| Updater | Status: "); i++)
+            for (int i = 0; i < 600 && !TestSystem.Log().Substring(logged).Contains("| Updater | Status: "); i++)
             {
                 await Task.Delay(100);
             }
             Assert.Equal(State.Failed, (await client.GetStatusAsync(new StatusRequest())).CurrentState);
             Assert.Equal(State.ConnectedIdle, await Connect(device.Port));
             Assert.Equal("S40100-1.2.0", (await client.GetSystemInfoAsync(new GetSystemInfoRequest())).ModuleUpdateData[0].ModuleInfo.SoftwareRevision);
-            return Log().Substring(logged);
+            return TestSystem.Log().Substring(logged);
         }
 
         [Fact]

@@ -12,6 +12,7 @@ using Microsoft.Extensions.Hosting;
 using MivaVio.SystemUpdate.Proto;
 using SystemUpdaterService;
 using TorreNix.UpdaterModels;
+using Xunit;
 
 namespace SystemUpdate.Tests
 {
@@ -85,6 +86,29 @@ namespace SystemUpdate.Tests
                 MarkChecked((SystemConfigModel)typeof(SystemUpdater).GetField("systemConfig", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(updater));
             }
             return host;
+        }
+
+        /// <summary>
+        /// The log the programs have written so far in this process.
+        /// </summary>
+        internal static string Log()
+        {
+            using var reader = new StreamReader(new FileStream(DraveTec.PrivitixLogger.LogFileName(), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete));
+            return reader.ReadToEnd();
+        }
+
+        /// <summary>
+        /// Appends sections to the configuration, loads it, marks it checked by the test's own call and
+        /// runs the command-line runner with it as the app does.
+        /// </summary>
+        internal static int RunCmdBehindCheck(string ini, string sections, params string[] args)
+        {
+            File.AppendAllText(ini, "\n" + sections);
+            var config = new SystemConfigModel();
+            config.ReadAndValidateConfigFile(ini, false);
+            Assert.True(config.ConfigReady);
+            MarkChecked(config);
+            return new SystemUpdaterCmdStd.SystemUpdaterCmdStd("SystemUpdate", args, config).StartUpdate();
         }
 
         /// <summary>
