@@ -5,10 +5,14 @@ using Microsoft.Extensions.Hosting;
 using MivaVio.SystemUpdate.Proto;
 using Xunit;
 
+// Each test holds a thread-pool thread while it runs, and the connections under test complete on that pool;
+// run side by side the tests starve it and a loopback connect can outlast LEAL's 2 s timeout.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SystemUpdate.Tests
 {
     /// <summary>
-    /// Tests that change the process working folder; run alone, after the parallel tests.
+    /// Tests that change the process working folder; run alone.
     /// </summary>
     [CollectionDefinition("WorkingFolder", DisableParallelization = true)]
     public class WorkingFolderCollection
