@@ -191,9 +191,7 @@ namespace DraveTec
 
             ReportDirectory = reportDir;
             Report("Northwind Tools Welder System Update Report");
-            // "hh" is a 12-hour clock with no AM/PM marker, so morning and evening times look the
-            // same.
-            Report(DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss"));
+            Report(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         }
 
         public static void SetSessionId(int sessionId)
@@ -282,9 +280,9 @@ namespace DraveTec
                 }
                 else if (fileType == LogFileType.Log)
                 {
-                    // The log branch also locks lockRptObj, not lockLogObj, so creating a log file
-                    // waits for report writes in progress.
-                    lock (lockRptObj)
+                    // The log lock also covers the cache flush, so no line is appended to the cache
+                    // while it is written out and replaced.
+                    lock (lockLogObj)
                     {
                         if (File.Exists(fullFile))
                         {
@@ -298,16 +296,16 @@ namespace DraveTec
                             return false;
                         }
                         logFilePath = fullFile;
-                    }
 
-                    // write out cached log
-                    if (cachedLog.Length > 0)
-                    {
-                        using (TextWriter textWriter = new StreamWriter(logFilePath, true))
+                        // write out cached log
+                        if (cachedLog.Length > 0)
                         {
-                            textWriter.WriteLine(cachedLog.ToString());
+                            using (TextWriter textWriter = new StreamWriter(logFilePath, true))
+                            {
+                                textWriter.WriteLine(cachedLog.ToString());
+                            }
+                            cachedLog = new StringBuilder();
                         }
-                        cachedLog = new StringBuilder();
                     }
 
                 }

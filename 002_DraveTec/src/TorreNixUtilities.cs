@@ -59,7 +59,7 @@ namespace DraveTec
                 streamWriter = File.CreateText(batFile);
                 // /y suppresses the confirmation prompt and /X forces the volume to dismount
                 // first.
-                streamWriter.WriteLine("format " + driveName + " fs:NTFS /y /X " + (quickFormat ? "/Q" : ""));
+                streamWriter.WriteLine("format " + driveName + " /FS:NTFS /y /X " + (quickFormat ? "/Q" : ""));
                 // The second line is written as its own command after format.
                 streamWriter.WriteLine("Northwind");
 
