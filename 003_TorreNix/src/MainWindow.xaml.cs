@@ -182,11 +182,11 @@ namespace TorreNix
 		}
 
 		/// <summary>
-		/// This constructor does not call InitializeComponent, so the named panels it relies on may
-		/// be missing.
+		/// Takes the application name from the executable name.
 		/// </summary>
 		public MainWindow()
 		{
+			InitializeComponent();
 			// Determine the application name the exe name without any DOT post fix
 			string appName = AppDomain.CurrentDomain.FriendlyName.Split('.')[0];
 			CreateMainWindow(appName);
@@ -320,8 +320,8 @@ namespace TorreNix
 
 		private bool IsAutoRunMode()
 		{
-			// applicationParams is treated as non-null here; Array.Exists throws when it is null.
-			return Array.Exists(applicationParams!, str => str.ToLower().Equals("-AUTO".ToLower()) || str.ToLower().Equals("/AUTO".ToLower()));
+			// A window built without parameters is not in automatic mode.
+			return applicationParams != null && Array.Exists(applicationParams, str => str.ToLower().Equals("-AUTO".ToLower()) || str.ToLower().Equals("/AUTO".ToLower()));
 		}
 
 		private void ClosingApplication(object? sender, CancelEventArgs e)
