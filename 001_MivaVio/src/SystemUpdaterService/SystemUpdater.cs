@@ -109,11 +109,14 @@ namespace SystemUpdaterService
 
                 if (lealConnection is null || !lealConnection.ModuleManager.CheckSystemConnected())
                 {
+                    lealConnection?.Disconnect();
                     PrivitixLogger.Error("Updater", "Failed to establish connection to the target.");
                     state = StatusResponse.Types.State.Idle;
                     return;
                 }
 
+                // The connection this one replaces is closed.
+                systemConnect?.LEALConnection?.Disconnect();
                 systemConnect = new SystemConnectModel(lealConnection, true, false);
 
                 if (systemConnect is null)
