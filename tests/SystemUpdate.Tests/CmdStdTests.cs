@@ -82,6 +82,19 @@ namespace SystemUpdate.Tests
             Assert.Contains("8, Expected=S40100-1.3.0  Actual=S40100-1.2.0", TestSystem.Log());
         }
 
+        /// <summary>
+        /// A configured hardware revision whose sub revision is a letter ("P30100-B") does not match the
+        /// controller's "P30100-2": only the controller is left out, and the run goes on.
+        /// </summary>
+        [Fact]
+        public void HardwareRevisionEndingInALetterLeavesThatModuleOut()
+        {
+            File.WriteAllText(Ini, File.ReadAllText(Ini).Replace("HW_REV=P30100-2", "HW_REV=P30100-B"));
+
+            Assert.Equal((int)SystemUpdateStatus.Succeeded, TestSystem.RunCmdBehindCheck(Ini, string.Empty, "-VALIDATEONLY", "-IP", "127.0.0.1", "-TCP", Port));
+            Assert.Contains("Module hardware revision P30100-2 is not compatible with software S40100-1.3.0", TestSystem.Log());
+        }
+
         [Theory]
         [InlineData(null, SystemUpdateStatus.Failed)]
         [InlineData("0x10:257", SystemUpdateStatus.Succeeded)]

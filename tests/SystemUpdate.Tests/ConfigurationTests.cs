@@ -54,14 +54,16 @@ namespace SystemUpdate.Tests
             uint ctrlSum = WriteFirmware(Path.Combine(folder, "ctrl_main.bin"), "S10002_1.5.0", 500);
 
             var config = Read(Setup +
-                "[SFPAGE1]\nCAPTION=Power source\nHW_REV=L10001-1\nSOFT_REV=S10001_2.1.0\nMAIN=ps_main.bin\n" +
+                "[SFPAGE1]\nCAPTION=Power source\nHW_REV=L10001-1\nSOFT_REV=S10001_2.1.0\nMODULE_ID=3\nMAIN=ps_main.bin\n" +
                 "[SFPAGE2]\nCAPTION=Controller\nHW_REV=L10002-1\nSOFT_REV=S10002_1.5.0\nLN_MAIN=ctrl_main.bin\n");
 
             Assert.True(config.ConfigReady);
             Assert.False(config.ConfigValidated);
             var records = config.FileConfig.ConfigRecordList;
             Assert.Equal(new[] { "S10001_2.1.0", "S10002_1.5.0" }, records.Select(r => r.SfPage.SwVer));
+            Assert.Equal(new[] { 3, 0 }, records.Select(r => r.SfPage.ModuleId));
             var firmware = records.Select(r => r.SfPage.Firmwares.Single()).ToArray();
+            Assert.All(firmware, f => Assert.True(f.FileValid));
             Assert.Equal(new[] { "S10001_2.1.0", "S10002_1.5.0" }, firmware.Select(f => f.FirmwareVersion));
             Assert.Equal(new[] { psSum, ctrlSum }, firmware.Select(f => f.Checksum));
             Assert.Equal(new uint[] { 364, 564 }, firmware.Select(f => f.Size));

@@ -155,11 +155,10 @@ namespace SydeRen
 
             InitAddress = address;
             Address = address;
-            // ReadAndValidateHeader sets FileValid false and its result is ignored here, so
-            // FileValid stays false on both paths.
+            // FileValid keeps the header check's result; a missing file is not valid.
             if (!string.IsNullOrEmpty(FileName) && File.Exists(FileName))
             {
-                ReadAndValidateHeader(FileName);
+                FileValid = ReadAndValidateHeader(FileName);
             }
             else
             {

@@ -43,7 +43,7 @@ namespace TorreNix.UpdaterModels
         private PrivitixFirmware[] firmwares;
 
         private string[] sfPageParameterTokens = new string[]{"CAPTION", "HW_REV", "HW_MATCH", "HW_REV2", "HW_MATCH2", "HW_REV3", "HW_MATCH3", "SOFT_REV",
-                                                              "PARAM", "PRINT_LABEL", "RESTART_IN_BOOT", "MODULE", "DIPS_BANK1", "ALLOW_NO_SAV_LOAD", "SKIP_SOFT_REV_VALIDATION" };
+                                                              "PARAM", "PRINT_LABEL", "RESTART_IN_BOOT", "MODULE", "MODULE_ID", "DIPS_BANK1", "ALLOW_NO_SAV_LOAD", "SKIP_SOFT_REV_VALIDATION" };
 
         private string[] firmwareParamTokens = new string[]{"FILENAME", "FILETYPE", "FILEADDRESS", "FILELOADSTATE", "FILERESTART", "FILETIMEOUT", "FILETARGET",
                                                             "FILEVALIDATESKIP", "FILEVALIDATECLASS", "FILEVALIDATEVERSIONATTR", "FILEVALIDATEVERSION",
@@ -190,7 +190,8 @@ namespace TorreNix.UpdaterModels
             }
             // The text before the first letter, or the whole string when there are no letters,
             // goes through Convert.ToInt32, which throws FormatException if that text is not a
-            // number.
+            // number. A revision that starts with a letter, such as "C2", has no leading number
+            // and gives -1.
             if (nbegin == -1)
             {
                 nmain = Convert.ToInt32(rev);
@@ -200,7 +201,7 @@ namespace TorreNix.UpdaterModels
             else
             {
                 string s1 = rev.Substring(0, nbegin);
-                nmain = Convert.ToInt32(s1);
+                nmain = string.IsNullOrEmpty(s1) ? -1 : Convert.ToInt32(s1);
                 if (nend != -1)
                 {
                     string s2 = rev.Substring(nend);
@@ -942,7 +943,7 @@ namespace TorreNix.UpdaterModels
             if (!string.IsNullOrEmpty(token))
             {
                 int index;
-                if (int.TryParse(lineToken.Substring(token.Length), out index) || index < 0)
+                if (int.TryParse(lineToken.Substring(token.Length), out index) && index >= 0)
                 {
                     return AddFileParamter(token, index, sa[1].Trim());
                 }

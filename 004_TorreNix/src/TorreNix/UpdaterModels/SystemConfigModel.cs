@@ -347,10 +347,9 @@ namespace TorreNix.UpdaterModels
             if (!string.IsNullOrEmpty(configFileName))
             {
                 ReadAndValidateConfigFile(configFileName, reload);
-                // The extension check is case sensitive, so a ".LEGO" file skips this step. The
-                // cast assumes a ".lego" name always yields a PrivitixLegoConfig; if creation
-                // returned null, the next line throws.
-                if (configFileName.EndsWith(ConfigFileLegoExt))
+                // The extension check is case sensitive, so a ".LEGO" file skips this step, as does
+                // a ".lego" file for which no configuration could be created.
+                if (configFileName.EndsWith(ConfigFileLegoExt) && FileConfig is PrivitixLegoConfig)
                 {
                     var legoCfg = (PrivitixLegoConfig)FileConfig;
                     if (legoCfg.IniConfigList.Count > 0 && legoCfg.IniConfigList[0].ConfigRecordList.Count > 0 &&
