@@ -382,7 +382,7 @@ public class ModuleUpdaterModel : ModelBase
                 return 100;
             }
 
-            if (CurrentModule.UpdateStep == Transferring)
+            if (CurrentModule.UpdateStep == Transferring || CurrentModule.UpdateStep == TransferringBootCode)
             {
                 return CurrentModule.DownloadedPercentage;
             }
@@ -1174,7 +1174,7 @@ public class ModuleUpdaterModel : ModelBase
                 string docPathFile = "*" + swVer.Substring(1, 5) + "*.doc";
                 string[] files = Directory.GetFiles(SystemConfig.ConfigDirectory, docPathFile);
                 if (files.Length > 0 &&
-                    !ReleaseNotes.Any(rn => rn.Product == module.ModuleModelName && rn.Software == module.SoftwareVersion))
+                    !ReleaseNotes.Any(rn => rn.Product == module.ModuleModelName && rn.Software == swVer))
                     ReleaseNotes.Add(new PrivitixWeldReleaseNote { Product = module.ModuleModelName, Software = swVer, ConfigFile = files[0] });
             }
         }
@@ -1408,8 +1408,9 @@ public class ModuleUpdaterModel : ModelBase
 
     /// <summary>
     /// Reduces the per-module statuses to one system status and also stores it in UpdateStatus. The
-    /// first UiAbort, UpdateAborted or SystemFault wins immediately. Running wins over Successful.
-    /// Among Skipped and running, whichever appears last wins. An empty array gives NotApplicable.
+    /// first UiAbort, UpdateAborted, SystemFault or Timeout wins immediately. Running wins over
+    /// Successful. Among Skipped and running, whichever appears last wins. An empty array gives
+    /// NotApplicable.
     /// </summary>
     public SystemUpdateStatus SummarizeUpdateStatus(PrivitixUpdaterModule[] beingUpdatedModules)
     {
@@ -1422,7 +1423,8 @@ public class ModuleUpdaterModel : ModelBase
         {
             if (SystemUpdateStatus.UiAbort == module.UpdateProcessStatus ||
                 SystemUpdateStatus.UpdateAborted == module.UpdateProcessStatus ||
-                SystemUpdateStatus.SystemFault == module.UpdateProcessStatus)
+                SystemUpdateStatus.SystemFault == module.UpdateProcessStatus ||
+                SystemUpdateStatus.Timeout == module.UpdateProcessStatus)
                 return UpdateStatus = module.UpdateProcessStatus;
 
             if (module.UpdateProcessStatus == SystemUpdateStatus.Successful)
@@ -2093,13 +2095,7 @@ public class ModuleUpdaterModel : ModelBase
                 continue;
             }
 
-            // When controller_board_serial is set, UpdateModule is not awaited. The status check
-            // below can then run before that module finishes, and the next module can start
-            // alongside it.
-            if (controller_board_serial == null)
-                await this.UpdateModule(module);
-            else
-                this.UpdateModule(module);
+            await this.UpdateModule(module);
 
             if (UpdateStatus == SystemUpdateStatus.UiAbort || UpdateStatus == SystemUpdateStatus.SystemFault ||
                 UpdateStatus == SystemUpdateStatus.Timeout || UpdateStatus == SystemUpdateStatus.UpdateAborted) break;

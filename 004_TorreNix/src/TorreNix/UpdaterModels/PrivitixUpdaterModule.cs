@@ -528,8 +528,8 @@ namespace TorreNix.UpdaterModels
         }
 
         /// <summary>
-        /// Offers a skip option when an update is possible. Otherwise it offers an update option
-        /// when the module is currently skipped. Firmware selection is always offered, and is
+        /// Offers a skip option when an update is possible and the module is not skipped. Otherwise
+        /// it offers an update option when the module is currently skipped. Firmware selection is always offered, and is
         /// always the last entry.
         /// </summary>
         public List<string> UserActionSelections
@@ -538,7 +538,7 @@ namespace TorreNix.UpdaterModels
             {
                 List<string> actions = new List<string>();
                 //add Skip Update button
-                if (CanBeUpdated())
+                if (CanBeUpdated() && ActionEnum != UpdaterActionEnum.Action_SKIP)
                 {
                     actions.Add("Skip Update");
                 }
@@ -782,12 +782,13 @@ namespace TorreNix.UpdaterModels
                 
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
                 if (reThrow)
                 {
                     throw;
                 }
+                PrivitixLogger.Error("PrivitixUpdaterModule", $"ReadModuleInfo failed to read the versions for ModuleId={ModuleId}: {e.Message}");
             }
         }
 
@@ -876,7 +877,7 @@ namespace TorreNix.UpdaterModels
                 }
 
                 // This should never happen, but safer to check to prevent array out of bound exception
-                if (null == byteArray || PrivitixFirmwareFlashRecord.FlashRecordSize > byteArray.Length)
+                if (null == byteArray || 2 + PrivitixFirmwareFlashRecord.FlashRecordSize > byteArray.Length)
                 {
                     break;
                 }

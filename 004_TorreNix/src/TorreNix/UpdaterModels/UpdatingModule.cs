@@ -285,20 +285,21 @@ namespace TorreNix.UpdaterModels
             // Place BootCode update always first and the parameter file last in the update process
             for (int i = 0; i < FirmwareList.Length; i++)
             {
-                // Bootcode is swapped to the front and the parameter file to the back. For
-                // example, [MAIN, PARAMETER, BOOTCODE] becomes [BOOTCODE, MAIN, PARAMETER]. The
-                // other files keep no guaranteed order.
+                // The parameter file is swapped to the back and bootcode to the front; a file the
+                // parameter swap brings to this slot is checked for bootcode too. For example,
+                // [MAIN, PARAMETER, BOOTCODE] becomes [BOOTCODE, MAIN, PARAMETER]. The other files
+                // keep no guaranteed order.
+                if ((FirmwareList[i].FirmwareFileType == FirmwareFileType.PARAMETER) && ((FirmwareList.Length - 1) != i) )
+                {
+                    PrivitixFirmware f = FirmwareList[i];
+                    FirmwareList[i] = FirmwareList[FirmwareList.Length - 1];
+                    FirmwareList[FirmwareList.Length - 1] = f;
+                }
                 if ((FirmwareList[i].FirmwareFileType == FirmwareFileType.BOOTCODE) && (i != 0))
                 {
                     PrivitixFirmware f = FirmwareList[i];
                     FirmwareList[i] = FirmwareList[0];
                     FirmwareList[0] = f;
-                }
-                else if ((FirmwareList[i].FirmwareFileType == FirmwareFileType.PARAMETER) && ((FirmwareList.Length - 1) != i) )
-                {
-                    PrivitixFirmware f = FirmwareList[i];
-                    FirmwareList[i] = FirmwareList[FirmwareList.Length - 1];
-                    FirmwareList[FirmwareList.Length - 1] = f;
                 }
             }
 
@@ -529,7 +530,7 @@ namespace TorreNix.UpdaterModels
                         {
                             PrivitixLogger.Warn("Updater Module", "Weldset mismatch between the system and update package, but there is no boot code in the package!");
                         }
-                        else if ((Module.ConfigRecord?.SfPage?.AdvancedFileLoad == false) && !MoveFirmwareInList(bootCodeFileIndex, 0))
+                        else if ((Module.ConfigRecord?.SfPage?.AdvancedFileLoad == false) && (bootCodeFileIndex == 0 || MoveFirmwareInList(bootCodeFileIndex, 0)))
                         {
                             bootCodeFileIndex = 0;
                             PrivitixFirmware boot = FirmwareList[bootCodeFileIndex];
@@ -1873,6 +1874,7 @@ namespace TorreNix.UpdaterModels
                     if (!await TransferToTargetModuleAsync(fw))
                     {
                         PrivitixLogger.Error("Updating Module", $"transferring the file {fw.FileName}({tempFileName1}) has failed");
+                        fw.FileName = saveFileName;
                         return false;
                     }
 
@@ -1895,6 +1897,8 @@ namespace TorreNix.UpdaterModels
                     if (!await TransferToTargetModuleAsync(fw))
                     {
                         PrivitixLogger.Error("Updating Module", $"Transferring the file {fw.FileName}({tempFileName2}) has failed");
+                        fw.FileName = saveFileName;
+                        fw.SetAddress(saveStartAddress);
                         return false;
                     }
 
@@ -2291,7 +2295,7 @@ namespace TorreNix.UpdaterModels
 
         private async Task<bool> InitEEAttributes()
         {
-            bool bSaveMemory = false, bStaticIPChanged = false;
+            bool bSaveMemory = false, bStaticIPChanged = false, bIPChanged = false;
             PrivitixConfigRecord config = Module.ConfigRecord;
 
             if ((config?.EEInit?.ConfigSet != null) && (config.EEInit.ConfigSet.Count > 0))
@@ -2308,11 +2312,12 @@ namespace TorreNix.UpdaterModels
             {
                 if ((config?.EEInitFactory?.ConfigSet != null) && (0 < config.EEInitFactory.ConfigSet.Count) && !repairCustomerUnit)
                 {
-                    if (!InitObjectAttributes(config.EEInitFactory.ConfigSet, ref bSaveMemory, out bStaticIPChanged))
+                    if (!InitObjectAttributes(config.EEInitFactory.ConfigSet, ref bSaveMemory, out bIPChanged))
                     {
                         PrivitixLogger.Error("Updating Module", "Reinitialize failed to initialize object factory attributes after booting to application");
                         return false;
                     }
+                    bStaticIPChanged |= bIPChanged;
                 }
             }
 
@@ -2780,7 +2785,7 @@ namespace TorreNix.UpdaterModels
                 }
             }
             // When the PFC is not yet in true bootstrap, the attribute is written and the step is
-            // failed on purpose. The retry then finds it set. Errors in this block are swallowed.
+            // failed on purpose. The retry then finds it set. An error in this block fails the step.
             if (Module.IsPFC && !actionTaken)
             {
                 try
@@ -2813,7 +2818,11 @@ namespace TorreNix.UpdaterModels
                         return false;
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    PrivitixLogger.Exception("Updating Module", "PrepareModuleForUpdate failed at putting the PFC into true bootstrap: ", ex);
+                    return false;
+                }
             }
             else if (Module.IsWIFI && !actionTaken)
             {
