@@ -40,12 +40,13 @@ namespace TorreNix.UpdaterModels
         public bool CanRestoreWeldSetUser{ get { return (WeldSetUser != null); } }
         /// <summary>
         /// Nulling the connection under the lock makes any later backup or restore fail its null
-        /// check instead of using a closed connection.
+        /// check instead of using a closed connection; its changes are no longer forwarded.
         /// </summary>
         public void Close()
         {
             lock (backupRestoreLock)
             {
+                if (systemConnect != null) systemConnect.PropertyChanged -= HandlePropertyChanged;
                 systemConnect = null;
             }
         }
@@ -139,8 +140,8 @@ namespace TorreNix.UpdaterModels
             {
                 if (systemConnect.SystemSequencerId < 0 || systemConnect.SystemControllerId < 0) { PrivitixLogger.ErrorNotify("WeldSet BackupRestore", "SaveWeldSetToFile failed to find the weld controller."); return false; }
                 _progress = progress;
-                // The progress handler is removed again on both the failed-read path and the
-                // success path, so it stays attached only while the memory read runs.
+                // The progress handler is removed again on the failed-read, exception and success
+                // paths, so it stays attached only while the memory read runs.
                 systemConnect.LEALConnection.OnReadMemoryProgress += ProgressCallback;
                 byte[] headerBytes;
                 if (!systemConnect.ReadMemory(systemConnect.SystemControllerId, weldSet.Address, size, out headerBytes) || headerBytes.Length != size)
@@ -152,7 +153,12 @@ namespace TorreNix.UpdaterModels
                 using (FileStream fs = new FileStream(backupToFileName, FileMode.Create, FileAccess.Write))
                 { fs.Write(headerBytes, 0, (int)size); }
             }
-            catch (Exception e) { PrivitixLogger.Exception("WeldSet BackupRestore", "SaveWeldSetToFile the weld set caused an exception: ", e); return false; }
+            catch (Exception e)
+            {
+                PrivitixLogger.Exception("WeldSet BackupRestore", "SaveWeldSetToFile the weld set caused an exception: ", e);
+                if (systemConnect?.LEALConnection != null) systemConnect.LEALConnection.OnReadMemoryProgress -= ProgressCallback;
+                return false;
+            }
             return true;
         }
         private bool ProgressCallback(double percentComplete)
@@ -243,7 +249,12 @@ namespace TorreNix.UpdaterModels
             try
             {
                 if (stopwatch.ElapsedMilliseconds > timeoutInSec)
-                { PrivitixLogger.Error("WeldSet BackupRestore", "Restore weldset took too long to enter bootstrap, STOP"); return false; }
+                {
+                    PrivitixLogger.Error("WeldSet BackupRestore", "Restore weldset took too long to enter bootstrap, STOP");
+                    // The request is withdrawn, so the module does not enter bootstrap later.
+                    systemConnect.SetModuleBootstrap(systemConnect.SystemSequencerId, Attributes.General.In_bootstrap, false, false);
+                    return false;
+                }
                 if (!(ret = systemConnect.DownloadToTargetModule(systemConnect.SystemSequencerId, fw)))
                 { PrivitixLogger.Error("WeldSet BackupRestore", "Restore weldset failed at download, STOP after reboot"); }
                 // Bootstrap is cleared even after a failed download, so the module always tries to
@@ -257,7 +268,13 @@ namespace TorreNix.UpdaterModels
                     System.Threading.Thread.Sleep(_oneSecond);
                 } while (systemConnect.ModuleInBootstrap(systemConnect.SystemSequencerId) && stopwatch.ElapsedMilliseconds <= timeoutInSec);
             }
-            catch { return false; } finally { stopwatch.Stop(); }
+            catch (Exception e)
+            {
+                PrivitixLogger.Exception("WeldSet BackupRestore", "Restore weldset caused an exception: ", e);
+                systemConnect?.SetModuleBootstrap(systemConnect.SystemSequencerId, Attributes.General.In_bootstrap, false, false);
+                return false;
+            }
+            finally { stopwatch.Stop(); }
             if (stopwatch.ElapsedMilliseconds > timeoutInSec)
             { PrivitixLogger.Error("WeldSet BackupRestore", "Restore weldset took too long to enter application, STOP"); return false; }
             return ret;
@@ -317,7 +334,7 @@ namespace TorreNix.UpdaterModels
             systemConnect.LEALConnection.OnSendFileProgress -= ProgressCallback;
             lock (backupRestoreLock)
             {
-                uint checksum = 0;
+                uint checksum = weldSetFromTo.Checksum;
                 weldSetFrom?.SetFileName(restoreFileName);
                 weldSetFrom?.SetChecksum(checksum);
                 // Tells bindings that the backup and restore state may have changed.

@@ -87,7 +87,7 @@ namespace TorreNix.UpdaterModels
         /// <summary>
         /// Probes a server by setting the module to Idle, then ReceiveFiles, waiting up to about 5
         /// x 500 ms for the ReceivingFiles state, and connecting with a 3 s timeout. Idle is sent
-        /// again only when no exception occurs.
+        /// again afterwards, also when the probe fails.
         /// </summary>
         bool IsFTPServerConnected(string ipAddress)
         {
@@ -113,13 +113,17 @@ namespace TorreNix.UpdaterModels
                 }
                 SendUpdateCommand(TCPUpdateCommand.Idle);
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                PrivitixLogger.Warn("FTP Probe", "FTP server " + ipAddress + " is not reachable: " + ex.Message);
+                SendUpdateCommand(TCPUpdateCommand.Idle);
+            }
             return isConnected;
         }
 
         /// <summary>
-        /// The result reflects only the last file sent. A cancelled upload puts the module back
-        /// into Idle.
+        /// The result is false once a file fails to upload; the files after it are not sent. A
+        /// cancelled upload puts the module back into Idle.
         /// </summary>
         protected async override Task<bool> UploadFilesAsync(List<string> filesToSend,  CancellationToken token, string server = null)
         {
@@ -178,6 +182,8 @@ namespace TorreNix.UpdaterModels
                     var status =  await ftp.UploadFileAsync(fileToSend,  destinationFile,
                         FtpRemoteExists.Overwrite, false, FtpVerify.None, progress, token);
                     success = status == FtpStatus.Success;
+                    if (!success)
+                        break;
                 }
                 if (token.IsCancellationRequested)
                     SendUpdateCommand(TCPUpdateCommand.Idle);
@@ -217,8 +223,8 @@ namespace TorreNix.UpdaterModels
                 LogStatus("Waiting for Server to finish installing updates");
 
                 Thread.Sleep(1000);
-                // The count goes down only on polls that report 0 completion, so this is about 180
-                // s without any progress rather than a fixed total time.
+                // The count goes down only on polls that report no progress since the last one, so
+                // this is about 180 s without any progress rather than a fixed total time.
                 int retries = 180; // 3 mins
                 TCPUpdateState state = GetUpdateState();
                 // Unknown is kept polling like InstallingUpdate, so a failed state read does not
@@ -230,8 +236,9 @@ namespace TorreNix.UpdaterModels
                         SendUpdateCommand(TCPUpdateCommand.Idle);
                         return false;
                     }
+                    var previousCompletion = completion;
                     completion = GetUpdateCompletion();
-                    if (completion == 0) 
+                    if (completion == previousCompletion)
                         retries--;
                     if (retries <= 0)
                     {
@@ -275,7 +282,6 @@ namespace TorreNix.UpdaterModels
         }
         /// <summary>
         /// Returns the first presence manager object on which both update attributes can be read.
-        /// The loop index itself is used as the object number.
         /// </summary>
         int? GetPMObjectForFTP()
         {
@@ -285,20 +291,20 @@ namespace TorreNix.UpdaterModels
                 int[] leal_objects = systemConnect.LEALConnection.SearchObjects();
                 for (var i = 0; i < leal_objects.Length; i++)
                 {
-                    var attr = systemConnect.LEALConnection.ReadShortAttribute(i, Attributes.General.ClassID, true);
+                    var attr = systemConnect.LEALConnection.ReadShortAttribute(leal_objects[i], Attributes.General.ClassID, true);
                     if (attr == (UInt16)ObjectClass.ArcLinkPresenceManager ||
                         attr == (UInt16)ObjectClass.ArcLinkPresenceManagerWD)
                     {
                         var isFTPPM = false;
                         try
                         {
-                            systemConnect.LEALConnection.ReadByteAttribute(i, FTP_UPDATE_STATE_ATTR, true);
-                            systemConnect.LEALConnection.ReadByteAttribute(i, FTP_UPDATE_COMPLETION_ATTR, true);
+                            systemConnect.LEALConnection.ReadByteAttribute(leal_objects[i], FTP_UPDATE_STATE_ATTR, true);
+                            systemConnect.LEALConnection.ReadByteAttribute(leal_objects[i], FTP_UPDATE_COMPLETION_ATTR, true);
                             isFTPPM = true;
                         }
                         catch { }
                         if (isFTPPM)
-                            return i;
+                            return leal_objects[i];
                     }
                 }
             }
@@ -328,11 +334,11 @@ namespace TorreNix.UpdaterModels
                     var pmKind = systemConnect.LEALConnection.ReadShortAttribute((int)ftpPM, Attributes.General.KindID, true);
                     for (var i = 0; i < leal_objects.Length; i++)
                     {
-                        if (systemConnect.LEALConnection.ReadShortAttribute(i,
+                        if (systemConnect.LEALConnection.ReadShortAttribute(leal_objects[i],
                             Attributes.General.ClassID, true) == (UInt16)classID
-                            && pmKind == systemConnect.LEALConnection.ReadShortAttribute(i
+                            && pmKind == systemConnect.LEALConnection.ReadShortAttribute(leal_objects[i]
                             , Attributes.General.KindID, true))
-                            return i;
+                            return leal_objects[i];
                     }
                 }
             }

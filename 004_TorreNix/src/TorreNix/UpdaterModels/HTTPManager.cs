@@ -89,9 +89,8 @@ namespace TorreNix.UpdaterModels
                         UseProxy = true
                     };
 
-                    // With false passed, the client does not dispose the handler when it is
-                    // disposed.
-                    httpClient = new HttpClient(httpClientHandler, false);
+                    // The client disposes the handler when it is disposed.
+                    httpClient = new HttpClient(httpClientHandler, true);
                 }
                 else
                 {
@@ -126,6 +125,8 @@ namespace TorreNix.UpdaterModels
                     // sending the install command.
                     BypassRestart = false;
                     LogStatus("POST sent");
+                    // Set before the monitor starts, so a POST that fails first still ends it.
+                    monitorProgress = true;
                     // Start a task to monitor the progress
                     var progressTask = Task.Run(() => MonitorUploadProgress(token));
                     var httpTask = httpClient.PostAsync(url, content, token);
@@ -152,11 +153,13 @@ namespace TorreNix.UpdaterModels
                 {
                     httpClient.Dispose();
                     fileStream?.Dispose();
+                    content.Dispose();
                     return false;
                 }
                     
                 httpClient.Dispose();
                 fileStream?.Dispose();
+                content.Dispose();
 
                 monitorProgress = false;
                 exRaised = true;
@@ -209,7 +212,6 @@ namespace TorreNix.UpdaterModels
             bool initProgressCheck = true;
             bool progressSent = false;
             LogStatus("Start monitoring progress");
-            monitorProgress = true;
             while(monitorProgress && !token.IsCancellationRequested)
             {
                 

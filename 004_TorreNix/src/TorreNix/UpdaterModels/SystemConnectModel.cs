@@ -224,9 +224,8 @@ namespace TorreNix.UpdaterModels
             if(!CheckSystemConnected())
             {
                 PrivitixLogger.Warn("LEAL Read", $"ReadBooleanAttribute object {objectId} attribute {attributeId} failed due to connection problem");
-                // A connection failure reports true while an exception reports false; only the
-                // return value is meaningful.
-                boolValue = true;
+                // As after an exception, a failed read gives false.
+                boolValue = false;
                 return false;
             }
 
@@ -1069,13 +1068,11 @@ namespace TorreNix.UpdaterModels
             int[] objList = LEALConnection.SearchObjects();
             foreach(var objClass in classTypes)
             {
-                // The loop index into objList is collected, not the object id itself, so results
-                // equal object ids only when SearchObjects returns 0..n-1 in order.
                 for(int oId = 0; oId < objList.Length; oId++)
                 {
                     if(LEALConnection.ReadShortAttribute(objList[oId], Attributes.General.Class) == (int)objClass)
                     {
-                        oIds.Add(oId);
+                        oIds.Add(objList[oId]);
                     }
                 }
             }
@@ -1140,8 +1137,7 @@ namespace TorreNix.UpdaterModels
             {
                 if((ObjectClass)LEALConnection.ReadShortAttribute(objList[i], Attributes.General.Class) == classId)
                 {
-                    // As above, the list index is returned rather than objList[i].
-                    oIds.Add(i);
+                    oIds.Add(objList[i]);
                 }
             }
             return oIds;
@@ -1653,7 +1649,7 @@ namespace TorreNix.UpdaterModels
             }
             try
             {
-                Process pProcess = new Process();
+                using Process pProcess = new Process();
                 pProcess.StartInfo.FileName = "arp";
                 pProcess.StartInfo.Arguments = "-a " + LEALConnection.Address;
                 pProcess.StartInfo.UseShellExecute = false;
@@ -1665,6 +1661,7 @@ namespace TorreNix.UpdaterModels
                 // through the head of part 8; this needs at least nine parts, and with exactly
                 // eight the index throws and is logged.
                 string[] arpStdOutput = pProcess.StandardOutput.ReadToEnd().Split(new char[] { '-' });
+                pProcess.WaitForExit();
                 PrivitixLogger.Debug("System Connect", $"GetMacAddressUsingARP: arp length = {arpStdOutput.Length}");
                 if(arpStdOutput.Length >= 8)
                 {
@@ -1972,7 +1969,7 @@ namespace TorreNix.UpdaterModels
             }
             keepConnectedTokenSource = new CancellationTokenSource();
             keepConnectedToken = keepConnectedTokenSource.Token;
-            keepConnectedTask = Task.Factory.StartNew(KeepLEALConnected, keepConnectedToken);
+            keepConnectedTask = Task.Factory.StartNew(KeepLEALConnected, keepConnectedToken, keepConnectedToken);
             PrivitixLogger.Info("Keep Connected", "Connection monitor task " + (keepConnectedTask == null ? "failed to start" : "started"));
             return keepConnectedTask != null;
         }
@@ -1997,11 +1994,11 @@ namespace TorreNix.UpdaterModels
         CancellationTokenSource keepConnectedTokenSource;
         CancellationToken keepConnectedToken;
 
-        private void KeepLEALConnected()
+        private void KeepLEALConnected(object token)
         {
             try
             {
-                while(!keepConnectedToken.IsCancellationRequested)
+                while(!((CancellationToken)token).IsCancellationRequested)
                 {
                     Thread.Sleep(100);
                     UpdateConnectionStatus(LEALConnection);
@@ -2013,8 +2010,12 @@ namespace TorreNix.UpdaterModels
             }
             finally
             {
-                // Clearing the reference here is what StopKeepingConnected polls for.
-                keepConnectedTask = null;
+                // Clearing the reference here is what StopKeepingConnected polls for; a monitor
+                // that outlived its stop leaves a newer one's reference alone.
+                if(keepConnectedTask?.Id == Task.CurrentId)
+                {
+                    keepConnectedTask = null;
+                }
             }
         }
         object currentConnectLock;

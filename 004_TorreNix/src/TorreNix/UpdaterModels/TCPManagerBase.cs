@@ -339,10 +339,9 @@ namespace TorreNix.UpdaterModels
                         }
                     }
                 }
-                else
+                else if (string.IsNullOrEmpty(this.LastErrorDescription))
                 {
-                    // This overwrites the more specific install or transfer message that was set
-                    // above.
+                    // The transfer, install or switch message set above is kept.
                     this.LastErrorDescription = "Failed to switch to updated software";
                 }
                 string msg = this.GetUpdateError();
@@ -687,8 +686,8 @@ namespace TorreNix.UpdaterModels
                     this.systemConnect.LEALConnection.PauseKeepAlive = false;
                     cancelProgress.Cancel();
                 }
-                // If we failed to reconnect and no reboot detected
-                while (!doneWaitingForReconnect && tries < 3)
+                // If we failed to reconnect and no reboot detected: at most three rounds
+                while (!doneWaitingForReconnect && tries++ < 3)
                 {
                     if (!this.systemConnect.LEALConnection.Connected)
                     {
@@ -724,7 +723,6 @@ namespace TorreNix.UpdaterModels
                         }
                         if (this.systemConnect.LEALConnection == null || !this.systemConnect.LEALConnection.Connected)
                         {
-                            tries++;
                             break;
                         }                        
                         // Post-increment: the value shown is the one from before the increment,
