@@ -529,8 +529,8 @@ namespace TorreNix.UpdaterModels
 
         /// <summary>
         /// Offers a skip option when an update is possible and the module is not skipped. Otherwise
-        /// it offers an update option when the module is currently skipped. Firmware selection is always offered, and is
-        /// always the last entry.
+        /// it offers an update option when the module is currently skipped. Firmware selection is
+        /// always offered, and is always the last entry.
         /// </summary>
         public List<string> UserActionSelections
         {

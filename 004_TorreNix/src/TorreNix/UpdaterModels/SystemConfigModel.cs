@@ -349,9 +349,8 @@ namespace TorreNix.UpdaterModels
                 ReadAndValidateConfigFile(configFileName, reload);
                 // The extension check is case sensitive, so a ".LEGO" file skips this step, as does
                 // a ".lego" file for which no configuration could be created.
-                if (configFileName.EndsWith(ConfigFileLegoExt) && FileConfig is PrivitixLegoConfig)
+                if (configFileName.EndsWith(ConfigFileLegoExt) && FileConfig is PrivitixLegoConfig legoCfg)
                 {
-                    var legoCfg = (PrivitixLegoConfig)FileConfig;
                     if (legoCfg.IniConfigList.Count > 0 && legoCfg.IniConfigList[0].ConfigRecordList.Count > 0 &&
                         legoCfg.IniConfigList[0].ConfigRecordList[0].SfPage != null)
                     {
