@@ -16,11 +16,11 @@ namespace DraveTec
         public static string LogFile { get; private set; }
         public static void ConfigureNLogTargets()
         {
-            var level1 = LogLevel.Trace;
+            var minLevel = LogLevel.Trace;
 
             LogFile = PrivitixLogger.LogFileName();
 
-            var target1 = new FileTarget()
+            var fileTarget = new FileTarget()
             {
                 Name = "file",
                 FileName = LogFile,
@@ -33,7 +33,7 @@ namespace DraveTec
 
             // Each call adds another rule to the same configuration, so calling it twice
             // duplicates output.
-            logConfig.AddRule(level1, LogLevel.Fatal, target1, "*");
+            logConfig.AddRule(minLevel, LogLevel.Fatal, fileTarget, "*");
 
             LogManager.Configuration = logConfig;
         }
