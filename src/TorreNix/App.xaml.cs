@@ -157,7 +157,7 @@ namespace TorreNix
                 TorreNixUtilities.CommandHelp(appName);
                 FreeConsole();
                 // Help always ends the process with exit code 6 and never shows a window.
-                Environment.Exit(6);
+                Environment.Exit((int)SystemUpdateStatus.NotStarted);
                 
             }
             // User start command line mode
@@ -169,7 +169,7 @@ namespace TorreNix
                 PrivitixLogger.SetAppName(appName, true);
                 // The code is preset to 6 so it still holds a value if the updater cannot be
                 // constructed.
-                updateResult = 6;
+                updateResult = (int)SystemUpdateStatus.NotStarted;
                 var systemUpdaterCmd = new SystemUpdaterCmdStd.SystemUpdaterCmdStd(appName, args);
                 updateResult = systemUpdaterCmd.StartUpdate();
                 PrivitixLogger.Info("App", $"SystemUpdater.StartUpdate() completed with exit code: {updateResult}");

@@ -299,7 +299,7 @@ namespace TorreNix
 			catch (Exception ex)
 			{
 				TorreNixControls.PopupMessage("Application Exception", "Main Window Exception: " + ex.Message, IsAutoRunMode() ? 3 : 0);
-				UpdateStatus = 1;
+				UpdateStatus = (int)SystemUpdateStatus.Failed;
 			}
 
 			// The result is always 1 whatever happens; App reads UpdateStatus instead of this
