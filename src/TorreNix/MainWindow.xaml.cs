@@ -15,6 +15,7 @@ using DraveTecUI;
 using PrivitixWindowControls;
 using TorreNix.UpdaterViews;
 using DraveTec;
+using DraveTec.CommonDefs;
 using System.Reflection.Emit;
 
 namespace TorreNix
@@ -298,7 +299,7 @@ namespace TorreNix
 			}
 			catch (Exception ex)
 			{
-				TorreNixControls.PopupMessage("Application Exception", "Main Window Exception: " + ex.Message, IsAutoRunMode() ? 3 : 0);
+				TorreNixControls.PopupMessage("Application Exception", "Main Window Exception: " + ex.Message, IsAutoRunMode() ? 3 : PopupMessageState.Message_OK);
 				UpdateStatus = (int)SystemUpdateStatus.Failed;
 			}
 

@@ -492,7 +492,7 @@ namespace TorreNix.UpdaterViews
 
         private void Popup(string caption, string message)
         {
-            TorreNixControls.PopupMessage(caption, message, autoRun ? 3 : 0);
+            TorreNixControls.PopupMessage(caption, message, autoRun ? 3 : PopupMessageState.Message_OK);
         }
 
         private void CloseWindow()
