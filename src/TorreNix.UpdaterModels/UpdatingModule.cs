@@ -191,8 +191,8 @@ namespace TorreNix.UpdaterModels
 
             CurrentFile = null;
 
-            Module = mod as PrivitixUpdaterModule;
-            this.moduleUpdater = moduleUpdater as ModuleUpdaterModel;
+            Module = mod;
+            this.moduleUpdater = moduleUpdater;
             FirmwareList = Array.Empty<PrivitixFirmware>();
 
             moduleUpdateTimer = new Stopwatch();                // Clock the update
@@ -1677,7 +1677,7 @@ namespace TorreNix.UpdaterModels
             bool transferStatus;
 
             // TimeoutInSeconds is estimated from the file's size in 252-byte pages, at least 1 second
-            int TimeoutInSeconds = Math.Max((((int)(uint)(fileInfo.Length * maxFileTransferPageMilliSeconds / 252L)) / 1000), 1);
+            int TimeoutInSeconds = Math.Max((((int)(fileInfo.Length * maxFileTransferPageMilliSeconds / 252L)) / 1000), 1);
 
             CurrentFile.KeepCount = 0;
             CurrentFile.FirmwareInfo.SetKeepCount(0);
@@ -3173,7 +3173,7 @@ namespace TorreNix.UpdaterModels
             {
                 CurrentFile.KeepCount = (int)percent;
                 CurrentFile.FirmwareInfo.SetKeepCount((int)percent);
-                DownloadedPercentage = (int)CurrentFile.KeepCount;
+                DownloadedPercentage = CurrentFile.KeepCount;
                 throw new ModuleUpdaterUserCancelException();
             }
             else if (UpdateProgressStatus == SystemUpdateStatus.Stopped)
@@ -3187,7 +3187,7 @@ namespace TorreNix.UpdaterModels
             {
                 CurrentFile.KeepCount = (int)percent;
                 CurrentFile.FirmwareInfo.SetKeepCount((int)percent);
-                DownloadedPercentage = (int)CurrentFile.KeepCount;
+                DownloadedPercentage = CurrentFile.KeepCount;
             }
 
             return true;
