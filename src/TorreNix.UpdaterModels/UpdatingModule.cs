@@ -1822,8 +1822,7 @@ namespace TorreNix.UpdaterModels
             uint ENET_WELDSET_LOW_ADDR = 0x00080000 - ENET_FLASH_LOW_ADDR;
             uint ENET_WELDSET_HIGH_ADDR = ENET_WELDSET_LOW_ADDR + 0x40000;
 
-            FileInfo align = new FileInfo(fw.FileName);
-            Int64 fileSize = align.Length;
+            Int64 fileSize = new FileInfo(fw.FileName).Length;
 
             // The old Ethernet board's main image holds a weld set area from offset 0x50000 to
             // 0x90000 (0x80000 and 0xC0000 in flash when the image starts at 0x30000). A file that
@@ -2657,8 +2656,7 @@ namespace TorreNix.UpdaterModels
                     string path = Path.Combine(fullPathName, fileName);
                     // The file name up to the first '-' is the base name. Older files with that
                     // prefix are deleted so the drive holds one version.
-                    string[] sa = fileName.Split('-');
-                    string baseSW = sa[0];
+                    string baseSW = fileName.Split('-')[0];
                     DeleteExistingSWUFiles(fullPathName, baseSW);
                     File.Copy(f.FileName, path, true);
                     f.CheckFlag = false;
