@@ -2375,13 +2375,13 @@ namespace TorreNix.UpdaterModels
                         }
                         else
                         {
-                            int temp;
-                            if (!StringToInt(validationRecord[0], out temp))
+                            int classValue;
+                            if (!StringToInt(validationRecord[0], out classValue))
                             {
                                 PrivitixLogger.Error("ValidateUpdate", "Module class " + validationRecord[0] + " is invalid.", moduleUpdater.controller_board_serial);
                                 validated = false;
                             }
-                            ObjectClass classId = (ObjectClass)temp;
+                            ObjectClass classId = (ObjectClass)classValue;
 
                             uint attributeId;
                             if (!StringToUInt(validationRecord[1], out attributeId))
