@@ -614,7 +614,7 @@ namespace TorreNix.UpdaterModels
                 return false;
             }
 
-            int updateSet = weldSet.WeldSetDevFormat;
+            int updateSetFormat = weldSet.WeldSetDevFormat;
             string weldChangeMsg = "The weldset format could not be determined due to no controller module. This could be a one-way update that will overwrite all previous weldset tables. \n" +
                          "Do you wish to continue? Yes for UPDATE, No for CANCEL";
 
@@ -624,7 +624,7 @@ namespace TorreNix.UpdaterModels
             string downgradeMsg = "This is a downgrade to the weldset format, all previous weldset tables will be lost. " +
                          "Do you wish to continue? Yes for DOWNGRADE, No for CANCEL";
 
-            if (updateSet <= 9)
+            if (updateSetFormat <= 9)
             {
                 if (sysCtrlFormat < 0)
                 {
@@ -669,7 +669,7 @@ namespace TorreNix.UpdaterModels
                     }
                     _weldSetChanged = true;
                 }
-                else if (sysCtrlFormat != updateSet)
+                else if (sysCtrlFormat != updateSetFormat)
                 {
                     _weldSetChanged = true;
                 }
