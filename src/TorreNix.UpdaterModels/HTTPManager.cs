@@ -44,10 +44,10 @@ namespace TorreNix.UpdaterModels
         public HTTPManager(SystemConnectModel systemConnect, PrivitixUpdaterModule module, TorreNixAccess? access, bool proxyRequired = false) :
             base(systemConnect, module.ModuleId, access)
         {
-            UpdateCommandAttribute = (UInt16)HTTP_UPDATE_CMD_ATTR;
-            UpdateStateAttribute = (UInt16)HTTP_UPDATE_STATE_ATTR;
-            UpdateCompletionAttribute = (UInt16)HTTP_UPDATE_COMPLETION_ATTR;
-            UpdateErrorAttribute = (UInt16)HTTP_UPDATE_ERROR_ATTR;
+            UpdateCommandAttribute = HTTP_UPDATE_CMD_ATTR;
+            UpdateStateAttribute = HTTP_UPDATE_STATE_ATTR;
+            UpdateCompletionAttribute = HTTP_UPDATE_COMPLETION_ATTR;
+            UpdateErrorAttribute = HTTP_UPDATE_ERROR_ATTR;
             // The factory flag needs both factory-testing access and a module model number
             // starting with "3D70".
             FactoryTestCode = AppAccess == TorreNixAccess.Access_Factory_Testing && module.ModuleModelNumber.StartsWith("3D70");
