@@ -69,7 +69,7 @@ namespace TorreNix.UpdaterModels
 
         protected override async Task<bool> UploadFilesAsync(List<string> filesToSend, CancellationToken token, string server)
         {
-            bool exRaised = false;
+            bool uploaded = false;
             OnSetProgressBar(0);
             foreach (string f in filesToSend)
             {
@@ -162,7 +162,7 @@ namespace TorreNix.UpdaterModels
                 content.Dispose();
 
                 monitorProgress = false;
-                exRaised = true;
+                uploaded = true;
                 fileStream = null;
             }
             
@@ -171,7 +171,7 @@ namespace TorreNix.UpdaterModels
             if (token.IsCancellationRequested)
                 SendUpdateCommand(TCPUpdateCommand.Idle);
             PrivitixLogger.Debug("Updating Module", "UploadFilesAsync complete");
-            return exRaised;
+            return uploaded;
         }
 
         private async Task CheckHttpResponse(Task<HttpResponseMessage> httpTask)
@@ -198,8 +198,8 @@ namespace TorreNix.UpdaterModels
                 throw;
             }
             // Read and display response content
-            HttpResponseMessage response2 = await httpTask;
-            string responseContent = await response2.Content.ReadAsStringAsync();
+            HttpResponseMessage successfulResponse = await httpTask;
+            string responseContent = await successfulResponse.Content.ReadAsStringAsync();
             LogStatus("Success! Result: " + responseContent);
             
         }
