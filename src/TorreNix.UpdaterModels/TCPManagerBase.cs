@@ -611,8 +611,7 @@ namespace TorreNix.UpdaterModels
                     // The module count is recorded before the reset, so that after the reboot the
                     // wait can continue until the same number of modules is mapped again.
                     numberOfModules = this.systemConnect.GetNumberOfModules(true);
-                    bool result = this.SendUpdateCommand(TCPUpdateCommand.SwitchToUpdate);
-                    if (!result)
+                    if (!this.SendUpdateCommand(TCPUpdateCommand.SwitchToUpdate))
                     {
                         this.LogStatus("Failed to switch to update!");
                         return false;
