@@ -812,14 +812,14 @@ namespace TorreNix.UpdaterModels
         /// Tries up to retries times, 500 ms apart; a module that reports the file object not
         /// running counts as closed.
         /// </summary>
-        private bool RetryCloseFile(int obj, int retries = 3)
+        private bool RetryCloseFile(int objectId, int retries = 3)
         {
             int i = 0;
             while(i++ < retries)
             {
                 try
                 {
-                    LEALConnection.Action(obj, Actions.General.CloseFile);
+                    LEALConnection.Action(objectId, Actions.General.CloseFile);
                     PrivitixLogger.Info("System Connect", "RetryCloseFile succeeded");
                     return true;
                 }
@@ -1068,11 +1068,11 @@ namespace TorreNix.UpdaterModels
             int[] objList = LEALConnection.SearchObjects();
             foreach(var objClass in classTypes)
             {
-                for(int oId = 0; oId < objList.Length; oId++)
+                for(int i = 0; i < objList.Length; i++)
                 {
-                    if(LEALConnection.ReadShortAttribute(objList[oId], Attributes.General.Class) == (int)objClass)
+                    if(LEALConnection.ReadShortAttribute(objList[i], Attributes.General.Class) == (int)objClass)
                     {
-                        oIds.Add(objList[oId]);
+                        oIds.Add(objList[i]);
                     }
                 }
             }
@@ -1120,10 +1120,10 @@ namespace TorreNix.UpdaterModels
             catch(Exception) { }
             return null;
         }
-        public IPAddress GetALXTIPAddress(int obj)
+        public IPAddress GetALXTIPAddress(int objectId)
         {
             UInt32 ipDWord;
-            ReadLongAttribute(obj, (int)Attributes.Ethernet.IPAddress, out ipDWord);
+            ReadLongAttribute(objectId, (int)Attributes.Ethernet.IPAddress, out ipDWord);
             // The raw attribute is converted from network byte order before building the address;
             // the read result is not checked, so a failed read yields the address built from 0.
             return new IPAddress(BitConverter.GetBytes(IPAddress.NetworkToHostOrder((int)ipDWord)));
@@ -2122,11 +2122,11 @@ namespace TorreNix.UpdaterModels
                 PrivitixLogger.Debug("SystemConnectModel", $"SendBootstrapBurst: Excluding PFC module {objId}");
             }
 
-            int number = GetNumberOfModules();
-            PrivitixLogger.Debug("SystemConnectModel", $"SendBootstrapBurst: total modules={number}, excluded count={excludedModules.Count}, burst={burst}");
+            int moduleCount = GetNumberOfModules();
+            PrivitixLogger.Debug("SystemConnectModel", $"SendBootstrapBurst: total modules={moduleCount}, excluded count={excludedModules.Count}, burst={burst}");
             // When the count is no larger than the exclusions nothing is sent; a failed bus wait
             // yields 0 and also skips the burst.
-            if(number <= excludedModules.Count)
+            if(moduleCount <= excludedModules.Count)
             {
                 PrivitixLogger.Warn("SystemConnectModel", "SendBootstrapBurst: Skipping burst, all modules excluded.");
                 return;
