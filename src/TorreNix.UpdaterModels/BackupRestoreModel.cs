@@ -229,8 +229,8 @@ namespace TorreNix.UpdaterModels
             fw.SetSize(weldSet.Size);
             // The setting is in seconds and defaults to 180. It is converted to milliseconds here,
             // so 180 becomes 180000.
-            int timeoutInSec = PrivitixWeldCommonParams.DefaultIntParms.ContainsKey("SystemUpdateRebootMaxSeconds") ? PrivitixWeldCommonParams.DefaultIntParms["SystemUpdateRebootMaxSeconds"] : 180;
-            timeoutInSec *= _oneSecond;
+            int timeoutMs = PrivitixWeldCommonParams.DefaultIntParms.ContainsKey("SystemUpdateRebootMaxSeconds") ? PrivitixWeldCommonParams.DefaultIntParms["SystemUpdateRebootMaxSeconds"] : 180;
+            timeoutMs *= _oneSecond;
             Stopwatch stopwatch = new Stopwatch();
             bool ret = false;
             systemConnect.SetModuleBootstrap(systemConnect.SystemSequencerId, true);
@@ -244,11 +244,11 @@ namespace TorreNix.UpdaterModels
                 // Leaves the loop only once the connection is back and the module reports
                 // bootstrap mode.
                 if (systemConnect.CheckSystemConnected(true) && systemConnect.ModuleInBootstrap(systemConnect.SystemSequencerId)) { break; }
-            } while (stopwatch.ElapsedMilliseconds <= timeoutInSec);
+            } while (stopwatch.ElapsedMilliseconds <= timeoutMs);
             stopwatch.Stop();
             try
             {
-                if (stopwatch.ElapsedMilliseconds > timeoutInSec)
+                if (stopwatch.ElapsedMilliseconds > timeoutMs)
                 {
                     PrivitixLogger.Error("WeldSet BackupRestore", "Restore weldset took too long to enter bootstrap, STOP");
                     // The request is withdrawn, so the module does not enter bootstrap later.
@@ -266,7 +266,7 @@ namespace TorreNix.UpdaterModels
                 do
                 {
                     System.Threading.Thread.Sleep(_oneSecond);
-                } while (systemConnect.ModuleInBootstrap(systemConnect.SystemSequencerId) && stopwatch.ElapsedMilliseconds <= timeoutInSec);
+                } while (systemConnect.ModuleInBootstrap(systemConnect.SystemSequencerId) && stopwatch.ElapsedMilliseconds <= timeoutMs);
             }
             catch (Exception e)
             {
@@ -275,7 +275,7 @@ namespace TorreNix.UpdaterModels
                 return false;
             }
             finally { stopwatch.Stop(); }
-            if (stopwatch.ElapsedMilliseconds > timeoutInSec)
+            if (stopwatch.ElapsedMilliseconds > timeoutMs)
             { PrivitixLogger.Error("WeldSet BackupRestore", "Restore weldset took too long to enter application, STOP"); return false; }
             return ret;
         }
