@@ -237,13 +237,13 @@ namespace TorreNix.UpdaterModels
 
             try
             {
-                uint val;
-                if (systemConnect.ReadLongAttribute(systemConnect.SystemControllerId, ArcLink.Attributes.WeldController.WELD_DEV_VERSION, out val))
+                uint weldDevVersion;
+                if (systemConnect.ReadLongAttribute(systemConnect.SystemControllerId, ArcLink.Attributes.WeldController.WELD_DEV_VERSION, out weldDevVersion))
                 {
                     // Keeps only the last two decimal digits, so a value of 1312 gives format 12.
                     // The cast comes before the modulo, so values above int.MaxValue turn negative
                     // and give a negative format.
-                    weldDevFormat = (int)val % 100;
+                    weldDevFormat = (int)weldDevVersion % 100;
                 }
                 else
                 {
