@@ -814,10 +814,9 @@ public class ModuleUpdaterModel : ModelBase
 
             case nameof(UpdatingModule.WaitingProgress):
                 {
-                    string txt = ProgressText;
                     // Waiting progress below 50 is logged as started and 50 or more as done. A
                     // negative value or no module counts as not started.
-                    PrivitixLogger.CmdProgress(txt, currentModule is null ? false : currentModule.WaitingProgress < 0 ? false :
+                    PrivitixLogger.CmdProgress(ProgressText, currentModule is null ? false : currentModule.WaitingProgress < 0 ? false :
                                                                       currentModule.WaitingProgress < 50 ? true : false,
                                                                       currentModule is not null && currentModule.WaitingProgress >= 50 ? true : false);
 
@@ -1313,8 +1312,7 @@ public class ModuleUpdaterModel : ModelBase
         }
         if (module?.ConfigRecord?.SfPage?.Firmwares is not null && module.ConfigRecord.SfPage.Firmwares.Length > 0)
         {
-            var fwPair = SystemConfigModel.BuildSFPageFwInfos(module.ConfigRecord.SfPage.Firmwares);
-            firmwareInfos = fwPair;
+            firmwareInfos = SystemConfigModel.BuildSFPageFwInfos(module.ConfigRecord.SfPage.Firmwares);
         }
         else
         {
@@ -2299,8 +2297,7 @@ public class ModuleUpdaterModel : ModelBase
             module.PreInitAttributesApplied = false;
 
             UpdatingModule updatingModule = new UpdatingModule(module, this, _repairMachineFirmware, startedFromUSB);
-            var ok = await updatingModule.TryInitPreEEAttributesAsync();
-            if (!ok)
+            if (!await updatingModule.TryInitPreEEAttributesAsync())
             {
                 PrivitixLogger.Error("Updater Module", "Pre-initialize attributes failed before bootstrap for module " + module.ModuleInfoShortString);
                 return false;
