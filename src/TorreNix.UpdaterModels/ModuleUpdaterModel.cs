@@ -317,11 +317,11 @@ public class ModuleUpdaterModel : ModelBase
             {
                 if (UpdateStep == Transferring || UpdateStep == TransferringBootCode)
                 {
-                    StringBuilder text = new(UpdateStep.ToString());
-                    text.Append(": " + CurrentModule.CurrentFile.FirmwareFileType);
-                    text.Append(" - " + CurrentModule.CurrentFile.FileName);
-                    text.Append(" (" + CurrentModule.DownloadedPercentage + "%)");
-                    return text.ToString();
+                    StringBuilder progress = new(UpdateStep.ToString());
+                    progress.Append(": " + CurrentModule.CurrentFile.FirmwareFileType);
+                    progress.Append(" - " + CurrentModule.CurrentFile.FileName);
+                    progress.Append(" (" + CurrentModule.DownloadedPercentage + "%)");
+                    return progress.ToString();
                 }
             }
 
