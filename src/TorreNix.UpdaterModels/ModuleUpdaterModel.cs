@@ -732,10 +732,10 @@ public class ModuleUpdaterModel : ModelBase
                     }
                     else if (lealObject.ClassEnum == ArcLink.ObjectClass.WifiWilc1000)
                     {
-                        int eFactor;
-                        int eFactorInit = PrivitixWeldCommonParams.DefaultIntParms.TryGetValue("SystemUpdateWiFiFactor", out eFactor) ? eFactor : 5;
+                        int wifiFactor;
+                        int wifiFactorInit = PrivitixWeldCommonParams.DefaultIntParms.TryGetValue("SystemUpdateWiFiFactor", out wifiFactor) ? wifiFactor : 5;
 
-                        maxFileTransferPageMiliSeconds *= eFactorInit;
+                        maxFileTransferPageMiliSeconds *= wifiFactorInit;
                         return;
                     }
                 }
