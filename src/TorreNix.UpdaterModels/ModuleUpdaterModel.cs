@@ -1037,7 +1037,7 @@ public class ModuleUpdaterModel : ModelBase
 
         PrivitixLogger.Debug("ModuleUpdaterModel.GetModuleReportInfo");
 
-        var sb = new List<string>();
+        var reportLines = new List<string>();
         string lineSep = "===============================================================";
         string sectionSep = "---------------------------------------------------------------";
         string modNameSep = "    ";
@@ -1050,26 +1050,26 @@ public class ModuleUpdaterModel : ModelBase
 
         if (!SystemConnect.LEALConnected)
         {
-            sb.Add("System not connected.  Unable to generate module list.");
-            return sb;
+            reportLines.Add("System not connected.  Unable to generate module list.");
+            return reportLines;
         }
 
         foreach (var module in systemModuleList)
         {
-            sb.Add(lineSep);
-            sb.Add(module.ModuleModelName + modNameSep + module.ModuleModelNumber);
+            reportLines.Add(lineSep);
+            reportLines.Add(module.ModuleModelName + modNameSep + module.ModuleModelNumber);
             if (SystemConnect.ModuleInBootstrap(module.ModuleId))
             {
-                sb.Add(inBootMsg);
+                reportLines.Add(inBootMsg);
             }
-            sb.Add(sectionSep);
-            sb.Add("Silicon Serial number:     " + module.SiliconSerialNum);
-            sb.Add("Board Serial number:        " + module.BoardSerialNumber);
+            reportLines.Add(sectionSep);
+            reportLines.Add("Silicon Serial number:     " + module.SiliconSerialNum);
+            reportLines.Add("Board Serial number:        " + module.BoardSerialNumber);
             SystemConnect.ReadStringAttribute(module.ModuleId, ArcLink.Attributes.General.ModuleRevision, out string retStr);
-            sb.Add("Hardware Revision:          " + retStr);
+            reportLines.Add("Hardware Revision:          " + retStr);
             SystemConnect.ReadStringAttribute(module.ModuleId, ArcLink.Attributes.General.SoftwareVersion, out retStr);
-            sb.Add("Software Version:           " + retStr);
-            sb.Add(sectionSep);
+            reportLines.Add("Software Version:           " + retStr);
+            reportLines.Add(sectionSep);
 
             firmwareOnModule[0] = module.BootCodeVersion;
             firmwareOnModule[1] = module.MainCodeVersion;
@@ -1086,7 +1086,7 @@ public class ModuleUpdaterModel : ModelBase
             {
                 if (!string.IsNullOrEmpty(firmwareOnModule[i]))
                 {
-                    sb.Add(firmwareTypeLabel[i] + firmwareOnModule[i]);
+                    reportLines.Add(firmwareTypeLabel[i] + firmwareOnModule[i]);
                 }
                 string checksumStr;
                 if (SystemConnect.ReadLongAttribute(module.ModuleId, firmwareCheckSumAttribute[i], out uint checksum))
@@ -1097,11 +1097,11 @@ public class ModuleUpdaterModel : ModelBase
                 {
                     checksumStr = "failed to read";
                 }
-                sb.Add(firmwareCheckSumLabel[i] + checksumStr);
+                reportLines.Add(firmwareCheckSumLabel[i] + checksumStr);
             }
         }
 
-        return sb;
+        return reportLines;
     }
 
     public void Restart()
