@@ -1415,7 +1415,7 @@ public class ModuleUpdaterModel : ModelBase
         if (beingUpdatedModules.Length == 0)
             return UpdateStatus = SystemUpdateStatus.NotApplicable;
 
-        var anySuccess = SystemUpdateStatus.NotApplicable;
+        var summaryStatus = SystemUpdateStatus.NotApplicable;
 
         foreach (var module in beingUpdatedModules)
         {
@@ -1430,9 +1430,9 @@ public class ModuleUpdaterModel : ModelBase
                 // Success is kept only while nothing else has been seen. Once a module has been
                 // skipped or is running, a later success falls through and does not change the
                 // result.
-                if (anySuccess == SystemUpdateStatus.Successful || anySuccess == SystemUpdateStatus.NotApplicable)
+                if (summaryStatus == SystemUpdateStatus.Successful || summaryStatus == SystemUpdateStatus.NotApplicable)
                 {
-                    anySuccess = SystemUpdateStatus.Successful;
+                    summaryStatus = SystemUpdateStatus.Successful;
                     continue;
                 }
             }
@@ -1440,15 +1440,15 @@ public class ModuleUpdaterModel : ModelBase
             if (module.UpdateProcessStatus == SystemUpdateStatus.UpdatingModules ||
                 module.UpdateProcessStatus == SystemUpdateStatus.SwUpdateRunning)
             {
-                anySuccess = SystemUpdateStatus.SwUpdateRunning;
+                summaryStatus = SystemUpdateStatus.SwUpdateRunning;
             }
             else if (module.UpdateProcessStatus == SystemUpdateStatus.Skipped)
             {
-                anySuccess = SystemUpdateStatus.Skipped;
+                summaryStatus = SystemUpdateStatus.Skipped;
             }
         }
 
-        return UpdateStatus = anySuccess;
+        return UpdateStatus = summaryStatus;
     }
 
     public void SetAllHeartBeats(bool enabled)
