@@ -1724,23 +1724,23 @@ public class ModuleUpdaterModel : ModelBase
     /// </summary>
     public PrivitixFirmware[] GetSelectedFirmwareList(PrivitixUpdaterModule module)
     {
-        var firmwaresToUpdate = module.ConfigRecord.SfPage.Firmwares;
-        PrivitixFirmware[] firmwaresToUpdateFiles = new PrivitixFirmware[firmwaresToUpdate.Length];
+        var firmwares = module.ConfigRecord.SfPage.Firmwares;
+        PrivitixFirmware[] firmwaresToUpdate = new PrivitixFirmware[firmwares.Length];
 
         int index = 0;
-        foreach (var fw in firmwaresToUpdate)
+        foreach (var fw in firmwares)
         {
             if (ModulesSelectedFirmwareList[module.SiliconSerialNum].Any(fi => fi.FileName == fw.FirmwareInfo.FileName && !fi.InstallFile))
             {
                 // not selected so do not install
                 continue;
             }
-            firmwaresToUpdateFiles[index++] = fw;
+            firmwaresToUpdate[index++] = fw;
         }
 
-        firmwaresToUpdateFiles = firmwaresToUpdateFiles.Where(f => f != null).ToArray();
-        this.TotalFilesToSend -= firmwaresToUpdate.Length - firmwaresToUpdateFiles.Length;
-        return firmwaresToUpdateFiles;
+        firmwaresToUpdate = firmwaresToUpdate.Where(f => f != null).ToArray();
+        this.TotalFilesToSend -= firmwares.Length - firmwaresToUpdate.Length;
+        return firmwaresToUpdate;
     }
 
     /// <summary>
