@@ -1861,7 +1861,7 @@ public class ModuleUpdaterModel : ModelBase
             return false;
 
         List<int> bootStrapList = [];
-        bool allBootstrapped = false;
+        bool sendBurst = false;
         bool completed = false;
 
         // get all relevant controller boards (update mode, etc).
@@ -1882,11 +1882,11 @@ public class ModuleUpdaterModel : ModelBase
             // keep the ids they had before remapping.
             foreach (var lealObject in module.EmbeddedObjects)
             {
-                bool inBootstrap = false;
+                bool availableForBootstrap = false;
                 if (SystemConnect.AttributeExists(lealObject.ObjectId, AvailableForBootstrapAttribute))
-                    SystemConnect.ReadBooleanAttribute(lealObject.ObjectId, AvailableForBootstrapAttribute, out inBootstrap);
+                    SystemConnect.ReadBooleanAttribute(lealObject.ObjectId, AvailableForBootstrapAttribute, out availableForBootstrap);
 
-                if (inBootstrap)
+                if (availableForBootstrap)
                 {
                     bootStrapList.Add(module.ModuleId);
                     // Move the module to the back as much as possible so rest of modules can be mapped with same id based on the
@@ -1909,10 +1909,10 @@ public class ModuleUpdaterModel : ModelBase
         // every module is already on the list, the method returns true without sending the burst.
         if (systemModuleList.Count > bootStrapList.Count)
         {
-            allBootstrapped = true;
+            sendBurst = true;
         }
 
-        if (!allBootstrapped) return true;
+        if (!sendBurst) return true;
 
         // next start the bootstrap process
 
