@@ -2113,16 +2113,16 @@ public class ModuleUpdaterModel : ModelBase
         {
             // With one module at the start, a successful update skips the reconnect wait and the
             // final restart.
-            bool singleModuleSuccess = _initialModuleCount <= 1;
+            bool singleModule = _initialModuleCount <= 1;
 
-            if (!singleModuleSuccess)
+            if (!singleModule)
                 SystemConnect.WaitForSystemConnectedAndBusAvailable(60, false);
 
             // A failed or aborted run restarts all modules with a wait of 2. A successful
             // multi-module run waits 300 and passes the controller serial.
             if (UpdateStatus != SystemUpdateStatus.Successful && UpdateStatus != SystemUpdateStatus.Skipped)
                 SystemConnect.RestartAllModules(2, null, _initialModuleCount);
-            else if (singleModuleSuccess)
+            else if (singleModule)
                 PrivitixLogger.Info("Update Status", $"Skipping final RestartAllModules for single-module successful update; module already remapped/out of bootstrap.", controller_board_serial);
             else
                 SystemConnect.RestartAllModules(300, controller_board_serial, _initialModuleCount);
