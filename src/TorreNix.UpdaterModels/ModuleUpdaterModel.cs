@@ -2327,7 +2327,7 @@ public class ModuleUpdaterModel : ModelBase
             // The full list is kept here so it can be put back after the update. The trimmed list
             // is written into the shared SfPage, so anything that reads the record during the
             // update sees only the files actually being sent.
-            var soloFirmwares = module.ConfigRecord?.SfPage?.Firmwares;
+            var allFirmwares = module.ConfigRecord?.SfPage?.Firmwares;
             if (!UpdateAllFirmware)
             {
                 if (module.ConfigRecord?.SfPage is not null)
@@ -2423,7 +2423,7 @@ public class ModuleUpdaterModel : ModelBase
 
             // put it back for later use when we are busy choosing alternative firmware files.
             if (module.ConfigRecord?.SfPage != null && !UpdateAllFirmware)
-                module.ConfigRecord.SfPage.Firmwares = soloFirmwares;
+                module.ConfigRecord.SfPage.Firmwares = allFirmwares;
 
             if (updateStatus == SystemUpdateStatus.UiAbort || updateStatus == SystemUpdateStatus.SystemFault)
                 return;
