@@ -2385,12 +2385,12 @@ public class ModuleUpdaterModel : ModelBase
 
                 if (UpdateAccess == TorreNixAccess.ProductionTest)
                 {
-                    string PrintLabel = module.ConfigRecord?.SfPage == null || string.IsNullOrEmpty(module.ConfigRecord.SfPage.SwVersion) ? string.Empty : module.ConfigRecord.SfPage.PrintLabel;
-                    if (!string.IsNullOrEmpty(PrintLabel))
+                    string labelToPrint = module.ConfigRecord?.SfPage == null || string.IsNullOrEmpty(module.ConfigRecord.SfPage.SwVersion) ? string.Empty : module.ConfigRecord.SfPage.PrintLabel;
+                    if (!string.IsNullOrEmpty(labelToPrint))
                     {
                         try
                         {
-                            this.PrintLabel?.Invoke(PrintLabel);
+                            this.PrintLabel?.Invoke(labelToPrint);
                         }
                         catch (Exception x)
                         {
