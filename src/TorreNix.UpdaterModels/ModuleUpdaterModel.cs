@@ -2602,11 +2602,11 @@ public class ModuleUpdaterModel : ModelBase
             var totalFilesToDownload = CurrentModule.TotalFilesToDownload;
             // The file number is capped at the total, so the last file does not read as one beyond
             // it.
-            var trackFileToken = Math.Min(totalFilesToDownload, CurrentModule.FilesTransferred() + 1);
+            var currentFileNumber = Math.Min(totalFilesToDownload, CurrentModule.FilesTransferred() + 1);
             if (totalFilesToDownload == 0 || (CurrentModule.UpdateStep != Transferring && CurrentModule.UpdateStep != TransferringBootCode))
                 return string.Empty;
 
-            statusTxt = $"File {trackFileToken} of " + $"{totalFilesToDownload}: ";
+            statusTxt = $"File {currentFileNumber} of " + $"{totalFilesToDownload}: ";
             if (CurrentModule.UpdateStep == Transferring || CurrentModule.UpdateStep == TransferringBootCode)
             {
                 statusTxt += ($"{CurrentModule.UpdateProgressPercentage}% Complete");
