@@ -2666,9 +2666,9 @@ public class ModuleUpdaterModel : ModelBase
 
         if (systemModuleList.Count > 0)
         {
-            foreach (PrivitixUpdaterModule eachModuleFirst in SystemModuleList)
+            foreach (PrivitixUpdaterModule eachModule in SystemModuleList)
             {
-                CurrentModule = new UpdatingModule(eachModuleFirst, this, _repairMachineFirmware, startedFromUSB);
+                CurrentModule = new UpdatingModule(eachModule, this, _repairMachineFirmware, startedFromUSB);
 
                 if (CurrentModule.Module.ConfigRecord is null)
                     continue;
