@@ -154,15 +154,15 @@ namespace TorreNix.UpdaterModels
             }
         }
 
-        private void ParseRev(string rev, out int num1, out int num2, out string middle)
+        private void ParseRev(string rev, out int mainNum, out int subNum, out string middle)
         {
             int nmain = -1;
             int nsub = -1;
             string smiddle = "";
             if (string.IsNullOrEmpty(rev))
             {
-                num1 = nmain;
-                num2 = nsub;
+                mainNum = nmain;
+                subNum = nsub;
                 middle = smiddle;
                 return;
             }
@@ -214,8 +214,8 @@ namespace TorreNix.UpdaterModels
                     smiddle = rev.Substring(nbegin).ToUpper();
                 }
             }
-            num1 = nmain;
-            num2 = nsub;
+            mainNum = nmain;
+            subNum = nsub;
             middle = smiddle;
         }
         protected bool CheckHwMatch(string hwRev, string configHwRev, string configHwMatchList)
@@ -231,12 +231,12 @@ namespace TorreNix.UpdaterModels
             string mainRev = n > 0 ? hwRev.Substring(0, n).Trim() : hwRev.Trim();
             string subRev = n > 0 ? hwRev.Substring(n).Trim() : string.Empty;
 
-            string sub1 = null;
+            string subCfg = null;
             n = configHwRev.LastIndexOf('-');
             string mainCfg = n > 0 ? configHwRev.Substring(0, n).Trim() : configHwRev.Trim();
             if (n > 0)
             {
-                sub1 = configHwRev.Substring(n + 1);
+                subCfg = configHwRev.Substring(n + 1);
             }
 
             // Every later rule, including the match list, applies only when the main parts are
@@ -247,31 +247,31 @@ namespace TorreNix.UpdaterModels
             // is enough.
             if (string.IsNullOrEmpty(subRev) || subRev == "-") return true;  // a hyphen is just not added if no subRev char, means all good
 
-            //here, if hwRev is L11038-C2, then main is L11038, and subRev is C2.  If hwCfg is L11038-C, then mainCfg is L11038, and sub1 is C
+            //here, if hwRev is L11038-C2, then main is L11038, and subRev is C2.  If hwCfg is L11038-C, then mainCfg is L11038, and subCfg is C
 
-            if (string.IsNullOrEmpty(configHwMatchList) && string.IsNullOrEmpty(sub1)) return true;   //no match list and no D, break out of all checks
+            if (string.IsNullOrEmpty(configHwMatchList) && string.IsNullOrEmpty(subCfg)) return true;   //no match list and no D, break out of all checks
 
             //so if no configHwMatchList we at least require the main rev matches, and the char ABCD match, ie
             //hwRev= L11038-C, and config= L11038-C(D)
             int nmain1, nsub1, nmain2, nsub2;
-            string smid1, ssub2;
+            string smid1, smid2;
 
-            // subRev still holds its leading hyphen, so the hyphen is dropped here, while sub1 was
+            // subRev still holds its leading hyphen, so the hyphen is dropped here, while subCfg was
             // cut after it. ParseRev expects digits, then letters, then digits: "3B1" gives 3,
             // "B", 1; "3B" gives 3, "B", -1; "3" gives 3, -1, "".
             ParseRev(subRev.Substring(1), out nmain1, out nsub1, out smid1);
-            ParseRev(sub1, out nmain2, out nsub2, out ssub2);    //can be L12936-D,E or some other possibility
+            ParseRev(subCfg, out nmain2, out nsub2, out smid2);    //can be L12936-D,E or some other possibility
 
             // Both sides must share the leading number. An empty config middle accepts any module
             // middle: config "3" takes "3B1". Otherwise the middles must match, and a config
             // without a trailing number accepts any: config "3B" takes "3B1", but "3B2" does not.
-            if (!string.IsNullOrEmpty(subRev) && !string.IsNullOrEmpty(sub1) && nmain1 == nmain2)
+            if (!string.IsNullOrEmpty(subRev) && !string.IsNullOrEmpty(subCfg) && nmain1 == nmain2)
             {
-                if (ssub2.Equals(""))
+                if (smid2.Equals(""))
                 {
                     return true;
                 }
-                if (ssub2.Equals(smid1))
+                if (smid2.Equals(smid1))
                 {
                     if (nsub2 == -1) return true;
                     if (nsub2 == nsub1) return true;
@@ -282,12 +282,12 @@ namespace TorreNix.UpdaterModels
 
             //parameter could also be L11038-CD for example, location of supported Rev
             string[] cfgSubs = configHwMatchList.Split(',');
-            foreach (string cfgs in cfgSubs)
+            foreach (string cfgSub in cfgSubs)
             {
                 // subRev keeps its leading hyphen, so a list entry matches only if it begins with
                 // the hyphen and the module's whole sub revision. With subRev "-3B", the entry
                 // "-3B1" matches and "3B1" does not.
-                if (cfgs.Trim().StartsWith(subRev)) return true;
+                if (cfgSub.Trim().StartsWith(subRev)) return true;
             }
 
             if (mainRev == "UNPROGRAMMED")
@@ -322,8 +322,8 @@ namespace TorreNix.UpdaterModels
                 // is Mfg, and SystemUpdateEnforceDIPSMatch is "T" or "TRUE" in any case.
                 if (DipsBank1 != -1 && dips != DipsBank1 && TorreNixAccess.Mfg == access)
                 {
-                    string rev = PrivitixWeldCommonParams.DefaultStrParms["SystemUpdateEnforceDIPSMatch"];
-                    if (!string.IsNullOrEmpty(rev) && (rev.ToUpper() == "T" || rev.ToUpper() == "TRUE"))
+                    string enforceDipsMatch = PrivitixWeldCommonParams.DefaultStrParms["SystemUpdateEnforceDIPSMatch"];
+                    if (!string.IsNullOrEmpty(enforceDipsMatch) && (enforceDipsMatch.ToUpper() == "T" || enforceDipsMatch.ToUpper() == "TRUE"))
                     {
                         PrivitixLogger.Info("Module Config", "Mismatched DIPS for " + hwRev + ": module " + dips + "config = " + DipsBank1 + ", exclude this module from the update module list");
                         return false;
@@ -389,20 +389,20 @@ namespace TorreNix.UpdaterModels
 
             // Text up to the first '_' or '-' is the product prefix and the rest is the dotted
             // version. Split always returns at least one element, so index 0 exists.
-            string[] str1 = swVer.Trim().Split(new[] { '_', '-' });
-            string[] str2 = configSwVer.Trim().Split(new[] { '_', '-' });
-            if (str1[0] != str2[0])
+            string[] swParts = swVer.Trim().Split(new[] { '_', '-' });
+            string[] configSwParts = configSwVer.Trim().Split(new[] { '_', '-' });
+            if (swParts[0] != configSwParts[0])
             {
                 // multiple versions of WA-6000... (4.2.7) check if L52000 vs L17000 are the same version
-                if (str1[0].Length > 2 && str1[0].Length == str2[0].Length)
+                if (swParts[0].Length > 2 && swParts[0].Length == configSwParts[0].Length)
                 {
-                    int len = str1[0].Length;
+                    int len = swParts[0].Length;
                     // Prefixes of the same length that differ only in the last character count as
                     // a minor upgrade. The module's last character must be a digit and the
                     // config's a letter, e.g. module "L52000", config "L5200A". Any other prefix
                     // difference is a change.
-                    if (str1[0].Substring(0, len - 1) == str2[0].Substring(0, len - 1) &&
-                        Char.IsDigit(str1[0][len - 1]) && Char.IsLetter(str2[0][len - 1]))
+                    if (swParts[0].Substring(0, len - 1) == configSwParts[0].Substring(0, len - 1) &&
+                        Char.IsDigit(swParts[0][len - 1]) && Char.IsLetter(configSwParts[0][len - 1]))
                         return UpdaterActionEnum.Action_MINORUPGRADE;
                 }
                 return UpdaterActionEnum.Action_CHANGE;
@@ -410,43 +410,43 @@ namespace TorreNix.UpdaterModels
 
             // A module version with no version part, against a config that has one, counts as a
             // major upgrade. The reverse counts as a major downgrade.
-            if (1 == str1.Length && 1 < str2.Length)
+            if (1 == swParts.Length && 1 < configSwParts.Length)
                 return UpdaterActionEnum.Action_MAJORUPGRADE;
-            if (1 < str1.Length && 1 == str2.Length)
+            if (1 < swParts.Length && 1 == configSwParts.Length)
                 return UpdaterActionEnum.Action_MAJORDOWNGRADE;
 
             //the version string is of form a.b.c
 
-            string str5 = swVer.Trim().Substring(str1[0].Length + 1);
-            string str6 = configSwVer.Trim().Substring(str2[0].Length + 1);
-            string[] str7 = str5.Split(new[] { '_', '-', '.' });
-            string[] str8 = str6.Split(new[] { '_', '-', '.' });
+            string swVersionPart = swVer.Trim().Substring(swParts[0].Length + 1);
+            string configVersionPart = configSwVer.Trim().Substring(configSwParts[0].Length + 1);
+            string[] swFields = swVersionPart.Split(new[] { '_', '-', '.' });
+            string[] configFields = configVersionPart.Split(new[] { '_', '-', '.' });
 
-            int num = 0;
+            int diff = 0;
             // A positive result means the config value is higher, so the action is an upgrade.
             // Only the first field decides major against minor.
-            num = CompareVersions(str7[0], str8[0]);
-            if (num > 0)
+            diff = CompareVersions(swFields[0], configFields[0]);
+            if (diff > 0)
                 return UpdaterActionEnum.Action_MAJORUPGRADE;
 
-            if (num < 0)
+            if (diff < 0)
                 return UpdaterActionEnum.Action_MAJORDOWNGRADE;
 
             int i;
-            for (i = 1; i < str7.Length && i < str8.Length; i++)
+            for (i = 1; i < swFields.Length && i < configFields.Length; i++)
             {
-                num = CompareVersions(str7[i], str8[i]);
-                if (num > 0)
+                diff = CompareVersions(swFields[i], configFields[i]);
+                if (diff > 0)
                     return UpdaterActionEnum.Action_MINORUPGRADE;
-                if (num < 0)
+                if (diff < 0)
                     return UpdaterActionEnum.Action_MINORDOWNGRADE;
             }
 
             // All shared fields are equal, so the longer version wins. Module 4.2.7 against config
             // 4.2 is a minor downgrade, and 4.2 against 4.2.7 is a minor upgrade.
-            if (i < str7.Length)
+            if (i < swFields.Length)
                 return UpdaterActionEnum.Action_MINORDOWNGRADE;
-            if (i < str8.Length)
+            if (i < configFields.Length)
                 return UpdaterActionEnum.Action_MINORUPGRADE;
             return UpdaterActionEnum.Action_SAMEVERSION;
         }
@@ -566,9 +566,9 @@ namespace TorreNix.UpdaterModels
                     PrintLabel = value;
                     break;
                 case "RESTART_IN_BOOT":
-                    int valInt;
-                    if (!string.IsNullOrEmpty(value) && int.TryParse(value, out valInt))
-                        RestartInBoot = (1 == valInt);
+                    int restartInBootValue;
+                    if (!string.IsNullOrEmpty(value) && int.TryParse(value, out restartInBootValue))
+                        RestartInBoot = (1 == restartInBootValue);
                     else
                         RestartInBoot = false;
                     break;
@@ -600,9 +600,9 @@ namespace TorreNix.UpdaterModels
                     DipsBank1 = (dips == 0) ? -1 : dips;
                     break;
                 case "ALLOW_NO_SAV_LOAD":
-                    int valInt1;
-                    if (!string.IsNullOrEmpty(value) && int.TryParse(value, out valInt1))
-                        AllowNoSAVFileLoad = (1 == valInt1);
+                    int allowNoSavValue;
+                    if (!string.IsNullOrEmpty(value) && int.TryParse(value, out allowNoSavValue))
+                        AllowNoSAVFileLoad = (1 == allowNoSavValue);
                     else
                         AllowNoSAVFileLoad = false;
                     break;
@@ -805,12 +805,12 @@ namespace TorreNix.UpdaterModels
 
         private bool AddTypedFirmware(string token, string paramStr)
         {
-            string[] waveInfo = string.IsNullOrEmpty(paramStr) ? new string[0] : paramStr.Split(',');
+            string[] valueParts = string.IsNullOrEmpty(paramStr) ? new string[0] : paramStr.Split(',');
 
             // The value is "file[,address]". The address is read only for CUSTOM1 and CUSTOM2,
             // where it is required.
-            string fileName = waveInfo.Length >= 1 ? waveInfo[0].Trim() : string.Empty;
-            string addrString = waveInfo.Length >= 2 ? waveInfo[1].Trim() : string.Empty;
+            string fileName = valueParts.Length >= 1 ? valueParts[0].Trim() : string.Empty;
+            string addrString = valueParts.Length >= 2 ? valueParts[1].Trim() : string.Empty;
 
             string fullname = Path.Combine(configFolder, fileName);
 
@@ -903,12 +903,12 @@ namespace TorreNix.UpdaterModels
 
         public override bool AddMember(string readLine)
         {
-            var valueStr = readLine.Trim();
-            if (string.IsNullOrEmpty(valueStr) || valueStr.StartsWith(";")) return false;
+            var trimmedLine = readLine.Trim();
+            if (string.IsNullOrEmpty(trimmedLine) || trimmedLine.StartsWith(";")) return false;
 
             // The check ignores case and only looks at the start of the line, so trailing text
             // after "[INIT_ONLY]" is ignored.
-            if (valueStr.ToUpper().StartsWith("[INIT_ONLY]"))
+            if (trimmedLine.ToUpper().StartsWith("[INIT_ONLY]"))
             {
                 InitOnly = true;
                 return true;
@@ -916,16 +916,16 @@ namespace TorreNix.UpdaterModels
 
             // Only the text between the first and second '=' is used as the value. Anything after
             // a second '=' is dropped.
-            var sa = readLine.Split('=');   //always use the original read line, prelim check below makes sure it has content
-            if (!(sa.Length > 1)) return false;
+            var parts = readLine.Split('=');   //always use the original read line, prelim check below makes sure it has content
+            if (!(parts.Length > 1)) return false;
 
-            if (string.IsNullOrEmpty(sa[0])) return false;
+            if (string.IsNullOrEmpty(parts[0])) return false;
 
-            string lineToken = sa[0].Trim().ToUpper();
+            string lineToken = parts[0].Trim().ToUpper();
 
             if (sfPageParameterTokens.Contains(lineToken))
             {
-                var retVal = AddSFPageParameter(lineToken, sa[1].Trim());
+                var retVal = AddSFPageParameter(lineToken, parts[1].Trim());
                 if (lineToken != "PARAM")
                     return retVal;
                 //else special case we fall through
@@ -933,7 +933,7 @@ namespace TorreNix.UpdaterModels
 
             if (firmwarTypeTokens.Contains(lineToken))
             {
-                return AddTypedFirmware(lineToken, sa[1].Trim());
+                return AddTypedFirmware(lineToken, parts[1].Trim());
             }
 
             // FirstOrDefault takes the first token in list order that prefixes the line, so
@@ -945,7 +945,7 @@ namespace TorreNix.UpdaterModels
                 int index;
                 if (int.TryParse(lineToken.Substring(token.Length), out index) && index >= 0)
                 {
-                    return AddFileParamter(token, index, sa[1].Trim());
+                    return AddFileParamter(token, index, parts[1].Trim());
                 }
             }
 
@@ -1037,15 +1037,15 @@ namespace TorreNix.UpdaterModels
         {
             return true; //stub
         }
-        public bool IsSWCompatible(string hwVer)
+        public bool IsSWCompatible(string swVer)
         {
             return true; //stub
         }
-        public bool IsSWNewer(string hwVer)
+        public bool IsSWNewer(string swVer)
         {
             return true; //stub
         }
-        public bool IsSWEqual(string hwVer)
+        public bool IsSWEqual(string swVer)
         {
             return true; //stub
         }
