@@ -763,7 +763,7 @@ namespace TorreNix.UpdaterModels
                             if (WeldSet != null)
                             {
                                 WeldSet.SetWeldSetDevFormat();    //make sure this runs on device as dev type
-                                firmwares[n] = (PrivitixFirmware)WeldSet;
+                                firmwares[n] = WeldSet;
                                 ++n;
                             }
                             break;
@@ -772,7 +772,7 @@ namespace TorreNix.UpdaterModels
                             if (WeldSet2 != null)
                             {
                                 WeldSet2.SetWeldSetDevFormat();    //make sure this runs on device as dev type
-                                firmwares[n] = (PrivitixFirmware)WeldSet2;
+                                firmwares[n] = WeldSet2;
                                 ++n;
                             }
                             break;
@@ -782,7 +782,7 @@ namespace TorreNix.UpdaterModels
                             if (WeldSetUser != null)
                             {
                                 WeldSetUser.SetWeldSetDevFormat();    //make sure this runs on device as dev type
-                                firmwares[n] = (PrivitixFirmware)WeldSetUser;
+                                firmwares[n] = WeldSetUser;
                                 ++n;
                             }
                             break;
