@@ -346,7 +346,7 @@ namespace TorreNix.UpdaterModels
 
         public PrivitixUpdaterModuleInfo GetUpdaterModuleInfo()
         {
-            PrivitixLogger.Debug("PrivitixUpdaterModule", $"GetUpdaterModuleInfo: ModuleId={ModuleId}, BoardID={(int)BoardID}, SiliconSerialNum={(int)SiliconSerialNum}");
+            PrivitixLogger.Debug("PrivitixUpdaterModule", $"GetUpdaterModuleInfo: ModuleId={ModuleId}, BoardID={BoardID}, SiliconSerialNum={SiliconSerialNum}");
             
             // NewSoftwareVersion is an empty string when there is no config record or no page.
             // OverrideSNumbers passes on the same list reference rather than a copy.
@@ -606,21 +606,21 @@ namespace TorreNix.UpdaterModels
                     if (conn.AttributeExists(ModuleId, Attributes.Module.MOD_BOARD_ID_ATTR))
                     {
                         BoardID = conn.ReadShortAttribute(ModuleId, Attributes.Module.MOD_BOARD_ID_ATTR);
-                        PrivitixLogger.Debug("PrivitixUpdaterModule", $"ReadModuleInfo: ModuleId={ModuleId}, BoardID={(int)BoardID} (from hardware attribute)");
+                        PrivitixLogger.Debug("PrivitixUpdaterModule", $"ReadModuleInfo: ModuleId={ModuleId}, BoardID={BoardID} (from hardware attribute)");
                     }
                     else
                     {
                         // BOARD_ID attribute doesn't exist on hardware - this is normal for most modules
                         // Use SiliconSerialNum as BoardID (this is the correct fallback behavior)
                         BoardID = SiliconSerialNum;
-                        PrivitixLogger.Info("PrivitixUpdaterModule", $"ReadModuleInfo: ModuleId={ModuleId}, BoardID attribute not found - using SiliconSerialNum={(int)SiliconSerialNum} as BoardID");
+                        PrivitixLogger.Info("PrivitixUpdaterModule", $"ReadModuleInfo: ModuleId={ModuleId}, BoardID attribute not found - using SiliconSerialNum={SiliconSerialNum} as BoardID");
                     }
                 }
                 catch (Exception boardIdEx)
                 {
                     // Handle cases where AttributeExists or ReadShortAttribute throws exceptions
                     BoardID = SiliconSerialNum;
-                    PrivitixLogger.Info("PrivitixUpdaterModule", $"ReadModuleInfo: ModuleId={ModuleId}, BoardID read failed: {boardIdEx.Message} - using SiliconSerialNum={(int)BoardID} as BoardID");
+                    PrivitixLogger.Info("PrivitixUpdaterModule", $"ReadModuleInfo: ModuleId={ModuleId}, BoardID read failed: {boardIdEx.Message} - using SiliconSerialNum={BoardID} as BoardID");
                 }
             }
             catch (Exception e)
@@ -742,7 +742,7 @@ namespace TorreNix.UpdaterModels
                 catch (Exception) { WeldSet1Name = string.Empty; }
                 try
                 {
-                    WeldSet1Checksum = (uint)(IsController ? conn.ReadLongAttribute(ModuleId + 1, Attributes.WeldController.WELDCTRL_WELD_WELDSET1_CSUM_ATTR) : 0);
+                    WeldSet1Checksum = IsController ? conn.ReadLongAttribute(ModuleId + 1, Attributes.WeldController.WELDCTRL_WELD_WELDSET1_CSUM_ATTR) : 0;
                 }
                 catch (Exception) { WeldSet1Checksum = 0; }
                 try
@@ -752,7 +752,7 @@ namespace TorreNix.UpdaterModels
                 catch (Exception) { WeldSet2Name = string.Empty; }
                 try
                 {
-                    WeldSet2Checksum = (uint)(IsController ? conn.ReadLongAttribute(ModuleId + 1, Attributes.WeldController.WELDCTRL_WELD_WELDSET2_CSUM_ATTR) : 0);
+                    WeldSet2Checksum = IsController ? conn.ReadLongAttribute(ModuleId + 1, Attributes.WeldController.WELDCTRL_WELD_WELDSET2_CSUM_ATTR) : 0;
                 }
                 catch (Exception) { WeldSet2Checksum = 0; }
 
@@ -763,7 +763,7 @@ namespace TorreNix.UpdaterModels
                 catch (Exception) { UserWeldSetName = string.Empty; }
                 try
                 {
-                    UserWeldSetChecksum = (uint)(IsController ? conn.ReadLongAttribute(ModuleId + 1, Attributes.WeldController.WELDCTRL_WELD_USERPARAMS_CSUM_ATTR) : 0);
+                    UserWeldSetChecksum = IsController ? conn.ReadLongAttribute(ModuleId + 1, Attributes.WeldController.WELDCTRL_WELD_USERPARAMS_CSUM_ATTR) : 0;
                 }
                 catch (Exception) { UserWeldSetChecksum = 0; }
                 // CHECK EVSE PFC IF IS THIS MODULE
@@ -1112,7 +1112,7 @@ namespace TorreNix.UpdaterModels
         /// </summary>
         public bool WillBeUpdated(bool updateIfSameVersion = true)
         {
-            switch ((UpdaterActionEnum)this.ActionEnum)
+            switch (this.ActionEnum)
             {
                 case UpdaterActionEnum.Action_MAJORUPGRADE:
                 case UpdaterActionEnum.Action_MINORUPGRADE:
