@@ -802,10 +802,10 @@ namespace TorreNix.UpdaterModels
             // if the module is null we cannot go through the module map... this function will be called again after module map is retrieved
             if (EmbeddedObjects == null || EmbeddedObjects.Count == 0) return;
 
-            foreach (LEALObject eachModule in EmbeddedObjects)
+            foreach (LEALObject embeddedObject in EmbeddedObjects)
             {
                 
-                switch (eachModule.ClassEnum)
+                switch (embeddedObject.ClassEnum)
                 {
                     case ObjectClass.InWiFi:
                         IsWIFI = true;
