@@ -115,13 +115,13 @@ namespace TorreNix.UpdaterModels
                                 continue;
                         }
 
-                        UpdaterActionEnum actionT = rec.Value.CheckActionOnSwVer(module, access);
-                        if (actionT != UpdaterActionEnum.Action_NO)
+                        UpdaterActionEnum swAction = rec.Value.CheckActionOnSwVer(module, access);
+                        if (swAction != UpdaterActionEnum.Action_NO)
                         {
                             //need to make sure that if the sw version is bypassing the hw, for some reason we were still getting
                             // the DOWNLOAD action instead of no action....
-                            if(!hwbypass) actionT = UpdaterActionEnum.Action_NO;
-                            action = actionT;
+                            if(!hwbypass) swAction = UpdaterActionEnum.Action_NO;
+                            action = swAction;
                             return rec.Value;
                         }
                     }
@@ -218,9 +218,9 @@ namespace TorreNix.UpdaterModels
                         }
                         else if (readLine.Contains(PrivitixFileConfig.FILELOAD_OPTION_START))
                         {
-                            string linenumber = readLine.TrimStart().Remove(0, PrivitixFileConfig.FILELOAD_OPTION_START.Length);
+                            string sectionNumber = readLine.TrimStart().Remove(0, PrivitixFileConfig.FILELOAD_OPTION_START.Length);
                             // ReSharper disable once PossibleNullReferenceException
-                            var sectionIndex = linenumber.Remove(linenumber.IndexOf("]", System.StringComparison.Ordinal));
+                            var sectionIndex = sectionNumber.Remove(sectionNumber.IndexOf("]", System.StringComparison.Ordinal));
                             if (!int.TryParse(sectionIndex, out index))
                             {
                                 DraveTec.PrivitixLogger.Error("Updater Config", "Failed to get the index digit from the FILELOADOPTION section header: " + readLine);
@@ -239,9 +239,9 @@ namespace TorreNix.UpdaterModels
                         }
                         else if (readLine.Contains(PrivitixFileConfig.EEPREINIT_FACTORY_START))
                         {
-                            string linenumber = readLine.TrimStart().Remove(0, PrivitixFileConfig.EEPREINIT_FACTORY_START.Length);
+                            string sectionNumber = readLine.TrimStart().Remove(0, PrivitixFileConfig.EEPREINIT_FACTORY_START.Length);
                             // ReSharper disable once PossibleNullReferenceException
-                            var sectionIndex = linenumber.Remove(linenumber.IndexOf("]", System.StringComparison.Ordinal));
+                            var sectionIndex = sectionNumber.Remove(sectionNumber.IndexOf("]", System.StringComparison.Ordinal));
                             if (!int.TryParse(sectionIndex, out index))
                             {
                                 DraveTec.PrivitixLogger.Error("Updater Config", "Failed to get the index digit from the EEPreInitFactory section header: " + readLine);
@@ -260,9 +260,9 @@ namespace TorreNix.UpdaterModels
                         }
                         else if (readLine.Contains(PrivitixFileConfig.EEPREINIT_START))
                         {
-                            string linenumber = readLine.TrimStart().Remove(0, PrivitixFileConfig.EEPREINIT_START.Length);
+                            string sectionNumber = readLine.TrimStart().Remove(0, PrivitixFileConfig.EEPREINIT_START.Length);
                             // ReSharper disable once PossibleNullReferenceException
-                            var sectionIndex = linenumber.Remove(linenumber.IndexOf("]", System.StringComparison.Ordinal));
+                            var sectionIndex = sectionNumber.Remove(sectionNumber.IndexOf("]", System.StringComparison.Ordinal));
                             if (!int.TryParse(sectionIndex, out index))
                             {
                                 DraveTec.PrivitixLogger.Error("Updater Config", "Failed to get the index digit from the EEPreInit section header: " + readLine);
@@ -279,9 +279,9 @@ namespace TorreNix.UpdaterModels
                         }
                         else if (readLine.Contains(PrivitixFileConfig.EEINIT_FACTORY_START))
                         {
-                            string linenumber = readLine.TrimStart().Remove(0, PrivitixFileConfig.EEINIT_FACTORY_START.Length);
+                            string sectionNumber = readLine.TrimStart().Remove(0, PrivitixFileConfig.EEINIT_FACTORY_START.Length);
                             // ReSharper disable once PossibleNullReferenceException
-                            var sectionIndex = linenumber.Remove(linenumber.IndexOf("]", System.StringComparison.Ordinal));
+                            var sectionIndex = sectionNumber.Remove(sectionNumber.IndexOf("]", System.StringComparison.Ordinal));
                             if (!int.TryParse(sectionIndex, out index))
                             {
                                 DraveTec.PrivitixLogger.Error("Updater Config", "Failed to get the index digit from the EEInitFactory section header: " + readLine);
@@ -298,9 +298,9 @@ namespace TorreNix.UpdaterModels
                         }
                         else if (readLine.Contains(PrivitixFileConfig.EEINIT_START))
                         {
-                            string linenumber = readLine.TrimStart().Remove(0, PrivitixFileConfig.EEINIT_START.Length);
+                            string sectionNumber = readLine.TrimStart().Remove(0, PrivitixFileConfig.EEINIT_START.Length);
                             // ReSharper disable once PossibleNullReferenceException
-                            var sectionIndex = linenumber.Remove(linenumber.IndexOf("]", System.StringComparison.Ordinal));
+                            var sectionIndex = sectionNumber.Remove(sectionNumber.IndexOf("]", System.StringComparison.Ordinal));
                             if (!int.TryParse(sectionIndex, out index))
                             {
                                 DraveTec.PrivitixLogger.Error("Updater Config", "Failed to get the index digit from the EEInit section header: " + readLine);
@@ -317,9 +317,9 @@ namespace TorreNix.UpdaterModels
                         }
                         else if (readLine.Contains(PrivitixFileConfig.VALIDATE_START))
                         {
-                            string linenumber = readLine.TrimStart().Remove(0, PrivitixFileConfig.VALIDATE_START.Length);
+                            string sectionNumber = readLine.TrimStart().Remove(0, PrivitixFileConfig.VALIDATE_START.Length);
                             // ReSharper disable once PossibleNullReferenceException
-                            var sectionIndex = linenumber.Remove(linenumber.IndexOf("]", System.StringComparison.Ordinal));
+                            var sectionIndex = sectionNumber.Remove(sectionNumber.IndexOf("]", System.StringComparison.Ordinal));
                             if (!int.TryParse(sectionIndex, out index))
                             {
                                 DraveTec.PrivitixLogger.Error("Updater Config", "Failed to get the index digit from the Validate section header: " + readLine);
