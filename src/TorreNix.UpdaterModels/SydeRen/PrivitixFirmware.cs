@@ -186,14 +186,14 @@ namespace SydeRen
 
         protected virtual void SetFirmwareVersionAndChecksum(string path)
         {
-            string[] el = { ".bin", ".sav", ".rbf", ".tar", ".swu", ".leb" };
+            string[] firmwareExtensions = { ".bin", ".sav", ".rbf", ".tar", ".swu", ".leb" };
             var ext = Path.GetExtension(path);
             if (string.IsNullOrEmpty(ext))
             {
                 return;
             }
 
-            if (el.Contains(ext))
+            if (firmwareExtensions.Contains(ext))
             {
                 if (IsLEFirmware(path))
                 {
@@ -233,20 +233,20 @@ namespace SydeRen
             binhash = null;
             // A name like "1.2.3_A1B2" gives version "1.2.3" and checksum 0xA1B2. A name with no
             // underscore gives only a version.
-            var list = Path.GetFileNameWithoutExtension(path).Split(new char[] { '_' });
-            version = list.Length >= 1 ? list[0] : string.Empty;
-            if (list.Length < 2)
+            var nameParts = Path.GetFileNameWithoutExtension(path).Split(new char[] { '_' });
+            version = nameParts.Length >= 1 ? nameParts[0] : string.Empty;
+            if (nameParts.Length < 2)
                 return;
 
-            var x = uint.TryParse(list[1], System.Globalization.NumberStyles.HexNumber, null, out uint _y); 
+            var isHex = uint.TryParse(nameParts[1], System.Globalization.NumberStyles.HexNumber, null, out uint _); 
             try
             {
-                if (x)
+                if (isHex)
                 {
                     // The name part after the first underscore parsed as hex becomes the checksum;
                     // otherwise it is taken as the start of a hash stored near the end of the
                     // file.
-                    checksum = Convert.ToUInt32(list[1], 16);
+                    checksum = Convert.ToUInt32(nameParts[1], 16);
                 }
                 else
                 {
@@ -258,10 +258,10 @@ namespace SydeRen
                         fs.Position = fs.Length - 104;
                         var buffer = new byte[64];
                         fs.Read(buffer, 0, 64);
-                        var x64 = Encoding.ASCII.GetString(buffer, 0, 64);
+                        var storedHash = Encoding.ASCII.GetString(buffer, 0, 64);
                         // The stored 64-character text is used only when it starts with the name
                         // part; otherwise the name part itself becomes the hash.
-                        binhash = x64.StartsWith(list[1]) ? x64 : list[1];
+                        binhash = storedHash.StartsWith(nameParts[1]) ? storedHash : nameParts[1];
                     }
                 }
             }
@@ -374,10 +374,10 @@ namespace SydeRen
                 return false;
             }
 
-            FileHeader FH = new FileHeader();
-            FH.SetBytes(headerBytes);
+            FileHeader fileHeader = new FileHeader();
+            fileHeader.SetBytes(headerBytes);
 
-            Size = (uint)FH.size + (uint)FirmwareHeaderSize;
+            Size = (uint)fileHeader.size + (uint)FirmwareHeaderSize;
             return true;
         }
 
