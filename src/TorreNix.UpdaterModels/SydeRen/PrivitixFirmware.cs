@@ -377,7 +377,7 @@ namespace SydeRen
             FileHeader fileHeader = new FileHeader();
             fileHeader.SetBytes(headerBytes);
 
-            Size = (uint)fileHeader.size + (uint)FirmwareHeaderSize;
+            Size = fileHeader.size + (uint)FirmwareHeaderSize;
             return true;
         }
 
