@@ -53,11 +53,11 @@ namespace TorreNix.UpdaterModels
         /// <returns></returns>
         public string RptFileContent()
         {
-            string logFilePath = PrivitixLogger.ReportFilePath;
-            if (string.IsNullOrEmpty(logFilePath) || !File.Exists(logFilePath))
+            string reportFilePath = PrivitixLogger.ReportFilePath;
+            if (string.IsNullOrEmpty(reportFilePath) || !File.Exists(reportFilePath))
                 return string.Empty;
             // Unlike LogFileContent, read errors here are not caught and reach the caller.
-            return File.ReadAllText(logFilePath);
+            return File.ReadAllText(reportFilePath);
         }
 
         public UpdaterMiscModel(ModuleUpdaterModel moduleUpdater)
