@@ -200,8 +200,8 @@ namespace TorreNix.UpdaterModels
             }
             else
             {
-                string s1 = rev.Substring(0, nbegin);
-                nmain = string.IsNullOrEmpty(s1) ? -1 : Convert.ToInt32(s1);
+                string mainPart = rev.Substring(0, nbegin);
+                nmain = string.IsNullOrEmpty(mainPart) ? -1 : Convert.ToInt32(mainPart);
                 if (nend != -1)
                 {
                     string s2 = rev.Substring(nend);
@@ -588,11 +588,11 @@ namespace TorreNix.UpdaterModels
                     if (!int.TryParse(valPart, out dips))
                     {
                         dips = 0;
-                        for (int par = 1; par <= 8; ++par)
+                        for (int switchNum = 1; switchNum <= 8; ++switchNum)
                         {
-                            string sval = "S" + par.ToString();
-                            if (valPart.Contains(sval))
-                                dips |= (1 << (par - 1));
+                            string switchName = "S" + switchNum.ToString();
+                            if (valPart.Contains(switchName))
+                                dips |= (1 << (switchNum - 1));
                         }
                     }
                     // Zero, or text with no switch names, is stored as -1, which turns the DIPS
