@@ -204,8 +204,7 @@ namespace TorreNix.UpdaterModels
                 nmain = string.IsNullOrEmpty(mainPart) ? -1 : Convert.ToInt32(mainPart);
                 if (nend != -1)
                 {
-                    string s2 = rev.Substring(nend);
-                    nsub = Convert.ToInt32(s2);
+                    nsub = Convert.ToInt32(rev.Substring(nend));
                     smiddle = rev.Substring(nbegin, nend - nbegin).ToUpper();
                 }
                 else
