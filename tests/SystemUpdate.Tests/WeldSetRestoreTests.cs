@@ -46,6 +46,9 @@ namespace SystemUpdate.Tests
                 Assert.True(restore.ReadWeldSets() && restore.CanRestoreWeldSetUser);
                 Assert.True(restore.RestoreWeldSetFromFile(file, new Progress<double>()));
                 byte[] expected = File.ReadAllBytes(file);
+                // Leaving bootstrap restarts the controller, which carries the connection: the flash
+                // is read once the connection is back.
+                connect.WaitForSystemConnectedAndBusAvailable(10);
                 Assert.True(connect.ReadMemory(connect.SystemControllerId, restore.WeldSetUser.Address, (uint)expected.Length, out byte[] flash));
                 Assert.Equal(expected, flash);
             }
